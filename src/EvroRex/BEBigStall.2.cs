@@ -555,6 +555,22 @@ namespace EvroRex
         }
 
         /// <summary>
+        /// The 3 s server timer of the lamps: they burn from dusk (hour 19 of a 24-hour day) to dawn
+        /// (hour 6) on a built stall whose layout has lamps. A change is saved and sent, so the
+        /// frame mesh, whose key holds lampsLit, is rebuilt on the clients.
+        /// </summary>
+        void LampTick(float dt)
+        {
+            var cal = Api?.World?.Calendar;
+            if (cal == null) return;
+            float hour = cal.HourOfDay * 24f / Math.Max(1f, cal.HoursPerDay);
+            bool lit = Built && Layout.HasLamps && (hour >= 19f || hour < 6f);
+            if (lit == lampsLit) return;
+            lampsLit = lit;
+            MarkDirty(true);
+        }
+
+        /// <summary>
         /// anyApi is set before base.Initialize runs.
         /// </summary>
         public override void Initialize(ICoreAPI api)
@@ -598,7 +614,7 @@ namespace EvroRex
 
         /// <summary>Вклады этапа: записи через <c>;</c>, каждая — <c>тип|код|количество</c>;
         /// запись из двух полей <c>тип|код</c> получает количество <paramref name="total"/>.</summary>
-        internal static List<(string type, string code, int qty)> ParseDep(string tc, int total)
+        internal static List<(string klass, string code, int qty)> ParseDep(string tc, int total)
         {
             // An empty string gives an empty list. "item|a|3;block|b" with total 5 gives (item, a,
             // 3) and (block, b, 5); parts with any other number of fields, or with a non-numeric

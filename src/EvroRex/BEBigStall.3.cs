@@ -282,13 +282,13 @@ public partial class BEBigStall : BEStall, IStallMulti
                     // Cloned so the shared default block mesh is left unchanged.
                     MeshData copy = body.Clone();
                     copy.MatrixTransform(mat);
-                    rb(copy);
+                    AddMannMesh(copy);
                 }
                 MeshData dress = Dress(capi, group);
                 if (dress != null)
                 {
                     dress.MatrixTransform(mat);
-                    rb(dress);
+                    AddMannMesh(dress);
                 }
             }
             catch (Exception e)

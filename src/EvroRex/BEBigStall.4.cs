@@ -550,6 +550,136 @@ public partial class BEBigStall : BEStall, IStallMulti
 		return md;
 	}
 
+	/// <summary>
+	/// The frame and module mesh of the big stall, from parts named after the layout. Before the
+	/// first stage only the site stakes ("stakes-site" per cell). Then per cell the frame
+	/// ("frame-{type}-{l|m|r}"), the end walls ("end-{type}-{open|closed}-{l|r}", not on wells) and
+	/// the props ("prop-{type}"). Once built: the awning or roof per cell ("awning-{cloth|gable}" or
+	/// "roof-{type}", its pattern and "edge-{edge}"), the back cloth, the name sign, the lamps,
+	/// bunting and bench; each ordered slot as its component, joined to like neighbours, or as
+	/// "stakes" while unbuilt; the base game's crates, barrels, bowls and reeds on their modules; the
+	/// buyer scales, the goods boards and a crown stall's flags. Parts whose shape is missing are
+	/// left out.
+	/// </summary>
+	private MeshData BuildFrame(ICoreClientAPI capi)
+	{
+		ITexPositionSource bt = capi.Tesselator.GetTextureSource(Block, 0);
+		MeshData all = null;
+		// The first non-null part becomes the base mesh, and later parts are appended to it.
+		void Add(MeshData m) { if (m == null) return; if (all == null) all = m; else all.AddMeshData(m); }
+		StallLayout L = Layout;
+		int w = L.Width;
+		if (Stage == 0)
+		{
+			for (int c = 0; c < w; c++) Add(Part(capi, bt, "stakes-site", c));
+			return all;
+		}
+		for (int c = 0; c < w; c++) Add(Part(capi, bt, "frame-" + L.Type + "-" + L.CellVar(c), c));
+		if (L.Type != "well")
+		{
+			Add(Part(capi, bt, "end-" + L.Type + (L.EntryEnd == 0 ? "-open" : "-closed") + "-l", 0));
+			Add(Part(capi, bt, "end-" + L.Type + (L.EntryEnd == 1 ? "-open" : "-closed") + "-r", w - 1));
+		}
+		// A long stall carries its props in the frame, a standard one only under its awning.
+		if (L.Type == "long" || Built && L.HasAwning)
+			foreach (int p in L.Props) Add(Part(capi, bt, "prop-" + L.Type, p));
+		if (!Built) return all;
+
+		if (L.HasAwning)
+		{
+			string awn = L.Type == "standard" ? "awning-" + L.Awning : "roof-" + L.Type;
+			for (int c = 0; c < w; c++)
+			{
+				string v = L.CellVar(c);
+				Add(Part(capi, bt, awn + "-" + v, c, L.Color));
+				if (L.Pattern != "plain") Add(Part(capi, bt, awn + "-" + L.Pattern + "-" + v, c, L.Color2));
+				Add(Part(capi, bt, "edge-" + L.Edge + (L.Type == "standard" ? "" : "-" + L.Type), c, L.Color2));
+			}
+		}
+		if (L.BackCloth)
+			for (int c = 0; c < w; c++) Add(Part(capi, bt, "backcloth-" + L.CellVar(c), c, L.Color));
+		// The name board hangs over the middle; under a gable or a roof it sits on the ridge.
+		if (L.Sign) Add(NameSign(capi, bt, L.Awning == "gable" || L.Type != "standard" && L.HasAwning, (w - 1) / 2f, w));
+		if (L.Bunting)
+			for (int c = 0; c < w; c++) Add(Part(capi, bt, "bunting-" + L.CellVar(c), c, c % 2 == 0 ? L.Color : L.Color2));
+		if (L.Bench) Add(Part(capi, bt, "bench", (w - 1) / 2f));
+		if (L.HasLamps)
+		{
+			// Corner lamps hang at the front posts, eave lamps under the front edge of the awning.
+			if (L.LampsCorner) { Add(Lamp(0.15f, 2.2f, 2.05f)); Add(Lamp(w - 0.15f, 2.2f, 2.05f)); }
+			float ey = L.Type == "standard" ? 1.95f : 2.25f;
+			for (int c = 0; c < w; c++) if (L.EaveLampAt(c)) Add(Lamp(c + (w > 2 ? 0.5f : 1f), ey, 2.9f));
+		}
+
+		foreach (string slot in L.Slots())
+		{
+			string m = L.SlotModule(slot);
+			if (m == "") continue;
+			bool done = SlotBuilt(slot);
+			if (slot == StallLayout.YardSlot)
+			{
+				// The yard lies in front of the stall, one part per bay.
+				foreach (var (st, bays) in L.YardBays)
+					if (done) Add(Part(capi, bt, "backyard-" + bays, st));
+					else for (int x = st; x < st + bays; x++) Add(Part(capi, bt, "stakes", x, null, -3f));
+				continue;
+			}
+			if (!done) { Add(Part(capi, bt, "stakes", L.StakesXf(slot))); continue; }
+			StallLayout.SlotXf xf = L.XfOf(slot);
+			var (jl, jr) = JoinsOf(slot, m, xf);
+			Add(JoinedPart(capi, bt, L.CompOf(slot), xf, jl, jr, L.Color));
+			// The middle of the slot's cell on the front row, carried to where the slot stands.
+			StallLayout.Apply(xf, 0.5f, 2.5f, out float mx, out float mz);
+			switch (m)
+			{
+				case "crates": Add(CrateAt(capi, bt, mx, 0f, mz, xf.Turn)); break;
+				case "barrels": Add(VanillaBlockAt(capi, "game:barrel", mx, 0f, mz)); break;
+				case "food": Add(VanillaAt(capi, "game:bowl-fired", mx, 0.73f, mz, 3)); break;
+				case "baskets": Add(VanillaItemAt(capi, "game:*tops", mx, 0.72f, mz, 0.6f)); break;
+			}
+		}
+		AddBuyerScales(capi, bt, Add);
+		AddSigns(capi, bt, Add);
+		if (Crown) { Add(Part(capi, bt, "crown-flag-l", 0)); Add(Part(capi, bt, "crown-flag-r", w - 1)); }
+		return all;
+
+		// A lamp at a model point: the base game's lantern, and its flame while the lamps are lit.
+		MeshData Lamp(float x, float y, float z)
+		{
+			MeshData lamp = LanternMesh(capi)?.Clone();
+			if (lampsLit && GetShape(capi, "lamp-flame") is Shape fl)
+			{
+				capi.Tesselator.TesselateShape("evrorex-bigstall", fl, out MeshData flame, bt);
+				if (flame != null) { if (lamp == null) lamp = flame; else lamp.AddMeshData(flame); }
+			}
+			lamp?.MatrixTransform(new Matrixf().Translate(0.5f, 0f, 0.5f).RotateYDeg(Rot).Translate(x - 0.5f, y, z - 0.5f)
+				.Scale(0.6f, 0.6f, 0.6f).Translate(-0.5f, 0f, -0.5f).Values);
+			return lamp;
+		}
+	}
+
+	/// <summary>
+	/// The base game's lantern, textured through LanternTex with iron and plain glass where the
+	/// block has them. Built once and shared by every stall; null when the game has no lantern.
+	/// </summary>
+	private static MeshData LanternMesh(ICoreClientAPI capi)
+	{
+		if (vanillaLanternTried) return vanillaLantern;
+		vanillaLanternTried = true;
+		Block lb = capi.World.GetBlock(new AssetLocation("game:lantern-up"));
+		AssetLocation loc = lb?.Shape?.Base?.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json");
+		Shape sh = loc == null ? null : Shape.TryGet(capi, loc);
+		if (sh == null || lb.Textures == null) return null;
+		var a = new hl { keys = lb.Textures.Keys, src = capi.Tesselator.GetTextureSource(lb), unknown = capi.BlockTextureAtlas.UnknownTexturePosition };
+		var tex = new LanternTex(capi, a.src,
+			FirstResolved(new[] { "material-iron", "iron", "material" }, ref a),
+			FirstResolved(new[] { "glass-plain", "glass-quartz", "glass" }, ref a),
+			FirstResolved(new[] { "material-deco", "deco" }, ref a),
+			FirstResolved(new[] { "material-grid", "grid" }, ref a), null, a.unknown);
+		capi.Tesselator.TesselateShape("evrorex-lantern", sh, out vanillaLantern, tex);
+		return vanillaLantern;
+	}
+
 	/// <summary>Меш полностью построенной лавки по раскладке, без блока в мире.</summary>
 	public static MeshData PreviewMesh(ICoreClientAPI capi, Block block, StallLayout layout)
 	{

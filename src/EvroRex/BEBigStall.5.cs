@@ -603,6 +603,12 @@ namespace EvroRex
         /// entry is neither null nor `a.unknown`. Null names are skipped, and null is returned when
         /// nothing matches.
         /// </summary>
+        /// <summary>
+        /// What FirstResolved looks in: the texture codes known, the source they resolve through and
+        /// the atlas's unknown-texture position, which counts as unresolved.
+        /// </summary>
+        struct hl { public ICollection<string> keys; public ITexPositionSource src; public TextureAtlasPosition unknown; }
+
         static TextureAtlasPosition FirstResolved(string[] names, ref hl a)
         {
             foreach (string n in names)

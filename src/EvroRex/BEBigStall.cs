@@ -24,7 +24,7 @@ using Vintagestory.API.Util;
 
 namespace EvroRex;
 
-public partial class BEBigStall : BEStall, LorriVel.Decor.IStallMulti
+public partial class BEBigStall : BEStall, IStallMulti
 {
 	/// <summary>
 	/// Number of finished frame stages; it reaches Stages.Count when the frame is complete.
@@ -323,7 +323,7 @@ public partial class BEBigStall : BEStall, LorriVel.Decor.IStallMulti
 	/// <summary>
 	/// Hanger, hides and bolts places hang at depth 0.21; side-rack places use -99.
 	/// </summary>
-	protected override (bool any, float depth, float gloss) HangSide(int i)
+	protected override (bool, float, float) HangSide(int i)
 	{
 		switch (ModuleOfRaw(i))
 		{

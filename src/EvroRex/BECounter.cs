@@ -279,7 +279,7 @@ namespace EvroRex
         /// <summary>
         /// One-based number plus the short module name; an unordered cell gets an empty name.
         /// </summary>
-        public override (string num, string name) CellTitle(int cell)
+        public override (string num, string title) CellTitle(int cell)
             => ((cell + 1).ToString(),
                 Layout.Ordered(cell) ? Lang.Get("evrorex:ctrmod-" + Layout.Cells[cell] + "-short") : "");
         /// <summary>

@@ -236,7 +236,7 @@ public partial class BEStall : BlockEntity
     public virtual int CellOf(int at) => 0;
 
     /// <summary>Подпись ячейки в окне настройки. Пустая, если группа одна.</summary>
-    public virtual (string tag, string head) CellTitle(int cell) => ("", Lang.Get("evrorex:stall-title-" + Kind));
+    public virtual (string num, string title) CellTitle(int cell) => ("", Lang.Get("evrorex:stall-title-" + Kind));
 
     /// <summary>
     /// Fills empty shelves in three passes: from stock, then from pockets, then tops up stock for
@@ -317,6 +317,12 @@ public partial class BEStall : BlockEntity
 
     /// <summary>Заголовок группы слотов — имя лавки пишется один раз, а не под каждой строкой.</summary>
     public virtual string GroupLabel(int at) => Lang.Get("evrorex:stall-group-all");
+
+    /// <summary>Lang key of the names strip over a module's section: what it takes, in short.</summary>
+    public static string NamesKey(string module) => StallGoods.HintKey(module) + "-names";
+
+    /// <summary>Lang key of the hint under a module's section; the same key an empty place's tip uses.</summary>
+    public static string HintsKey(string module) => StallGoods.HintKey(module);
 
     /// <summary>Места под посуду с порциями — из атрибута блока <c>stallHeadPlaces</c>.</summary>
     public virtual bool IsHeadPlace(int at)
@@ -450,6 +456,61 @@ public partial class BEStall : BlockEntity
         SaleLogged(); Sound("game:sounds/player/coin*", sp);
         Api.World.PlaySoundAt(new AssetLocation("game:sounds/player/eat"), Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, null, true, 8, 0.4f);
         sp.SendMessage(GlobalConstants.GeneralChatGroup, Lang.GetL(sp.LanguageCode, "evrorex:stall-served", spoke, SyriLor.Format(price)), EnumChatType.Notification);
+        MarkDirty(true);
+    }
+
+    /// <summary>
+    /// Sells liquid from a liquid place into the buyer's own vessel, at the place's price per
+    /// litre: as many whole litres as the vessel takes and the place holds, poured from the stock
+    /// first and then from the shelf container. Checks, payment, earnings, log, notices and the
+    /// market record follow SellServing.
+    /// </summary>
+    void SellLiquid(IServerPlayer? sp, int at, ItemSlot vessel)
+    {
+        if (sp == null || (uint)at >= (uint)Goods.Length) return;
+        if (Closed(sp, true)) return;
+        var liq = LiquidOf(Goods[at]);
+        if (liq == null || vessel?.Itemstack?.Collectible is not BlockLiquidContainerBase into) { Err(sp, "evrorex:stall-empty"); return; }
+        int price = Price[at];
+        if (price <= 0) { Err(sp, "evrorex:stall-notforsale"); return; }
+        // Another liquid already in the vessel, or no room for a whole litre, sells nothing.
+        var have = LiquidOf(vessel.Itemstack);
+        float room = into.CapacityLitres - into.GetCurrentLitres(vessel.Itemstack);
+        int litres = (int)Math.Floor(Math.Min(room, LitresAt(at)) + 0.001f);
+        if ((have != null && !SameLiquid(have, liq)) || litres < 1) { Err(sp, "evrorex:stall-bowl-full"); return; }
+        float perLitre = BlockLiquidContainerBase.GetContainableProps(liq)?.ItemsPerLitre ?? 1f;
+        int pct = DiscountFor(sp, at, out var why); int unit = DiscPrice(price, pct);
+        long total = (long)unit * litres;
+        if (!SyriLor.TryPay(sp, total, out _)) { Err(sp, "evrorex:stall-nomoney", SyriLor.Format(total), SyriLor.Format(SyriLor.Count(sp))); return; }
+        int need = (int)Math.Round(litres * perLitre);
+        ItemStack? poured = null;
+        // A crown place pours without running dry.
+        if (Crown) { poured = liq.Clone(); poured.StackSize = need; }
+        else
+        {
+            for (int i = 0; i < Math.Min(StockShown, stock.Count) && need > 0; i++)
+            {
+                var s = stock[i];
+                Transfuse(() => s.Itemstack, v => { s.Itemstack = v; s.MarkDirty(); }, liq, ref need, ref poured);
+            }
+            if (need > 0) Transfuse(() => Goods[at], v => Goods[at] = v, liq, ref need, ref poured);
+        }
+        // Only whole litres poured are charged; the rest of the payment goes back.
+        int got = poured == null ? 0 : (int)Math.Floor(poured.StackSize / perLitre + 0.001f);
+        if (got < litres) SyriLor.Give(sp, (long)unit * (litres - got));
+        if (got < 1) { Err(sp, "evrorex:stall-empty"); MarkDirty(true); return; }
+        long sum = (long)unit * got;
+        // One vessel of a stack is filled and handed back; a single vessel is filled in its slot.
+        var one = vessel.Itemstack.StackSize > 1 ? vessel.TakeOut(1) : vessel.Itemstack;
+        into.TryPutLiquid(one, poured!, got);
+        if (one != vessel.Itemstack) Give(sp, one, sp.Entity.Pos.XYZ);
+        vessel.MarkDirty();
+        string note = DiscNote(Earn(sum, sp), pct, why);
+        var name = poured!.GetName();
+        MarketBoard.Sale(this, poured.Collectible?.Code?.ToShortString() ?? name, name, got, sum, false, sp.PlayerUID);
+        Log.Insert(0, new() { Who = sp.PlayerName, What = name, Qty = got, Sum = sum, Day = (int)Api.World.Calendar.TotalDays + 1, Note = note });
+        NotifySale(Log[0], sp);
+        SaleLogged(); Sound("game:sounds/player/coin*", sp);
         MarkDirty(true);
     }
 

@@ -381,7 +381,7 @@ namespace EvroRex
 			// sent.
 			if (ownerDlg.IsDuplicate) return;
 			// Clearing the field on close lets the next call create a fresh window.
-			ownerDlg.Closed += () => ownerDlg = null;
+			ownerDlg.OnClosed += () => ownerDlg = null;
 			ownerDlg.TryOpen();
 			// Opening the stock inventory on the client yields a packet that the server needs in
 			// order to open the same inventory.
@@ -397,7 +397,7 @@ namespace EvroRex
 			if (buyDlg?.IsOpened() == true) { buyDlg.Focus(focus, orders); return; }
 			buyDlg = new GuiDialogStallBuy(this, capi, focus, orders);
 			if (buyDlg.IsDuplicate) return;
-			buyDlg.Closed += () => buyDlg = null;
+			buyDlg.OnClosed += () => buyDlg = null;
 			buyDlg.TryOpen();
 		}
 

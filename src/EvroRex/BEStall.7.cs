@@ -499,7 +499,7 @@ namespace EvroRex
         /// Room for a hanging carcass: .96 wide, and the drop below the hook less .04, but never
         /// under .20.
         /// </summary>
-        protected virtual (float w, float depth) HangRoom(int i) => (.96f, Math.Max(.20f, pts[i].Y - .04f));
+        protected virtual (float reach, float down) HangRoom(int i) => (.96f, Math.Max(.20f, pts[i].Y - .04f));
 
         /// <summary>
         /// By default there is no limit on upright height.
@@ -598,6 +598,9 @@ namespace EvroRex
         /// Translates key with the arguments a into b.lang when that is set, otherwise into the
         /// current language.
         /// </summary>
+        /// <summary>What te translates into: a language code, or null for the current language.</summary>
+        struct jd { public string lang; }
+
         static string te(string key, object[] a, ref jd b) => b.lang != null ? Lang.GetL(b.lang, key, a) : Lang.Get(key, a);
 
         /// <summary>

@@ -823,4 +823,12 @@ namespace EvroRex
 			return null;
 		}
 	}
+
+	/// <summary>Price bounds of the crown order fields: the stall's own price bounds.</summary>
+	public static class StallRules
+	{
+		public const int MinPrice = 0;
+
+		public const int MaxPrice = BEStall.MaxPrice;
+	}
 }

@@ -198,12 +198,12 @@ public class GuiDialogCounterPlan : LhDialog
     }
 
     private static Widget Labeled(string key, Widget w, string? hint = null)
-        => W.Row(10, W.Box(142, tip: W.Tip(W.Caps(Lang.Get(key)), hint)), w);
+        => W.Row(10, W.Box(142, child: W.Tip(W.Caps(Lang.Get(key)), hint)), w);
 
     private Widget MoveBtn(string label, string hintKey, int dRow, int dDepth, int dY, int dRot,
         float w = 96, float font = 15)
         => new Plate(label, () => Move(dRow, dDepth, dY, dRot), hint: Lang.Get("evrorex:" + hintKey),
-                     w: w, h: 32, font: font);
+                     width: w, height: 32, fontSize: font);
 
     /// <summary>Палитра цветами материала: группы по <paramref name="perRow"/> в строке.</summary>
     private Widget Swatches(string[] all, Dictionary<string, string> hex, Func<string> get,
@@ -269,14 +269,14 @@ public class GuiDialogCounterPlan : LhDialog
                 Bar(),
                 W.Col(4, MoveBtn(Lang.Get("evrorex:stallplan-move-rot"), "stallplan-move-rot-hint", 0, 0, 0, 1),
                     MoveBtn(Lang.Get("evrorex:stallplan-move-reset"), "stallplan-move-reset-hint", 0, 0, 0, 0)))))),
-            w: LeftW);
+            width: LeftW);
 
         var left = W.Col(10,
             Labeled("evrorex:counterplan-width", width),
             W.Rule(LeftW),
             W.Tip(W.Caps(Lang.Get("evrorex:stallplan-layout")),
                 Lang.Get("evrorex:counterplan-scheme-hint")),
-            new Surface(Looks.Well, W.Pad(10, CounterScheme.Build(L, 400, EmptyTile, edit: true)), SchemeW),
+            new Surface(Looks.Well, W.Pad(10, CounterScheme.Build(L, 400, EmptyTile, big: true)), SchemeW),
             W.Caps(Lang.Get("evrorex:stallplan-move")),
             move);
 
@@ -371,7 +371,7 @@ public class GuiDialogCounterPlan : LhDialog
                 ok, Lang.Get("evrorex:stallplan-place-bad"), null, 160, 34, 15, ok),
             instant ? new Plate(Lang.Get("evrorex:stallplan-place-instant"), () => Place(true),
                 ok, Lang.Get("evrorex:stallplan-place-bad"), null, 170, 34) : null,
-            new Plate(Lang.Get("evrorex:stallplan-cancel"), () => { Sfx.Press(); TryClose(); }, w: 110, h: 34),
+            new Plate(Lang.Get("evrorex:stallplan-cancel"), () => { Sfx.Press(); TryClose(); }, width: 110, height: 34),
             ok ? null : new SizedBox(FullW - (instant ? 482 : 300), null,
                 W.Txt(Lang.Get("evrorex:stallplan-place-bad"), T.Body(15, Pal.Danger))));
 

@@ -449,7 +449,7 @@ namespace EvroRex
                 W.Row(8, W.Tip(W.Txt(Lang.Get("evrorex:buy-tax-line"), T.Body(15, Pal.ParchmentDim)),
                         Lang.Get("evrorex:tax-bar-hint", be.OwnerName)),
                     W.Txt(SyriLor.Format(haveY), T.Num(17, Pal.Money)),
-                    new Plate(Lang.Get("evrorex:tax-take"), () => { Sfx.Commit(); be.Send(7313); },
+                    new Plate(Lang.Get("evrorex:tax-take"), () => { Sfx.Commit(); be.Send(7313, null); },
                         width: 90, height: 28, fontSize: 14))));
             var top = taxLine ?? (Widget)credits;
             // The goods tab and the orders tab share the credits line, the charter bar and the

@@ -70,6 +70,13 @@ namespace EvroRex
                 : crown;
         }
 
+        /// <summary>A crown order field under its caption and hint; edits go through set.</summary>
+        Fw.Widget Soldout(string cap, string hint, string key, string text, float w, Action<string> save, int max, bool money)
+            => Captioned(cap, hint, w, Field("c" + key, text, w, set(save, money), max));
+
+        /// <summary>A read-only crown figure under its caption and hint.</summary>
+        Fw.Widget Soldout(string cap, string hint, float w, Fw.Widget box) => Captioned(cap, hint, w, box);
+
         void ToggleWorn(BuyOrder o)
         {
             o.Worn = !o.Worn;

@@ -75,8 +75,8 @@ namespace EvroRex
                     // An invalid state returns before `poke` fires. A successful deposit clears
                     // the field and saves. A failed deposit only plays the deny sound.
                     if (!Valid()) { Sfx.Deny(); return; }
-                    else if (putAmt > 0 && be.Deposit(putAmt))
-                        { depositText = null; Save(); Sfx.Coin(); }
+                    else if (putAmt > 0)
+                        { SendPut(putAmt); Save(); }
                     else Sfx.Deny();
                     poke.Fire();
                 }, cashRight && putAmt > 0 && mine >= putAmt,
@@ -90,7 +90,7 @@ namespace EvroRex
                     // Follows the same pattern as the put button. The amount is computed again
                     // from `dep` and `free`, so it matches the button label.
                     if (!Valid()) { Sfx.Deny(); return; }
-                    else if (be.TakeOwnCash(doDep ? Math.Min(dep, free) : free)) { depositText = null; Save(); Sfx.Coin(); }
+                    else if (free > 0) { SendDeposit(doDep, dep, free); Save(); }
                     else Sfx.Deny();
                     poke.Fire();
                 }, free > 0 && cashRight,

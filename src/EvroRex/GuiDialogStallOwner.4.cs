@@ -76,7 +76,7 @@ namespace EvroRex
             // A counter module face serves as the sample tile for all three states.
             return W.Col(10,
                 W.Caps(Lang.Get("evrorex:struct-menu-none")),
-                new SizedBox(300, null, W.Txt(Lang.Get("evrorex:struct-menu-none-hint"), Body(15, Pal.ParchmentDim))),
+                new SizedBox(300, null, W.Txt(Lang.Get("evrorex:struct-menu-none-hint"), T.Body(15, Pal.ParchmentDim))),
                 W.Rule(300),
                 Item("counter", 0, Lang.Get("evrorex:struct-legend-free")),
                 Item("counter", 1, Lang.Get("evrorex:struct-legend-pegs")),
@@ -117,7 +117,7 @@ namespace EvroRex
                 new SizedBox(width - 20, null, W.Txt(cost, Caption(14))),
                 W.Row(8, WEdge("+l", "evrorex:resize-grow-l"), WEdge("+r", "evrorex:resize-grow-r"), Shrink("-l", "evrorex:resize-shrink-l"), Shrink("-r", "evrorex:resize-shrink-r")),
                 main
-                    ? (Widget)new HoldPlate(Lang.Get("evrorex:pack-button"), () => { AutoSave(); be.Send(PacketStall.ResizePack, new StallSlotPacket()); Sfx.Commit(); }, true, null, Lang.Get("evrorex:pack-hint"), width - 20, 900) { Danger = true }
+                    ? (Widget)new HoldPlate(Lang.Get("evrorex:pack-button"), () => { AutoSave(); be.Send(BEStall.PktPack, new StallSlotPacket()); Sfx.Commit(); }, true, null, Lang.Get("evrorex:pack-hint"), width - 20, 900) { Danger = true }
                     : new Plate(Lang.Get("evrorex:pack-button"), () => Sfx.Deny(), false, deny, null, width - 20))), width);
         }
 
@@ -150,7 +150,7 @@ namespace EvroRex
                 // Only IsMainOwner may remove, without the admin check that resize uses. Remove
                 // saves, sends 7319 with Remove set, and resets sel to -1.
                 return W.Col(8, head, W.Rule(300),
-                    W.Row(10, W.Box(266, null, W.Txt(Lang.Get("evrorex:struct-built", pegs), Body(15, Pal.ParchmentDim))), Info(Lang.Get("evrorex:struct-built-hint"))),
+                    W.Row(10, W.Box(266, null, W.Txt(Lang.Get("evrorex:struct-built", pegs), T.Body(15, Pal.ParchmentDim))), Info(Lang.Get("evrorex:struct-built-hint"))),
                     be.IsMainOwner(capi.World.Player)
                         ? (Widget)new HoldPlate(Lang.Get("evrorex:struct-remove"), () => { AutoSave(); be.Send(7319, new StallSlotPacket { Slot = slot, Remove = true }); sel = -1; Sfx.Press(); }, true, null, Lang.Get("evrorex:struct-remove-hint"), 200, 900) { Danger = true }
                         : new Plate(Lang.Get("evrorex:struct-remove"), () => Sfx.Deny(), false, Lang.Get("evrorex:partner-denied"), null, 200));
@@ -164,7 +164,7 @@ namespace EvroRex
                 // Cancelling an order sends 7319 with Cancel set and has no owner check here; the
                 // instant finish plate appears only in creative mode.
                 return W.Col(8, head, W.Rule(300),
-                    new SizedBox(300, null, W.Txt(Lang.Get(working ? "evrorex:struct-pegs-work" : "evrorex:struct-pegs-bring"), Body(15, Pal.ParchmentDim))),
+                    new SizedBox(300, null, W.Txt(Lang.Get(working ? "evrorex:struct-pegs-work" : "evrorex:struct-pegs-bring"), T.Body(15, Pal.ParchmentDim))),
                     new SizedBox(300, null, W.Txt(Lang.Get("evrorex:struct-pegs-mats", left), Caption(14))),
                     new SizedBox(300, null, W.Txt(Lang.Get("evrorex:struct-pegs-strikes", strikes, max), Caption(14))),
                     new HoldPlate(Lang.Get("evrorex:struct-cancel-order"), () => { be.Send(7319, new StallSlotPacket { Slot = slot, Cancel = true }); Sfx.Press(); }, true, null, Lang.Get("evrorex:struct-cancel-order-hint"), 200, 900),
@@ -178,7 +178,7 @@ namespace EvroRex
                 string go = id;
                 bool on = structPick == id;
                 // icon row, highlighted on pick
-                Surface o = new Surface(on ? Looks.Selected : Looks.Well, W.Pad(EdgeInsets.Symmetric(0, 8), W.Row(10, W.Box(22, 30, W.Mid(Icon(StallLayout.IconModule(slot, id), 20, on ? Pal.Brass : Pal.ParchmentDim))), W.Box(244, 30, W.Txt(Lang.Get(l.ModuleKey(slot, id)), OneLine(Body(15, on ? Pal.Parchment : Pal.ParchmentDim)))))), 300, 32);
+                Surface o = new Surface(on ? Looks.Selected : Looks.Well, W.Pad(EdgeInsets.Symmetric(0, 8), W.Row(10, W.Box(22, 30, W.Mid(Icon(StallLayout.IconModule(slot, id), 20, on ? Pal.Brass : Pal.ParchmentDim))), W.Box(244, 30, W.Txt(Lang.Get(l.ModuleKey(slot, id)), OneLine(T.Body(15, on ? Pal.Parchment : Pal.ParchmentDim)))))), 300, 32);
                 // A click stores the pick and calls poke.Fire(), so the rebuilt rows show the new
                 // highlight; each module's hint key is its module key plus "-hint".
                 options.Add(Clickable(o, 300, 32, () => { structPick = go; Sfx.Press(); poke.Fire(); }, Lang.Get(l.ModuleKey(slot, id) + "-hint")));

@@ -283,7 +283,7 @@ namespace EvroRex
             {
                 // The types render as the scheme's own pieces; the words go once, below.
                 cells.Add(W.Row(6,
-                    StructButton(mods[r], cellW, full), r + 1 < mods.Length ? StructButton(mods[r + 1], cellW, full) : W.Box(cellW, 28, null)));
+                    ModuleCell(mods[r], cellW, full), r + 1 < mods.Length ? ModuleCell(mods[r + 1], cellW, full) : W.Box(cellW, 28, null)));
             }
             Widget need = null;
             if (structPick != null)
@@ -314,6 +314,31 @@ namespace EvroRex
             Sfx.Commit();
             // Clearing the pick after sending puts the free-cell form back to its no-choice state,
             // with confirm disabled and no cost line.
+            structPick = null;
+            poke.Fire();
+        }
+
+        /// <summary>
+        /// A counter cell's order to the server (7319). Without a module the picked type is
+        /// ordered, as ConfirmSlot does; an empty module tears a built cell down or cancels its
+        /// order; a module with instant finishes the cell's standing order at once.
+        /// </summary>
+        void ConfirmStruct(string slot, string module = null, bool instant = false)
+        {
+            if (module == null) { ConfirmSlot(slot, instant); return; }
+            if (string.IsNullOrEmpty(slot)) return;
+            bool built = be is BECounter ctr && ctr.CellBuilt(CtrCell(slot));
+            // The server finishes a standing order only when no module comes with the request.
+            if (instant) { be.Send(7319, new StallSlotPacket { Slot = slot, Instant = true }); Sfx.Commit(); }
+            else
+            {
+                // Removal hands the cell's goods back, so pending edits go first and the selection
+                // is dropped, as SlotRemove does.
+                AutoSave();
+                be.Send(7319, new StallSlotPacket { Slot = slot, Remove = built, Cancel = !built });
+                if (built) sel = -1;
+                Sfx.Press();
+            }
             structPick = null;
             poke.Fire();
         }

@@ -45,11 +45,11 @@ public partial class GuiDialogStallOwner : LHCore.Ui.LhBlockDialog
         // The sell tab has no flag of its own and counts as active when no other tab flag is set.
         bool onSale = !stockTab && !ordersTab && !bookTab && !structTab;
         Widget tabs = W.Row(6,
-            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-sell"), onSale, () => uf(0)),
-            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-stock", goodCount, shelfShown), stockTab, () => uf(1)),
-            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-buy", be.Orders.Count), ordersTab, () => uf(2)),
-            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-book"), bookTab, () => uf(3)),
-            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-shop"), structTab, () => uf(4)));
+            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-sell"), onSale, () => ShowTab(0)),
+            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-stock", goodCount, shelfShown), stockTab, () => ShowTab(1)),
+            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-buy", be.Orders.Count), ordersTab, () => ShowTab(2)),
+            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-book"), bookTab, () => ShowTab(3)),
+            new LHCore.Ui.LeatherTab(Lang.Get("evrorex:stall-tab-shop"), structTab, () => ShowTab(4)));
 
         Widget head = W.Col(8, CharterLine(), st, Problems(), tabs, W.Rule(FullW));
         if (structTab) return W.Col(10, head, ShopView(keeper));

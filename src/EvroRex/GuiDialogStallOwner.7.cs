@@ -190,8 +190,8 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 SyriLor.Format(goal),
                 view.Stock);
             const float span = 730f;
-            float w2 = Avail(2);
-            float w4 = Avail(4);
+            float w2 = Split(span, 2);
+            float w4 = Split(span, 4);
             // An order with an empty code is keyed by "#" plus its position, so its fold state
             // follows the position rather than an item.
             string foldKey = string.IsNullOrEmpty(o.Code) ? "#" + k : o.Code;
@@ -260,7 +260,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 ? new Plate("✕",
                     () => {
                         draft.RemoveAt(k);
-                        RemoveOrderRow(k);
+                        DropOrderRow(k);
                         Sfx.Press();
                         SoonSaveOrders();
                         poke.Fire();
@@ -288,7 +288,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 new float?(Math.Max(80f, FullW - 90f - lead)), null, Col(
                     2f,
                     Txt(name,
-                        OneLine(Body(16f))),
+                        OneLine(T.Body(16f))),
                     Txt(sub,
                         Caption(13f)))));
             if (wornBtn != null) {
@@ -425,4 +425,49 @@ public partial class GuiDialogStallOwner : LhBlockDialog
             : new ScrollWell(Col(4f, grid.ToArray()), FullW, 104f);
         return Col(6f, add, result);
     }
+
+    /// <summary>Wear bound of a worn-goods order; -1 while unset (the worn toggle resets it).</summary>
+    float orderWear = -1f;
+
+    /// <summary>Key of crown figure i of order row k; Manual writes the figure it names.</summary>
+    string Prom(int k, int i) => "cq" + i + "-" + k;
+
+    /// <summary>
+    /// Writes a typed crown figure of order row k, picked by its Prom key (0 base, 1 floor, 2 calm,
+    /// 3 top, 4 restock, 5 lot, 6 day), and queues the save.
+    /// </summary>
+    Action<string, string> Manual(int k)
+    {
+        OrderText r = orderRows[k];
+        Action<string>[] fig = { v => r.Base = v, v => r.Min = v, v => r.Calm = v, v => r.Max = v, v => r.Want = v, v => r.Lot = v, v => r.Day = v };
+        return (key, v) =>
+        {
+            for (int i = 0; i < fig.Length; i++) if (key == Prom(k, i)) fig[i](v);
+            SoonSaveOrders();
+        };
+    }
+
+    /// <summary>
+    /// One crown figure as "caption [field] tail". The field keeps its text under key and writes
+    /// through set; a figure outside min..max turns the tail red (keyed by tailKey). Locked shows
+    /// the figure as plain text.
+    /// </summary>
+    Widget Int2(string cap, string text, string tail, float w, bool locked, string key, string tailKey, Action<string, string> set, Poke p, long min = 0, long max = int.MaxValue)
+    {
+        bool ok = StallPrice.TryParse(text, out int v) && v >= min && v <= max;
+        float fw = Math.Min(110f, w / 3f);
+        Widget box = locked
+            ? Box(fw, 22f, Txt(string.IsNullOrEmpty(text) ? "—" : text, OneLine(T.Body(15f))))
+            : Field(key, text, fw, s => { set(key, s.Trim()); p.Fire(); }, 24);
+        return Box(w, null, Row(6f, Txt(cap, OneLine(Caption(13f, Muted))), box,
+            new SizedBox(null, null, Txt(tail, OneLine(Caption(13f, ok ? Muted : Danger))), new ValueKey<string>(tailKey))));
+    }
+
+    /// <summary>Two crown figures in one sentence, "caption a word b tail", shown as read.</summary>
+    Widget Int3(string cap, string a, string word, string b, string tail, float w, Poke p)
+        => new Live(() => Box(w * 2f, null, Row(6f, Txt(cap, OneLine(Caption(13f, Muted))), Txt(string.IsNullOrEmpty(a) ? "—" : a, OneLine(T.Body(15f))),
+            Txt(word, OneLine(Caption(13f, Muted))), Txt(string.IsNullOrEmpty(b) ? "—" : b, OneLine(T.Body(15f))), Txt(tail, OneLine(Caption(13f, Muted))))), 0, p);
+
+    /// <summary>The sign before a price step: "+" for a rise or none, "−" for a fall.</summary>
+    static string Sgn(int v) => v < 0 ? "−" : "+";
 }

@@ -362,7 +362,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
         ? LHCore.Ui.W.Box(w, 1, null)
         : LHCore.Ui.W.Box(w, null, LHCore.Ui.W.Txt(txt, LHCore.Ui.T.OneLine(st)));
     /// <summary>A field's caption above its box, with its hint behind an info mark.</summary>
-    internal static Widget FieldWithHint(string cap, string hint, float w, Widget box) => LHCore.Ui.W.Col(2, LHCore.Ui.W.Row(4, new SizedBox(w - 28, null, LHCore.Ui.W.Txt(cap, LHCore.Ui.T.Caption(12, LHCore.Ui.Pal.Muted)), null), Info(hint)), box);
+    internal static Widget Captioned(string cap, string hint, float w, Widget box) => LHCore.Ui.W.Col(2, LHCore.Ui.W.Row(4, new SizedBox(w - 28, null, LHCore.Ui.W.Txt(cap, LHCore.Ui.T.Caption(12, LHCore.Ui.Pal.Muted)), null), Info(hint)), box);
 
     /// <summary>
     /// Holds an order's fields as typed, one per draft entry. Lot starts at "1" so a fresh row

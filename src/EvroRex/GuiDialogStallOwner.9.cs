@@ -92,6 +92,18 @@ namespace EvroRex
                 }, true, null, Lang.Get(how == "-l" ? "evrorex:resize-shrink-l-hint" : "evrorex:resize-shrink-r-hint"), bw, 900, null);
         }
 
+        /// <summary>
+        /// Grows ("+l", "+r") or shrinks ("-l", "-r") the stall by one cell on that edge; shrinking
+        /// drops the selection, as the shrink plate does.
+        /// </summary>
+        void Resize(string edge)
+        {
+            AutoSave();
+            be.Send(7325, Encoding.UTF8.GetBytes(edge));
+            if (edge.StartsWith("-")) { sel = -1; Sfx.Press(); }
+            else Sfx.Commit();
+        }
+
         /// <summary>asks the server to reset the stall's size.</summary>
         void ResizeReset()
         {

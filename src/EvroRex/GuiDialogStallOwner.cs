@@ -21,6 +21,7 @@ using Gui.Widgets.Input;
 using Gui.Widgets.Inventory;
 using Gui.Widgets.Layout;
 using Gui.Widgets.Painting;
+using LHCore.Ui;
 using Newtonsoft.Json;
 using OpenTK.Mathematics;
 using Vintagestory.API.Client;
@@ -336,7 +337,7 @@ namespace EvroRex
         /// The face ignores the pointer so a near-transparent box stacked on top catches taps and
         /// shows the link cursor over the whole area.
         /// </summary>
-        internal static Widget Clickable(Widget face, float w, float h, Action tap, string tip)
+        internal static Widget Clickable(Widget face, float w, float h, Action tap, string tip = null)
         {
             return LHCore.Ui.W.Tip(new Stack(new Widget[] {
                 new IgnorePointer(true, face),
@@ -378,6 +379,36 @@ namespace EvroRex
                 ? Lang.Get(StallGoods.HintKey(be.ModuleOf(i)))
                 : s.GetName() + (be.Crown ? " · " + Lang.Get("evrorex:crown-instock") : " × " + have.ToString()) + (!be.Crown && have > s.StackSize ? " (" + Lang.Get("evrorex:stall-fromstock", have - s.StackSize) + ")" : "") + "\n" + BEStall.PriceLine(be.Price[i], be.Lot[i]);
             return Clickable(card, TileW, TileH, () => TapPlace(i), tip);
+        }
+
+        /// <summary>Redraws the window now, so error and saved markers follow the typed text.</summary>
+        void Rebuild() => poke.Fire();
+
+        /// <summary>
+        /// The place tiles of one section, as many to a row as fit the width, rows wrapping.
+        /// </summary>
+        Widget Grid(List<int> places, float width, float gap, float cell)
+        {
+            int per = Math.Max(1, (int)((width + gap) / (cell + gap)));
+            List<Widget> rows = new List<Widget>();
+            for (int at = 0; at < places.Count; at += per)
+                rows.Add(LHCore.Ui.W.Row(gap, places.GetRange(at, Math.Min(per, places.Count - at)).ConvertAll(TileFor).ToArray()));
+            return LHCore.Ui.W.Col(gap, rows.ToArray());
+        }
+
+        /// <summary>Fills every empty place of the stall from stock and pockets (7306 with -999).</summary>
+        void AutoFillAll() { AutoSave(); be.Send(7306, BitConverter.GetBytes(-999)); LHCore.Ui.Sfx.Write(); }
+
+        /// <summary>
+        /// Fills the empty places of one section; the server fills by cell, so the cell of the
+        /// section's first place is sent.
+        /// </summary>
+        void AutoFillItems(List<int> places)
+        {
+            if (places.Count == 0) return;
+            AutoSave();
+            be.Send(7306, BitConverter.GetBytes(be.CellOf(places[0])));
+            LHCore.Ui.Sfx.Write();
         }
 
         static Widget TierBusy()

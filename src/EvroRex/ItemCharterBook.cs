@@ -10,9 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using LHCore.Net;
 using LHCore.Ui;
-using LorriVel.Friendship;
 using Newtonsoft.Json;
 using ProtoBuf;
 using Vintagestory.API;

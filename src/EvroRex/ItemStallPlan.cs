@@ -13,7 +13,6 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using LHCore.Ui;
-using VMUI;
 
 namespace EvroRex;
 

@@ -373,7 +373,7 @@ namespace EvroRex
 			// Refreshes the census first, subject to the once-a-minute limit, so the totals read
 			// below are as current as allowed.
 			ScanAll(api);
-			TreasuryState s = MarketBoard.TreasuryFor(api, sp);
+			TreasuryState s = MarketBoard.TreasuryFor(api, sp, null);
 			var c = new StringBuilder();
 			c.AppendLine(Lang.Get("evrorex:money-total") + ": " + SyriLor.Format(s.Total));
 			c.AppendLine("  " + Lang.Get("evrorex:money-online", s.Players) + ": " + SyriLor.Format(s.Online));

@@ -122,7 +122,7 @@ public class StallPlanView
     Gui.Widgets.Framework.Widget MoveBtn(string label, string hintKey, int dRow, int dDepth, int dY, int dRot,
         float w = 96f, float font = 15f) =>
         new Plate(label, () => move?.Invoke(dRow, dDepth, dY, dRot),
-            hover: Lang.Get("evrorex:" + hintKey), width: w, height: 32f, font: font);
+            hint: Lang.Get("evrorex:" + hintKey), width: w, height: 32f, fontSize: font);
     /// <summary>
     /// One plate per stall type. Choosing a type calls L.Normalize straight away, so fields that do
     /// not suit the new type are brought into line before the next Build reads them.
@@ -205,7 +205,7 @@ public class StallPlanView
             packed ? null : Labeled("evrorex:stallplan-width", width),
             packed ? null : Rule(LeftW),
             Row(8f, Caps(Lang.Get("evrorex:stallplan-layout")), legendTip),
-            new Surface(Looks.Well, Pad(10f, StallScheme.Build(L, 400f, EmptyTile, tip: false, cellScale: 64f, grid: true)),
+            new Surface(Looks.Well, Pad(10f, StallScheme.Build(L, 400f, EmptyTile, sides: false, maxCell: 64f, big: true)),
                 SchemeW),
             move == null ? null : Caps(Lang.Get("evrorex:stallplan-move")), pose);
         // Wells and other non-standard types reuse the Awning field as a roof, with their own
@@ -317,10 +317,10 @@ public class StallPlanView
         var side = new List<Gui.Widgets.Framework.Widget>
         {
             new Plate(Lang.Get(packed ? "evrorex:stallplan-packed-place" : "evrorex:stallplan-place"), place,
-                width: 160f, height: 34f, font: 15f, filled: true),
+                width: 160f, height: 34f, fontSize: 15f, selected: true),
             placeNow != null ? new Plate(Lang.Get("evrorex:stallplan-place-instant"), placeNow,
-                width: 170f, height: 34f, font: 15f) : null,
-            new Plate(Lang.Get("evrorex:stallplan-cancel"), cancel, width: 110f, height: 34f, font: 15f),
+                width: 170f, height: 34f, fontSize: 15f) : null,
+            new Plate(Lang.Get("evrorex:stallplan-cancel"), cancel, width: 110f, height: 34f, fontSize: 15f),
             new SizedBox(FullW - (placeNow != null ? 482 : 300), null, status)
         };
         // The card is stacked top to bottom: the two columns, a rule, the estimate, another rule,

@@ -132,7 +132,7 @@ namespace EvroRex
                     // player is.
                     if (inv.InventoryID != inv.ClassName + "-" + player!.PlayerUID) continue;
                     bool isBag   = inv.ClassName == GlobalConstants.backpackInvClassName;
-                    bool isChar  = inv.ClassName == GlobalConstants.charInvClassName;
+                    bool isChar  = inv.ClassName == GlobalConstants.characterInvClassName;
                     string box   = "@" + inv.ClassName;
                     foreach (var s in inv)
                     {

@@ -1,7 +1,6 @@
 // lorrivel - the chair you CAN sit on: a real mountable seat.
 using System;
 using System.Reflection;
-using LHCore.Mc;
 using LHCore.Ui;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

@@ -595,7 +595,7 @@ namespace LorriVel.GenChest
         {
             string pfx = "r" + r.Id + "-";
             // The weight column exists only for pick modes other than AllChances.
-            bool weighted = r.Pick != GenPick.AllChances;
+            bool weighted = r.Pick != GenPick.All;
 
             var column = new List<Widget>();
             // The header widths match the cells of each item row below.

@@ -140,7 +140,7 @@ public class GuiDialogRepairBenchSetup : LhDialog
             Border = on ? Pal.Accent : Pal.Hair, BorderW = on ? 1.5f : 1f,
         },
         child: on ? W.Mid(new Surface(new Look { Fill = Pal.Accent, Radius = 2 }, null, 10, 10)) : null,
-        w: 20, h: 20);
+        width: 20, height: 20);
         // A click stores the negation of the value captured when the widget was built, then plays
         // a sound and rebuilds.
         return EvroRex.GuiDialogStallOwner.Clickable(W.Box(300, 28, W.Row(8, box, W.Box(272, null, W.Txt(label, T.OneLine(T.Body(15f, on ? Pal.Parchment : Pal.ParchmentDim)))))),
