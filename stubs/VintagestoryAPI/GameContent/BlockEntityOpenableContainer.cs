@@ -15,7 +15,7 @@ namespace Vintagestory.GameContent
     /// </summary>
     public abstract class BlockEntityOpenableContainer : BlockEntityContainer
     {
-        protected GuiDialogBlockEntityInventory invDialog;
+        protected GuiDialogBlockEntity invDialog;
         /// <summary>Entity ids of the players that have the container open.</summary>
         public HashSet<long> LidOpenEntityId = new HashSet<long>();
 
@@ -52,7 +52,7 @@ namespace Vintagestory.GameContent
         }
 
         /// <summary>Opens the dialog (and tells the server, packet 1000) or closes it when it is open.</summary>
-        protected void toggleInventoryDialogClient(IPlayer byPlayer, Func<GuiDialogBlockEntityInventory> onCreateDialog)
+        protected void toggleInventoryDialogClient(IPlayer byPlayer, Func<GuiDialogBlockEntity> onCreateDialog)
         {
             var capi = Api as ICoreClientAPI;
             if (capi == null) return;

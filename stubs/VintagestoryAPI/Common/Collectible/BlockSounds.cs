@@ -1,4 +1,4 @@
-// Stand-in for the game's API (Vintagestory.API.Common): the sounds of a block (placing, breaking, hitting, walking).
+// Stand-in for the game's API (Vintagestory.API.Common): the sounds of a block (placing, breaking).
 namespace Vintagestory.API.Common
 {
     public class BlockSounds

@@ -157,7 +157,6 @@ namespace Vintagestory.API.Common
             {
                 attr = new TreeAttribute();
                 stack.Attributes["transitionstate"] = attr;
-                attr.SetDouble("createdTotalHours", nowHours);
                 attr.SetDouble("lastUpdatedTotalHours", nowHours);
             }
             double last = attr.GetDouble("lastUpdatedTotalHours", nowHours);

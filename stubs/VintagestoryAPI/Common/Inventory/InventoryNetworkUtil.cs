@@ -10,6 +10,8 @@ namespace Vintagestory.API.Common
     {
         public int PacketId;
         public byte[] Data;
+        /// <summary>The inventory the packet is for; the server finds it among the player's own and opened ones.</summary>
+        public string InventoryId;
     }
 
     /// <summary>
@@ -99,7 +101,7 @@ namespace Vintagestory.API.Common
             return false;
         }
 
-        private static InventoryPacket Make(int id, Action<BinaryWriter> write)
+        private InventoryPacket Make(int id, Action<BinaryWriter> write)
         {
             using (var ms = new MemoryStream())
             {
@@ -107,7 +109,7 @@ namespace Vintagestory.API.Common
                 {
                     write(w);
                 }
-                return new InventoryPacket { PacketId = id, Data = ms.ToArray() };
+                return new InventoryPacket { PacketId = id, Data = ms.ToArray(), InventoryId = Inventory?.InventoryID };
             }
         }
     }
