@@ -86,7 +86,11 @@ public partial class Game
         {
             if (!Directory.Exists(root)) continue;
             foreach (var d in Directory.GetDirectories(root).OrderBy(x => x, StringComparer.Ordinal))
-                DomainDirs[Path.GetFileName(d)] = d;
+            {
+                var domain = Path.GetFileName(d);
+                if (domain == "vinconomy" ? Without.Contains("vinconomy") : domain == "nullcartography" && Without.Contains("nullcartography")) continue;
+                DomainDirs[domain] = d;
+            }
         }
         Lang.Clear();
         foreach (var (domain, dir) in DomainDirs)
