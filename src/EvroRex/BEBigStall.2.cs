@@ -555,6 +555,28 @@ namespace EvroRex
         }
 
         /// <summary>
+        /// Reads back what SaveExtra writes: the layout (kept when absent), the stage, Done (empty
+        /// entries dropped), the lamp flag and the three ledgers, each cleared first. The caches
+        /// are then dropped; places are reread by the caller.
+        /// </summary>
+        protected override void LoadExtra(ITreeAttribute tree, IWorldAccessor world)
+        {
+            var lj = tree.GetString("layout", null);
+            if (!string.IsNullOrEmpty(lj)) Layout = StallLayout.FromJson(lj);
+            Stage = tree.GetInt("cstage", 0);
+            Done.Clear();
+            Done.AddRange((tree.GetString("done", "") ?? "").Split(',').Where(s => s.Length > 0));
+            lampsLit = tree.GetBool("lampsLit", false);
+            strikesBy.Clear(); dep.Clear(); depCode.Clear();
+            if (tree["sstr"] is ITreeAttribute st) foreach (var k in st.Keys) strikesBy[k] = st.GetInt(k);
+            if (tree["dep"] is ITreeAttribute hd) foreach (var k in hd.Keys) dep[k] = hd.GetInt(k);
+            if (tree["depcode"] is ITreeAttribute tc) foreach (var k in tc.Keys) depCode[k] = tc.GetString(k);
+            stages = null;
+            colCache.Clear(); selCache.Clear();
+            helpKey = null;
+        }
+
+        /// <summary>
         /// The 3 s server timer of the lamps: they burn from dusk (hour 19 of a 24-hour day) to dawn
         /// (hour 6) on a built stall whose layout has lamps. A change is saved and sent, so the
         /// frame mesh, whose key holds lampsLit, is rebuilt on the clients.

@@ -259,8 +259,16 @@ namespace EvroRex
         static string ShiftSlot(string slot, int shift)
         {
             // Only keys that begin with 'f' or 'b' and carry an index are renumbered. Example:
-            // "f2" with shift 1 becomes "f3". Keys that start with anything else, or that
-            // StallLayout.Num cannot parse (result below 0), come back unchanged.
+            // "f2" with shift 1 becomes "f3". Ledger keys "slot:<slot>" and "slot:<slot>#<i>" have
+            // the slot name between "slot:" and "#" renumbered ("slot:f2#0" → "slot:f3#0"). Keys
+            // that start with anything else, or that StallLayout.Num cannot parse (result below
+            // 0), come back unchanged.
+            if (shift != 0 && slot != null && slot.StartsWith("slot:"))
+            {
+                int h = slot.IndexOf('#');
+                string name = h < 0 ? slot.Substring(5) : slot.Substring(5, h - 5);
+                return "slot:" + ShiftSlot(name, shift) + (h < 0 ? "" : slot.Substring(h));
+            }
             if (shift == 0 || String.IsNullOrEmpty(slot) || slot[0] != 'f' && slot[0] != 'b') return slot;
             int i = StallLayout.Num(slot);
             return i < 0 ? slot : "" + slot[0] + (i + shift);

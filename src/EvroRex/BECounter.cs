@@ -1137,6 +1137,28 @@ namespace EvroRex
             tree["depcode"] = dc;
         }
 
+        /// <summary>
+        /// Reads back what SaveExtra writes and clears the caches as Invalidate does; the base
+        /// FromTreeAttributes reads the places and rebuilds the meshes right after. A tree without
+        /// "ctrv2" is an older save, so MigrateScales runs once in Initialize.
+        /// </summary>
+        protected override void LoadExtra(ITreeAttribute tree, IWorldAccessor world)
+        {
+            Layout = CounterLayout.FromJson(tree.GetString("counter"));
+            Paid = tree.HasAttribute("paid") ? tree.GetString("paid") : null;
+            Stage = tree.GetInt("cstage");
+            Done.Clear();
+            foreach (string s in (tree.GetString("done") ?? "").Split(','))
+                if (int.TryParse(s, out int c)) Done.Add(c);
+            strikesBy.Clear(); dep.Clear(); depCode.Clear();
+            if (tree["sstr"] is ITreeAttribute ss) foreach (string k in ss.Keys) strikesBy[k] = ss.GetInt(k);
+            if (tree["dep"] is ITreeAttribute d) foreach (string k in d.Keys) dep[k] = d.GetInt(k);
+            if (tree["depcode"] is ITreeAttribute dc) foreach (string k in dc.Keys) depCode[k] = dc.GetString(k);
+            needScalesMig = !tree.GetBool("ctrv2");
+            stages = null; helpKey = null;
+            colCache.Clear(); selCache.Clear();
+        }
+
         /// <summary>Старое сохранение: места весов были в общей сетке мест. Их слоты
         /// убираются, лежавший там товар выпадает, остальные слоты съезжают.</summary>
         void MigrateScales()

@@ -100,7 +100,7 @@ public partial class BEStall : BlockEntity
             slot.MarkDirty();
             give -= taken.StackSize;
             // Купленное — на полку лавки; что не влезло — в Recv к такому же товару.
-            if (!Crown) { var rest = PutBought(taken); if (rest != null) { var hit = o.Recv.Find(r => r.Equals(Api.World, rest, GlobalConstants.IgnoredStackAttributes) && r.StackSize < r.Collectible.MaxStackSize * MaxDiscountsAll); if (hit != null) hit.StackSize += rest.StackSize; else o.Recv.Add(rest); } }
+            if (!Crown) { var rest = PutBought(taken); if (rest != null) { var hit = o.Recv.Find(r => r.Equals(Api.World, rest, GlobalConstants.IgnoredStackAttributes) && r.StackSize + rest.StackSize <= r.Collectible.MaxStackSize); if (hit != null) hit.StackSize += rest.StackSize; else o.Recv.Add(rest); } }
         }
         // If the slots held fewer items than counted, n shrinks to what was really taken, and
         // payment uses that number.

@@ -585,7 +585,7 @@ namespace EvroRex
 
 		public string DefaultDecor => this.Block?.Attributes?["stallDecorDefault"]?.AsString("none") ?? "none";
 
-		public string DecorShown => "none";
+		public string DecorShown => string.IsNullOrEmpty(Decor) ? DefaultDecor : Decor;
 
 		public virtual string Kind => this.Block?.Variant?["type"] ?? "tray";
 

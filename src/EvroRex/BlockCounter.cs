@@ -104,8 +104,8 @@ public class BlockCounter : BlockStall, IMultiBlockColSelBoxes
 	{
 		if (world.Side == EnumAppSide.Server)
 		{
-			// Scans two rows in every column.
-			foreach (var other in Cells(pos, 2))
+			// Scans the three rows PlaceParts can fill (canopy and stand) in every column.
+			foreach (var other in Cells(pos, 3))
 			{
 				if (other.Equals(pos)) continue;
 				if (world.BlockAccessor.GetBlock(other) is not BlockBigStallPart) continue;

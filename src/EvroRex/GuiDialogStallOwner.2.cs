@@ -56,7 +56,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
         // clamped to at least 1, so price 10 with lot 4 shows 2.
         return W.Col(8, row,
                 W.Caps(Lang.Get(liq?"evrorex:stall-col-litre":food?"evrorex:stall-col-serving":"evrorex:stall-col-price")),
-                W.Row(6, Chip(Lang.Get("evrorex:stall-ch-short"),"=",true), Chip(Lang.Get("evrorex:stall-ch-base"),"°C"), Chip(Lang.Get("evrorex:stall-ch-freeze"),"°C",true), Info(Lang.Get("evrorex:stall-ch-about"))),
+                W.Row(6, Pouch(i, okP, pv, 0), Pouch(i, okP, pv, 1), Pouch(i, okP, pv, 2), Pouch(i, okP, pv, 3), Info(Lang.Get("evrorex:stall-ch-about"))),
                 food ? null : W.Row(6, W.Txt(Lang.Get("evrorex:stall-inlot"), T.Body(15, Pal.ParchmentDim)), Field("l"+sel, lotText[sel], 48, v=>{lotText[i]=v;Rebuild();}, 4), W.Txt(Lang.Get("evrorex:stall-pcs"), T.Body(15, Pal.ParchmentDim))),
                 W.Row(6, W.Txt(!okP?Lang.Get("evrorex:stall-badprice"):pv<=0?Lang.Get("evrorex:stall-notforsale-short"):"= "+SyriLor.Format(pv)+(!food&&okL&&lv>1?" · "+Lang.Get("evrorex:stall-perpiece", SyriLor.Format(Math.Max(1,pv/lv))):""), T.Body(15, !okP?Pal.Danger:Pal.Parchment)), !(okP&&okL&&okLim&&okDays)||Dirty?null:W.Txt(Lang.Get("evrorex:stall-saved-dot"), T.Caption(13, Pal.Good)))
                  .SizedBox(300, null),
@@ -68,7 +68,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 (!food ? W.Row(6, Field("m"+sel, limText[sel], 60, v=>{limText[i]=v;Rebuild();}, 6), W.Txt(Lang.Get("evrorex:stall-limit-for"), T.Body(15, Pal.ParchmentDim)), Field("d"+sel, limDaysText[sel], 40, v=>{limDaysText[i]=v;Rebuild();}, 3), W.Txt(Lang.Get("evrorex:stall-days-short"), T.Body(15, Pal.ParchmentDim))) : null),
                 over.Length > 0 ? W.Txt(over, T.Body(14, Pal.Danger)).SizedBox(300, null) : null,
                 DiscountsPanel(sel),
-                new Plate(Lang.Get("evrorex:stall-takeback"), ()=>be.Send(7324, BitConverter.GetBytes(i)), true, null, null, 120, 30, 14));
+                new Plate(Lang.Get("evrorex:stall-takeback"), ()=>be.Send(7304, BitConverter.GetBytes(i)), true, null, null, 120, 30, 14));
     }
     /// <summary>
     /// Draws the label upper-cased above its value, and the value turns brass when accent is set.

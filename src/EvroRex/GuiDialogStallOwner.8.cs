@@ -97,7 +97,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 Field("ow" + p, orderRows[p].Want, 80, v => { orderRows[k].Want = v.Trim(); SoonSaveOrders(); }, 6),
                 Field("od" + p, orderRows[p].Day, 70, v => { orderRows[k].Day = v.Trim(); SoonSaveOrders(); }, 6),
                 W.Box(130, null, o.Got > 0
-                    ? new Plate(Lang.Get("evrorex:order-take", o.Got), () => { be.Send(7308, BitConverter.GetBytes(k)); Sfx.Press(); }, true, null, null, 130, 30, 14, false, null, false, null)
+                    ? new Plate(Lang.Get("evrorex:order-take", o.Got), () => { be.Send(7308, BitConverter.GetBytes(be.Orders.FindIndex(x => x.Code == o.Code))); Sfx.Press(); }, true, null, null, 130, 30, 14, false, null, false, null)
                     : W.Txt("—", T.Caption(13))),
                 new Plate("✕", () =>
                 {

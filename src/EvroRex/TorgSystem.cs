@@ -126,6 +126,7 @@ public class TorgSystem : ModSystem
         api.Event.GameWorldSave += Save;
         RegisterCommands(api);
         StallAudit.Hook(api);
+        MoneyCensus.Start(api);
     }
 
     public override void Dispose()

@@ -82,7 +82,7 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
     // ---- ICoreClientAPI ----
     public override INetworkAPI Network => Net;
     IClientNetworkAPI ICoreClientAPI.Network => Net;
-    IClientWorldAccessor ICoreClientAPI.World => HWorld;
+    IClientWorldAccessor ICoreClientAPI.World => (IClientWorldAccessor)HWorld;
     IClientEventAPI ICoreClientAPI.Event => Events;
     public ITesselatorAPI Tesselator => this;
     public ITesselatorManager TesselatorManager => this;

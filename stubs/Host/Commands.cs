@@ -267,7 +267,9 @@ public partial class Game
         var code = rest[0];
         var pos = P(rest, 1);
         var face = Face(rest, 4, BlockFacing.UP);
-        var slot = FindSlot(SP.Inv, code);
+        // the block in hand when it is of that code (with its attributes), else the first such stack in the bags
+        var act = SP.Inv.ActiveHotbarSlot;
+        var slot = act.Itemstack?.Collectible?.Code?.ToString() == new AssetLocation(code).ToString() ? act : FindSlot(SP.Inv, code);
         if (slot == null && SP.WorldData.CurrentGameMode == EnumGameMode.Creative) { var coll = Server.Collectible(code); if (coll != null) slot = new DummySlot(new ItemStack(coll)); }
         if (slot == null) throw new Exception("not in the bags: " + code);
         var block = slot.Itemstack.Block ?? throw new Exception("not a block: " + code);
@@ -295,6 +297,7 @@ public partial class Game
         var pos = P(rest, 0);
         var face = Face(rest, 3, BlockFacing.UP);
         Keys(shift, ctrl);
+        LookAt(pos, face, hit);
         var csel = Sel(pos, face, hit, CS.HWorld);
         var ssel = Sel(pos.Copy(), face, hit?.Clone(), Server.HWorld);
         CS.Me.CurrentBlockSelection = csel;
@@ -332,14 +335,16 @@ public partial class Game
         }
         Keys(shift, false);
         var h = HeldUse(csel, ssel);
-        var slot = SP.Inv.ActiveHotbarSlot;
         Print($"held: {h}");
-        if (!slot.Empty) Print("animation " + (slot.Itemstack?.Collectible.GetHeldTpUseAnimation(slot, SP.EntityP) ?? "none"));
+        if (heldAnim != null) Print("animation " + heldAnim);
         Keys(false, false);
     }
 
+    string heldAnim;
+
     EnumHandHandling HeldUse(BlockSelection csel, BlockSelection ssel)
     {
+        heldAnim = null;
         var cslot = CS.Me.Inv.ActiveHotbarSlot;
         var sslot = SP.Inv.ActiveHotbarSlot;
         if (sslot.Empty) return EnumHandHandling.NotHandled;
@@ -349,6 +354,8 @@ public partial class Game
         SP.EntityP.Controls.HandUse = EnumHandInteract.HeldItemInteract;
         SP.EntityP.ServerControls.HandUse = EnumHandInteract.HeldItemInteract;
         sslot.Itemstack.Collectible.OnHeldInteractStart(sslot, SP.EntityP, ssel, null, true, ref sh);
+        // the third-person animation is chosen while the hand is in use
+        heldAnim = sslot.Itemstack?.Collectible.GetHeldTpUseAnimation(sslot, SP.EntityP) ?? "none";
         if (sh != EnumHandHandling.NotHandled && sslot.Itemstack != null)
         {
             if (sslot.Itemstack.Collectible.OnHeldInteractStep(0.1f, sslot, SP.EntityP, ssel, null))
@@ -369,6 +376,15 @@ public partial class Game
         CS.Me.CurrentBlockSelection = csel;
         SP.CurrentBlockSelection = Sel(pos.Copy(), BlockFacing.UP, null, Server.HWorld);
         var block = csel.Block;
+        // a left click goes to the held item first (e.g. the plumb and square reinforces)
+        var held = SP.Inv.ActiveHotbarSlot;
+        if (!held.Empty)
+        {
+            var ch = EnumHandHandling.NotHandled; var sh = EnumHandHandling.NotHandled;
+            CS.Me.Inv.ActiveHotbarSlot.Itemstack?.Collectible.OnHeldAttackStart(CS.Me.Inv.ActiveHotbarSlot, CS.Me.EntityP, csel, null, ref ch);
+            held.Itemstack.Collectible.OnHeldAttackStart(held, SP.EntityP, SP.CurrentBlockSelection, null, ref sh);
+            if (sh != EnumHandHandling.NotHandled) { Print($"hit {block.Code}: held item {sh}"); Server.SyncPlayer(SP); return; }
+        }
         float remaining = block.Resistance, dt = 0.05f;
         int idle = 0;
         for (int counter = 0; ; counter++)
@@ -443,7 +459,8 @@ public partial class Game
         Print($"mesh {pos.X} {pos.Y} {pos.Z}: {mc}");
         var be = CS.HWorld.GetBlockEntity(pos);
         var anim = be?.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
-            .Select(f => f.GetValue(be)).OfType<Vintagestory.GameContent.BlockEntityAnimationUtil>().FirstOrDefault();
+            .Select(f => f.GetValue(be)).OfType<Vintagestory.GameContent.BlockEntityAnimationUtil>().FirstOrDefault()
+            ?? be?.GetBehavior<Vintagestory.GameContent.BEBehaviorAnimatable>()?.animUtil;
         if (anim?.animator != null) foreach (var a in anim.activeAnimationsByAnimCode.Keys) Print("animation " + a);
     }
 
@@ -517,7 +534,26 @@ public partial class Game
 
     // ---- gui ----
 
-    GuiListing Listing() => listing = LhUi.List(CS);
+    GuiListing Listing()
+    {
+        listing = LhUi.List(CS);
+        // a game container's dialog (a chest) shows its slots
+        foreach (var d in CS.Gui.OpenedGuis.OfType<GuiDialogBlockEntityInventory>().ToList())
+        {
+            var dsc = new Gui.Widgets.Inventory.SlotController(CS);
+            for (int i = 0; i < d.Inventory.Count; i++)
+                listing.AddSlot(new Gui.Widgets.Inventory.ItemSlotView(d.Inventory[i], dsc), $"{d.DialogCode} {i}: {(d.Inventory[i].Empty ? "(empty)" : StackText(d.Inventory[i].Itemstack))}");
+        }
+        // with a slot dialog open, the hotbar is on screen too: its slots are numbered after the dialogs'
+        if (listing.Slots.Count > 0)
+        {
+            var sc = new Gui.Widgets.Inventory.SlotController(CS);
+            var hot = CS.Me.Inv.Hotbar;
+            for (int i = 0; i < hot.Count; i++)
+                listing.AddSlot(new Gui.Widgets.Inventory.ItemSlotView(hot[i], sc), $"hotbar {i}: {(hot[i].Empty ? "(empty)" : StackText(hot[i].Itemstack))}");
+        }
+        return listing;
+    }
 
     void Gui()
     {
@@ -527,6 +563,9 @@ public partial class Game
         var text = l.Text.ToString().TrimEnd();
         if (text.Length == 0 && others.Count == 0) Print("(no dialogs)");
         else if (text.Length > 0) foreach (var line in text.Split('\n')) Print(line.TrimEnd('\r'));
+        foreach (var ((uid, slotId), list) in CS.HWorld.Highlights)
+            if (uid == CS.Me.PlayerUID)
+                Print($"highlight 0x{slotId:x}: " + string.Join(", ", list.Select(h => $"{h.Item1.X} {h.Item1.Y} {h.Item1.Z} #{h.Item2:x8}")));
     }
 
     void Click(List<string> rest, bool shift)

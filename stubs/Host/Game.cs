@@ -186,6 +186,7 @@ public partial class Game
         for (int i = 0; i < 10; i++)
         {
             bool any = Server.FlushSync();
+            any |= EntityWatch.Sync(this);
             foreach (var c in Clients.Values.ToList()) any |= c.FlushRedraw();
             if (!any) break;
         }

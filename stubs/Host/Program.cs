@@ -11,6 +11,7 @@ for (int i = 0; i < args.Length; i++)
 }
 var game = new Game(Console.Out, without);
 game.Start();
+if (game.Server.ShutDownRequested) return;
 Console.WriteLine("started; type commands (join NAME first)");
 var input = file != null ? new StreamReader(file) : Console.In;
 string line;

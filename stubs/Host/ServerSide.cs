@@ -34,7 +34,7 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
     // ---- ICoreServerAPI ----
     public override INetworkAPI Network => Net;
     IServerNetworkAPI ICoreServerAPI.Network => Net;
-    IServerWorldAccessor ICoreServerAPI.World => HWorld;
+    IServerWorldAccessor ICoreServerAPI.World => (IServerWorldAccessor)HWorld;
     IServerEventAPI ICoreServerAPI.Event => Events;
     public IServerAPI Server => this;
     public IWorldManagerAPI WorldManager => this;
@@ -51,6 +51,7 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
         get
         {
             foreach (var pos in HWorld.BlockEntities.Keys.ToList()) HWorld.GetChunkAtBlockPos(pos);
+            foreach (var e in HWorld.Entities.Values.ToList()) HWorld.GetChunkAtBlockPos(e.ServerPos.AsBlockPos);
             int i = 0;
             return HWorld.LoadedChunks.ToDictionary(c => (long)i++, c => (IServerChunk)c);
         }

@@ -58,6 +58,11 @@ public abstract class SideApi : ICoreAPI, IModLoader, IAssetManager, IClassRegis
             else if (typeof(BlockEntityBehavior).IsAssignableFrom(t)) BlockEntityBehaviorClasses.TryAdd(t.Name, t);
             else if (typeof(EntityBehavior).IsAssignableFrom(t)) EntityBehaviorClasses.TryAdd(t.Name, t);
         }
+        // the names the game's type files use for these behaviours
+        BlockBehaviorClasses.TryAdd("Multiblock", typeof(Vintagestory.GameContent.BlockBehaviorMultiblock));
+        BlockEntityBehaviorClasses.TryAdd("Animatable", typeof(Vintagestory.GameContent.BEBehaviorAnimatable));
+        EntityBehaviorClasses.TryAdd("seraphinventory", typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory));
+        EntityBehaviorClasses.TryAdd("nametag", typeof(Vintagestory.GameContent.EntityBehaviorNameTag));
     }
 
     // ---- ICoreAPI ----
@@ -127,7 +132,7 @@ public abstract class SideApi : ICoreAPI, IModLoader, IAssetManager, IClassRegis
     /// <summary>StartPre, Start, blocks and items from the type files, AssetsLoaded, OnLoaded, AssetsFinalize.</summary>
     protected void StartMods()
     {
-        HWorld = new HostWorld(this);
+        HWorld = Side == EnumAppSide.Server ? new HostServerWorld(this) : new HostClientWorld(this);
         var mod = new Mod { Info = new ModInfo { ModID = "lorrivel", Name = "LorriVel", Version = "1.0.0" }, Logger = Log };
         var all = new List<ModSystem>();
         // the game's own systems of the API stand-in come first, then the mods'
@@ -205,9 +210,11 @@ public class Logger : ILogger
     readonly string side;
     public Logger(Game game, string side) { this.game = game; this.side = side; }
     static string F(string format, object[] args) { try { return args == null || args.Length == 0 ? format : string.Format(format, args); } catch { return format; } }
-    public void Notification(string format, params object[] args) { }
-    public void Warning(string format, params object[] args) => game.Print($"log {side} warning: {F(format, args)}");
-    public void Error(string format, params object[] args) => game.Print($"log {side} error: {F(format, args)}");
+    /// <summary>Every line logged on this side (notifications and audits are kept here, not printed).</summary>
+    public readonly List<string> Lines = new();
+    public void Notification(string format, params object[] args) => Lines.Add("notification: " + F(format, args));
+    public void Warning(string format, params object[] args) { Lines.Add("warning: " + F(format, args)); game.Print($"log {side} warning: {F(format, args)}"); }
+    public void Error(string format, params object[] args) { Lines.Add("error: " + F(format, args)); game.Print($"log {side} error: {F(format, args)}"); }
     public void Debug(string format, params object[] args) { }
-    public void Audit(string format, params object[] args) { }
+    public void Audit(string format, params object[] args) => Lines.Add("audit: " + F(format, args));
 }

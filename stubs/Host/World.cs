@@ -11,7 +11,7 @@ using Vintagestory.API.Util;
 
 namespace Host;
 
-public class HostWorld : IServerWorldAccessor, IClientWorldAccessor, IBulkBlockAccessor, ILandClaimAPI
+public class HostWorld : IWorldAccessor, IBulkBlockAccessor, ILandClaimAPI
 {
     public readonly SideApi S;
     public readonly Game Game;
@@ -38,7 +38,6 @@ public class HostWorld : IServerWorldAccessor, IClientWorldAccessor, IBulkBlockA
     public IBlockAccessor BlockAccessor => this;
     public IBulkBlockAccessor BulkBlockAccessor => this;
     public IGameCalendar Calendar => Game.Calendar;
-    IClientGameCalendar IClientWorldAccessor.Calendar => Game.Calendar;
     public IClientPlayer Player => ClientPlayer;
     public Random Rand { get; } = new Random(7);
     public long ElapsedMilliseconds => Game.ElapsedMs;
@@ -153,7 +152,14 @@ public class HostWorld : IServerWorldAccessor, IClientWorldAccessor, IBulkBlockA
     static string Fmt(double d) => Math.Round(d, 2).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => S.Events.RegisterCallback(onDelayedCallback, millisecondDelay);
-    public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors) { }
+    /// <summary>Highlighted blocks per player uid and slot (`gui` prints them); an empty list clears the slot.</summary>
+    public readonly Dictionary<(string, int), List<(BlockPos, int)>> Highlights = new();
+    public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors)
+    {
+        var key = (player?.PlayerUID ?? "", slotId);
+        if (blocks == null || blocks.Count == 0) { Highlights.Remove(key); return; }
+        Highlights[key] = blocks.Select((b, i) => (b.Copy(), colors != null && i < colors.Count ? colors[i] : 0)).ToList();
+    }
     public int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int posX, int posY, int posZ, bool flipRb = true) => color;
 
     // ---- ILandClaimAPI: claims grant by default ----
@@ -325,6 +331,19 @@ public class HostWorld : IServerWorldAccessor, IClientWorldAccessor, IBulkBlockA
     }
 
     public IEnumerable<HostChunk> LoadedChunks => chunks.Values;
+}
+
+/// <summary>The server's world (only the server's world is an IServerWorldAccessor, as in the game).</summary>
+public class HostServerWorld : HostWorld, IServerWorldAccessor
+{
+    public HostServerWorld(SideApi side) : base(side) { }
+}
+
+/// <summary>A client's world.</summary>
+public class HostClientWorld : HostWorld, IClientWorldAccessor
+{
+    public HostClientWorld(SideApi side) : base(side) { }
+    IClientGameCalendar IClientWorldAccessor.Calendar => Game.Calendar;
 }
 
 /// <summary>A 32-wide column of the world: its block entities and entities, and mod data.</summary>

@@ -410,6 +410,22 @@ public class BERepairBench : LhContainerBE
         base.OnBlockRemoved();
     }
 
+    /// <summary>
+    /// On the server, the config the placed item carries (stamped by GetDrops or OnPickBlock)
+    /// replaces the defaults; FromJson sanitizes it.
+    /// </summary>
+    public override void OnBlockPlaced(ItemStack byItemStack = null)
+    {
+        base.OnBlockPlaced(byItemStack);
+        if (Api?.Side != EnumAppSide.Server) return;
+        RepairConfig cfg = RepairConfig.FromJson(byItemStack?.Attributes?.GetString(AttrCfg, null));
+        if (cfg != null)
+        {
+            Cfg = cfg;
+            MarkDirty(true);
+        }
+    }
+
     public override void ToTreeAttributes(ITreeAttribute tree)
     {
         base.ToTreeAttributes(tree);
@@ -445,7 +461,8 @@ public class BERepairBench : LhContainerBE
         // idle means a tool without a running or finished cycle.
         if (Locked)
         {
-            dsc.AppendLine(Lang.Get("lorrivel:repair-info-working", RepairFmt.Days(LeftDays, 24d)));
+            // The time left shows only to admins or with "show timer" on; otherwise "—" stands in.
+            dsc.AppendLine(Lang.Get("lorrivel:repair-info-working", RepairBenchSystem.IsAdmin(forPlayer) || Cfg.ShowTimer ? RepairFmt.Days(LeftDays, 24d) : "—"));
         }
         else if (Done && !Slot.Empty)
         {

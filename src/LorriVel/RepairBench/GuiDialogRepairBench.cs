@@ -89,8 +89,9 @@ public class GuiDialogRepairBench : LhBlockDialog
         if (working)
         {
             // Elapsed time is Duration minus LeftDays: with 90 days and 30 left, it shows 60 of
-            // 90, 30 left.
-            state = Lang.Get("lorrivel:repair-state-working", RepairFmt.Days(be.Duration - be.LeftDays, 24d), RepairFmt.Days(be.Duration, 24d), RepairFmt.Days(be.LeftDays, 24d));
+            // 90, 30 left. The times show only to admins or with "show timer" on; otherwise "—".
+            bool timer = admin || be.Cfg.ShowTimer;
+            state = Lang.Get("lorrivel:repair-state-working", timer ? RepairFmt.Days(be.Duration - be.LeftDays, 24d) : "—", timer ? RepairFmt.Days(be.Duration, 24d) : "—", timer ? RepairFmt.Days(be.LeftDays, 24d) : "—");
         }
         else if (ready)
         {

@@ -230,6 +230,11 @@ namespace Vintagestory.GameContent
     /// <summary>Chests, baskets and the like whose look depends on a "type" (the block's "shape" attribute by type).</summary>
     public class BlockGenericTypedContainer : Block
     {
+        // Right-click opens the block entity's container.
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+            => world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityOpenableContainer be
+                ? be.OnPlayerRightClick(byPlayer, blockSel) : base.OnBlockInteractStart(world, byPlayer, blockSel);
+
         public MeshData GenMesh(ICoreClientAPI capi, string type, string shapename, ITesselatorAPI tesselator = null, Vec3f rotation = null, int altTexNumber = 0)
         {
             if (shapename == null) return null;

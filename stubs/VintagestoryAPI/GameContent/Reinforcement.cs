@@ -64,7 +64,8 @@ namespace Vintagestory.GameContent
             serverChannel = api.Network.GetChannel(ChannelName);
             api.Event.SaveGameLoaded += () => FromPacket(Deserialize(api.WorldManager.SaveGame.GetData(SaveKey)));
             api.Event.GameWorldSave += () => api.WorldManager.SaveGame.StoreData(SaveKey, Serialize(ToPacket()));
-            api.Event.PlayerJoin += player => serverChannel.SendPacket(ToPacket(), player);
+            // sent once the player's client is there to receive it
+            api.Event.PlayerNowPlaying += player => serverChannel.SendPacket(ToPacket(), player);
         }
 
         public override void StartClientSide(ICoreClientAPI api)
@@ -178,5 +179,24 @@ namespace Vintagestory.GameContent
     /// <summary>A padlock item (locking is done by whoever reads the held padlock).</summary>
     public class ItemPadlock : Item
     {
+    }
+
+    /// <summary>
+    /// The plumb and square: a left click on a block reinforces it for the player (server side),
+    /// by the item's "strength" attribute (default 10).
+    /// </summary>
+    public class ItemPlumbAndSquare : Item
+    {
+        public override void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
+        {
+            if (blockSel == null) return;
+            handling = EnumHandHandling.PreventDefault;
+            if (byEntity.World.Side != EnumAppSide.Server) return;
+            IPlayer player = (byEntity as EntityPlayer)?.Player;
+            var bre = byEntity.World.Api.ModLoader.GetModSystem<ModSystemBlockReinforcement>();
+            if (bre != null && bre.StrengthenBlock(blockSel.Position, player, Attributes?["strength"]?.AsInt(10) ?? 10))
+                byEntity.World.PlaySoundAt(new AssetLocation("game", "sounds/tool/reinforce"), blockSel.Position.X + 0.5, blockSel.Position.Y + 0.5, blockSel.Position.Z + 0.5, null);
+            else (player as IServerPlayer)?.SendIngameError("cantreinforce");
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace Vintagestory.API.Common
         public virtual string GetHeldItemName(ItemStack itemStack)
         {
             string type = ItemClass == EnumItemClass.Block ? "block" : "item";
-            return Lang.Get(Code.Domain + ":" + type + "-" + Code.Path);
+            return Lang.GetMatchingL(Lang.CurrentLocale, Code.Domain + ":" + type + "-" + Code.Path);
         }
 
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
@@ -55,6 +55,12 @@ namespace Vintagestory.API.Common
         public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot)
         {
             return new WorldInteraction[0];
+        }
+
+        // ---- Held attack (left mouse with the collectible in hand, before mining) ----
+
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
+        {
         }
 
         // ---- Held use (right mouse with the collectible in hand) ----
