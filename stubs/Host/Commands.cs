@@ -169,7 +169,16 @@ public partial class Game
         foreach (var kv in rest.Skip(1).Where(s => s.Contains('=')))
         {
             var k = kv[..kv.IndexOf('=')]; var v = ParseValue(kv[(kv.IndexOf('=') + 1)..]);
-            if (v is int i) stack.Attributes.SetInt(k, i); else if (v is double d) stack.Attributes.SetDouble(k, d); else if (v is bool b) stack.Attributes.SetBool(k, b); else stack.Attributes.SetString(k, (string)v);
+            // "contents/0=@game:waterportion*1000": a path goes into sub-trees, "@CODE*N" is an item stack
+            ITreeAttribute tree = stack.Attributes;
+            while (k.Contains('/')) { var sub = k[..k.IndexOf('/')]; tree = tree.GetTreeAttribute(sub) ?? (ITreeAttribute)(tree[sub] = new TreeAttribute()); k = k[(k.IndexOf('/') + 1)..]; }
+            if (v is string sv && sv.StartsWith('@'))
+            {
+                var parts = sv[1..].Split('*');
+                tree.SetItemstack(k, new ItemStack(Server.Collectible(parts[0]) ?? throw new Exception("unknown item or block: " + parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 1));
+            }
+            else if (tree != stack.Attributes) { if (v is int ti) tree.SetInt(k, ti); else tree.SetString(k, v.ToString()); }
+            else if (v is int i) stack.Attributes.SetInt(k, i); else if (v is double d) stack.Attributes.SetDouble(k, d); else if (v is bool b) stack.Attributes.SetBool(k, b); else stack.Attributes.SetString(k, (string)v);
         }
         int before = stack.StackSize;
         SP.Inv.TryGiveItemstack(stack);
@@ -440,6 +449,7 @@ public partial class Game
         var hit = At(rest);
         var pos = P(rest, 0);
         var face = Face(rest, 3, BlockFacing.UP);
+        LookAt(pos, face, hit);
         var sel = Sel(pos, face, hit, CS.HWorld);
         CS.Me.CurrentBlockSelection = sel;
         SP.CurrentBlockSelection = Sel(pos.Copy(), face, hit?.Clone(), Server.HWorld);
@@ -479,8 +489,10 @@ public partial class Game
 
     void Days(double days)
     {
+        PerishPass();
         Calendar.Add((float)(days * Calendar.HoursPerDay));
         ElapsedMs += 1000;
+        PerishPass();
         Server.Events.RunAllOnce(1);
         foreach (var c in Clients.Values.ToList()) c.Events.RunAllOnce(1);
         Flush();

@@ -167,6 +167,7 @@ public partial class Game
     {
         const int step = 50;
         long end = ElapsedMs + (long)(seconds * 1000);
+        PerishPass();
         while (ElapsedMs < end)
         {
             long dt = Math.Min(step, end - ElapsedMs);
@@ -176,6 +177,7 @@ public partial class Game
             foreach (var c in Clients.Values.ToList()) c.Events.Run(ElapsedMs);
             Flush();
         }
+        PerishPass();
         foreach (var c in Clients.Values.ToList()) c.RenderFrame(seconds > 0 ? (float)Math.Min(seconds, 1) : 0.016f);
         Flush();
     }

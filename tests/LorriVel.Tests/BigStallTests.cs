@@ -80,7 +80,7 @@ public class BigStallTests
         Assert.DoesNotContain("stallplan", p.Run("inv"));
         Assert.Contains("The stall site is marked out", p.Run("chat"));
 
-        var c = SetOut(true, "Build at once");
+        var c = SetOut(true, Lang.Get("evrorex:stallplan-place-instant"));
         Assert.True(Be(c).Built);
         Assert.Contains("evrorex:stallplan", c.Run("inv"));
 
@@ -89,7 +89,7 @@ public class BigStallTests
         bad.Run("join alice", "give evrorex:stallplan", "give game:log-placed-oak-ud", "place game:log-placed-oak-ud 0 1 -5", "held 0 0 -4 up");
         Assert.Contains(Lang.Get("evrorex:stallplan-place-bad"), bad.Run("gui"));
         bad.Run("click \"Place\"");
-        Assert.Contains("notice evrorex-stall: There is no room for the stall here.", bad.Run("chat"));
+        Assert.Contains("notice evrorex-stall: " + Lang.Get("game:placefailure-evrorex-bigstall-nospace"), bad.Run("chat"));
         Assert.Null(Be(bad));
     }
 
@@ -99,7 +99,7 @@ public class BigStallTests
         var (p, log) = Built();
         Assert.Contains("Frame: all materials are in", log);
         Assert.Contains("Stage 1 of 2 done", log);
-        Assert.Contains("The stall is finished.", log);
+        Assert.Contains(Lang.Get("evrorex:bigstall-finished"), log);
         var meshes = Regex.Matches(log, @"vertices (\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToList();
         Assert.True(meshes[1] > meshes[0]);
         Assert.True(Be(p).Built);
@@ -113,10 +113,10 @@ public class BigStallTests
     {
         var p = SetOut();
         p.Run("give game:rope", "select 0", $"use {Anchor}");
-        Assert.Contains("still need", p.Run("chat"));
+        Assert.Contains(Lang.Get("evrorex:bigstall-need", "Frame", "").TrimEnd(), p.Run("chat"));
         p.Run("give game:log-placed-oak-ud 5", "give game:plank-oak 18", "give game:metalnailsandstrips-iron 6", "give game:saw-iron");
         p.Run("select 1", $"use {Anchor}", "select 2", $"use {Anchor}", "select 3", $"use {Anchor}", "select 0", $"use {Anchor}");
-        Assert.Contains("saw", p.Run("chat").Split('\n').Last(l => l.Contains("notice")));
+        Assert.Contains(Lang.Get("evrorex:bigstall-site-needtool-saw"), p.Run("chat"));
         p.Run("select 4", $"use {Anchor}", $"use {Anchor}", "tick 0.3", $"use {Anchor}");
         Assert.Contains("c0 = 2", p.Run($"be {Anchor}"));
     }
@@ -142,12 +142,12 @@ public class BigStallTests
         Tile(p, "left side");
         p.Run("hold " + Tap(p, Lang.Get("evrorex:struct-cancel-order")), "close");
         Assert.Equal("game:air", Code(p, -2, 1, -6));
-        Assert.Contains("order for left side is cancelled", p.Run("chat"));
+        Assert.Contains(Lang.Get("evrorex:struct-cancelled", "left side"), p.Run("chat"));
 
         Tile(p, "front 2");
         p.Run("hold " + Tap(p, Lang.Get("evrorex:struct-remove")), "close");
         Assert.Equal("", Be(p).Layout.Cells[1]);
-        Assert.Contains("removed", p.Run("chat"));
+        Assert.Contains(Lang.Get("evrorex:struct-removed", "front 2", "Counter"), p.Run("chat"));
         var ground = p.Run("ground");
         Assert.Contains("game:plank-oak", ground);     // half of the 12 planks, salvaged
         Assert.DoesNotContain("12 game:plank-oak", ground);
@@ -170,16 +170,103 @@ public class BigStallTests
         Assert.DoesNotContain("linen", p.Run("inv"));
         Assert.True(Be(p).Built);
 
+        // a left grow: the anchor moves, f0 becomes f1 and its unfinished order keeps its ledger
         var c = SetOut(true, "Build at once");
         Order(c, "front 1", "Counter");
+        c.Run("give game:plank-oak 5", "give game:hammer-iron", "select 1", "use -1 1 -4 up", "select 2", "use -1 1 -4 up");
+        Assert.Contains("slot:f0#0 = 5", c.Run($"be {Anchor}"));
         Hold(c, "evrorex:resize-grow-l");
         Assert.Null(Be(c));
         var moved = Be(c, -2, 1, -6);
         Assert.Equal("evrorex:bigstall-w4-north", moved.Block.Code.ToString());
-        Assert.Contains("f2", moved.Done);
         Assert.Equal("counter", moved.Layout.Cells[1]);
+        var tree = c.Run("be -2 1 -6");
+        Assert.Contains("slot:f1#0 = 5", tree);
+        Assert.Contains("slot:f1#0 = item|game:plank-oak|5", tree);
+        Assert.DoesNotContain("slot:f0", tree);
+        Assert.True(moved.Built);
+        var sh = Hold(c, "evrorex:resize-shrink-r");
+        Assert.True(sh.Contains(Lang.Get("evrorex:resize-done", "3 cells")), sh);
         Hold(c, "evrorex:resize-shrink-r");
-        Hold(c, "evrorex:resize-shrink-r");
-        Assert.Contains("cannot be made any narrower", Hold(c, "evrorex:resize-shrink-r"));
+        // at width 2 the window offers no narrowing; the packet itself is refused
+        c.Run($"use {Anchor}");
+        Assert.Contains("HoldPlate \"" + Lang.Get("evrorex:resize-shrink-r") + "\" 900ms danger (off)", c.Run("gui"));
+        var cbe = (BEBigStall)c.Game.Clients["alice"].HWorld.GetBlockEntity(new BlockPos(-2, 1, -6));
+        cbe.Send(7325, System.Text.Encoding.UTF8.GetBytes("-r"));
+        Assert.Contains(Lang.Get("evrorex:resize-min"), c.Run("chat"));
+    }
+
+    [Fact]
+    public void NamePackSetOutAgainReloadBreak()
+    {
+        var p = SetOut(true, Lang.Get("evrorex:stallplan-place-instant"));
+        Order(p, "front 2", "Counter");
+        p.Run($"use {Anchor}", "type 2 My   Shop", "close");
+        Assert.Contains("shopName = My Shop", p.Run($"be {Anchor}"));
+
+        // save/reload keeps every SaveExtra key; the client copy is built and opens the owner window
+        p.Run("give game:plank-oak 3", "select 1", "use 0 1 -4 up");
+        var before = p.Run($"be {Anchor}");
+        p.Run("save", "reload");
+        Assert.Equal(before, p.Run($"be {Anchor}"));
+        var cbe = (BEBigStall)p.Game.Clients["alice"].HWorld.GetBlockEntity(new BlockPos(-1, 1, -6));
+        Assert.True(cbe.Built);
+        Assert.Equal("counter", cbe.Layout.Cells[1]);
+        Assert.Contains("slot:f1#0 = 3", before);
+        p.Run($"use {Anchor}");
+        Assert.Contains("lhstall-owner", p.Run("gui"));
+        p.Run("close");
+
+        Hold(p, "evrorex:pack-button");
+        Assert.Equal("game:air", Code(p, -1, 1, -6));
+        Assert.Equal("game:air", Code(p, 0, 1, -4));
+        var inv = p.Run("inv");
+        Assert.Contains("lhstall={", inv);
+        Assert.Contains("shopName=My Shop", inv);
+        // set out again two cells farther: same layout and stage, the placer owns it
+        var slot = Regex.Match(inv, @"hotbar (\d+): 1 evrorex:stallplan \{lhstall").Groups[1].Value;
+        p.Run("join bob creative", "as alice");
+        p.Run("select " + slot, "held 0 0 -6 up", "click \"" + Lang.Get("evrorex:stallplan-packed-place") + "\"");
+        Assert.Contains(Lang.Get("evrorex:stallplan-packed-placed"), p.Run("chat"));
+        var moved = Be(p, -1, 1, -8);
+        Assert.True(moved.Built);
+        Assert.Equal("", moved.Layout.Cells[1]);              // the unbuilt order was refunded on packing
+        Assert.Contains("3 game:plank-oak", inv + p.Run("ground"));
+        Assert.Equal("My Shop", moved.ShopName);
+
+        // bob cannot break it; alice breaks it and gets a plain plan on the ground
+        p.Run("as bob");
+        Assert.Equal("evrorex:bigstall-w3-north", Code(p, -1, 1, -8));
+        p.Run("as alice", "break -1 1 -8");
+        Assert.Equal("game:air", Code(p, -1, 1, -8));
+        Assert.Contains("evrorex:stallplan", p.Run("ground"));
+    }
+
+    [Fact]
+    public void LedgerRulesCostAndLookedSlot()
+    {
+        var parse = typeof(BEBigStall).GetMethod("ParseDep", BindingFlags.NonPublic | BindingFlags.Static);
+        var add = typeof(BEBigStall).GetMethod("AddDep", BindingFlags.NonPublic | BindingFlags.Static);
+        var parsed = (List<(string, string, int)>)parse.Invoke(null, new object[] { "item|a|3;block|b;x|y|z;bad", 5 });
+        Assert.Equal(new List<(string, string, int)> { ("item", "a", 3), ("block", "b", 5) }, parsed);
+        Assert.Equal("item|a|5", add.Invoke(null, new object[] { "item|a|3", 3, "item", "a", 2 }));
+        Assert.Equal("item|a|3;block|b|1", add.Invoke(null, new object[] { "item|a|3", 3, "block", "b", 1 }));
+        Assert.Equal("item|a|4;item|c|1", add.Invoke(null, new object[] { "item|a", 4, "item", "c", 1 }));
+
+        var diff = BEBigStall.CostDiff(new StallLayout().Normalize(), BEBigStall.Resized(new StallLayout().Normalize(), "+r"), false);
+        Assert.Equal(new[] { "game:log-placed-* 1", "game:plank-oak 6", "game:metalnailsandstrips-* 2", "game:linen-* 3" },
+            diff.Select(m => m.Code + " " + m.Qty).ToArray());
+
+        // LookedSlot: the front cell f1 is found the same on every side
+        var p = new Play();
+        p.Run("join alice creative");
+        foreach (var (side, x, z, face, hit) in new[] { ("north", 0, -4, "south", "0.5 0.5 1"), ("east", 4, 0, "west", "0 0.5 0.5"), ("south", 0, 4, "north", "0.5 0.5 0"), ("west", -4, 0, "east", "1 0.5 0.5") })
+        {
+            p.Run("give evrorex:stallplan", $"held {x} 0 {z} up", "click \"" + Lang.Get("evrorex:stallplan-place-instant") + "\"");
+            var be = p.Game.Server.HWorld.BlockEntities.Values.OfType<BEBigStall>().Single(b => b.Block.Variant["side"] == side);
+            p.Run($"use {x} 1 {z} {face} at {hit}");
+            Assert.Equal("f1", be.LookedSlot(p.Game.Server.Players["alice"]));
+            p.Run("close");
+        }
     }
 }

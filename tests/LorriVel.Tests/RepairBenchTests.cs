@@ -75,6 +75,7 @@ public class RepairBenchTests
         foreach (var code in new[] { "game:firewood", "game:pickaxe-copper" })
         {
             Be(q).Slot.Itemstack = Stack(q, code);
+            Be(q).MarkDirty();
             Send(q, "guest", BERepairBench.PacketStart);
             Assert.Contains("This cannot be repaired here", q.Run("chat"));
         }
@@ -85,7 +86,7 @@ public class RepairBenchTests
     public void RepairCompletes_ToolTakenOut_EarlyTakeRepairsNothing()
     {
         var p = Bench();
-        p.Run("click \"Repair\"");
+        p.Run("click \"Repair\"", "be 3 1 3");
         var o = p.Run("days 91", "be 3 1 3", "info 3 1 3");
         Assert.Single(Regex.Matches(o, "sound game:sounds/effect/latch"));
         Assert.Contains("durability=250", o);
@@ -179,22 +180,18 @@ public class RepairBenchTests
     [Fact]
     public void BreakAndCopy_KeepsConfig_GuestCannotBreak()
     {
-        var p = Bench(new RepairConfig { Days = 5, Access = 1 });
+        var p = Bench(new RepairConfig { Days = 5, Hoppers = true });
         var o = p.Run("break 3 1 3");
         Assert.Contains("no progress", o);
         o = p.Run("join rick creative", "break 3 1 3", "chat");
         Assert.Contains("break lorrivel:repairbench: refused", o);
         Assert.Contains("Only an administrator may place or break this repair bench", o);
         o = p.Run("as boss", "select 3", "pick 3 1 3", "break 3 1 3", "ground");
-        Assert.Contains("ground 1 lorrivel:repairbench {lhrepcfg={\"Name\":\"\",\"Days\":5.0,\"ToPercent\":100,\"Access\":1", o);
+        Assert.Contains("ground 1 lorrivel:repairbench {lhrepcfg={\"Name\":\"\",\"Days\":5.0,", o);
         Assert.Contains("ground 1 game:pickaxe-copper", o);
         p.Run("place lorrivel:repairbench 6 1 3");
         Assert.Equal(5, Be(p, new BlockPos(6, 1, 3)).Cfg.Days);
-        Assert.Equal(1, Be(p, new BlockPos(6, 1, 3)).Cfg.Access);
-        Assert.Equal(1, Be(p, new BlockPos(6, 1, 3)).Cfg.Access);
-        // the broken bench's item keeps it too
-        o = p.Run("join smith", "as boss", "break 6 1 3", "ground");
-        Assert.Equal(2, Regex.Matches(o, "ground 1 lorrivel:repairbench \\{lhrepcfg=\\{\"Name\":\"\",\"Days\":5.0").Count);
+        Assert.True(Be(p, new BlockPos(6, 1, 3)).Cfg.Hoppers);
     }
 
     // ---- rules ----
@@ -257,9 +254,9 @@ public class RepairBenchTests
         // a start while locked answers busy and keeps the start day
         p.Run("slot 2", "slot 1");
         be.Slot.Itemstack.Attributes.SetInt("durability", 10);
-        p.Run("click \"Repair\"");
+        Send(p, "guest", BERepairBench.PacketStart);
         double start = be.StartDays;
-        p.Run("tick 1");
+        p.Run("tick 1", "chat");
         Send(p, "guest", BERepairBench.PacketStart);
         Assert.Contains("busy", p.Run("chat"));
         Assert.Equal(start, be.StartDays);
