@@ -24,9 +24,10 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
     public void Boot()
     {
         StartMods();
+        foreach (var ms in SystemList) ms.StartServerSide(this);
+        // as in the game: the save loads after the systems subscribed, before any block entity initializes
         Events.EnterPhase(EnumServerRunPhase.LoadGame);
         Events.FireLoaded();
-        foreach (var ms in SystemList) ms.StartServerSide(this);
         Events.EnterPhase(EnumServerRunPhase.WorldReady);
         Events.EnterPhase(EnumServerRunPhase.RunGame);
     }
@@ -229,9 +230,10 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
         if (world.GetTreeAttribute("inventories") is TreeAttribute inv)
             foreach (var k in inv.Keys) KeptInventories[k] = (TreeAttribute)inv.GetTreeAttribute(k);
         Game.Calendar.TotalHours = world.GetDouble("hours", Game.Calendar.TotalHours);
+        foreach (var ms in SystemList) ms.StartServerSide(this);
+        // as in the game: the save loads after the systems subscribed, before any block entity initializes
         Events.EnterPhase(EnumServerRunPhase.LoadGame);
         Events.FireLoaded();
-        foreach (var ms in SystemList) ms.StartServerSide(this);
         if (world.GetTreeAttribute("blocks") is TreeAttribute blocks)
             foreach (var k in blocks.Keys)
             {

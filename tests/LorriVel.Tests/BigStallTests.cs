@@ -234,12 +234,22 @@ public class BigStallTests
         Assert.Contains("3 game:plank-oak", inv + p.Run("ground"));
         Assert.Equal("My Shop", moved.ShopName);
 
-        // bob cannot break it; alice breaks it and gets a plain plan on the ground
-        p.Run("as bob");
-        Assert.Equal("evrorex:bigstall-w3-north", Code(p, -1, 1, -8));
-        p.Run("as alice", "break -1 1 -8");
-        Assert.Equal("game:air", Code(p, -1, 1, -8));
-        Assert.Contains("evrorex:stallplan", p.Run("ground"));
+    }
+
+    [Fact]
+    public void BreakIt()
+    {
+        var p = SetOut();
+        p.Run("give game:log-placed-oak-ud 5", $"use {Anchor}", "join bob");
+        Assert.Contains("no progress", p.Run($"hit {Anchor}"));
+        Assert.Contains("notice evrorex-stall-notyours", p.Run("chat"));
+        p.Run("as alice");
+        Assert.Contains("broke evrorex:bigstall-w3-north", p.Run($"break {Anchor}"));
+        Assert.Equal("game:air", Code(p, 0, 1, -4));
+        var ground = p.Run("ground");
+        Assert.Contains("ground 1 evrorex:stallplan", ground);
+        Assert.Contains("game:log-placed-oak-ud", ground);             // the deposit, salvaged
+        Assert.DoesNotContain("5 game:log-placed-oak-ud", ground);
     }
 
     [Fact]

@@ -139,7 +139,7 @@ public class CounterTests
             "give evrorex:coin-copper 100", "click \"Buying (0)\"", "type 2 stick", "tick 0.3");
         p.Run("click " + Tap(p.Run("gui"), "ADD AN ORDER"), "tick 1", "close");
         p.Run("join bob", "give game:stick 5", "tp 10 1 7", "select 0", "use 9 1 10");
-        Assert.Contains("notice", p.Run("chat"));
+        Assert.Contains("The till cannot pay for this", p.Run("chat"));
         Assert.Equal(5, p.Game.Server.Players["bob"].Inv.ActiveHotbarSlot.StackSize);
 
         p.Run("as alice", "use 9 1 10", "click \"Top up\"", "tick 1", "close", "as bob", "use 9 1 10");
@@ -182,7 +182,7 @@ public class CounterTests
         Assert.Equal(before, p.Run("info 10 1 10"));
         var be = (BECounter)Be(p, 9, 1, 10);
         Assert.True(be.Built);
-        Assert.Equal(new[] { "scales", "crates" }, be.Layout.Cells);
+        Assert.Equal(new[] { "scales", "crates", "" }, be.Layout.Cells);
         Assert.Equal(new[] { 0 }, be.Done);
         Assert.Equal("", be.Paid);
 

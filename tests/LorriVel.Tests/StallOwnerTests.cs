@@ -206,7 +206,7 @@ public class StallOwnerTests
     public void OwnerBreaksTheStallAndAStrangerCannot()
     {
         var p = new Play();
-        p.Run("join seller", "give evrorex:stall-tray-east", "give game:rope 20", "place evrorex:stall-tray-east 5 1 5", "tp 5.5 1 4",
+        p.Run("join seller", "give evrorex:stall-tray-east", "place evrorex:stall-tray-east 5 1 5", "give game:rope 20", "tp 5.5 1 4",
             "use 5 1 5 up at 0.7 0.6 0.25 shift");
         Set(p, b => { b.Cash = 150; b.Taxes.Add(new TaxShare { Uid = "signer", Name = "signer", Sum = 7 }); });
         Assert.Contains("no progress", p.Run("join buyer", "tp 5.5 1 4", "break 5 1 5"));
@@ -215,7 +215,6 @@ public class StallOwnerTests
 
         Assert.Contains("broke evrorex:stall-tray-east", p.Run("as seller", "break 5 1 5"));
         var ground = p.Run("ground");
-        Assert.True(false, p.Out.ToString());
         foreach (var drop in new[] { "1 evrorex:stall-tray-north", "20 game:rope", "1 evrorex:coin-silver", "1 evrorex:coin-halfthaler" })
             Assert.Contains("ground " + drop + " ", ground);
         Assert.Empty(TorgSystem.Instance.Get<StallJournals>(BEStall.JournalKey).By.Keys.Where(k => k == "5,1,5"));

@@ -349,6 +349,40 @@ public class StallTradeTests
     }
 
     [Fact]
+    public void TakeNAfterAnUnsavedRemovalNamesItsOwnOrder()
+    {
+        var p = Tray("use 5 1 5", "click \"Buying (0)\"");
+        foreach (var q in new[] { "rope", "firew" })
+        {
+            p.Run($"type {Nth(p, "TextField", 1)} {q}", "tick 0.5");
+            p.Run($"click {Nth(p, "GestureDetector", 0, "ADD AN ORDER")}", "tick 1");
+        }
+        p.Run("give evrorex:coin-copper 100", "type 1 100", "click 1", "close");
+        p.Run("join buyer", "give game:firewood 10", "use 5 1 5", "click 2");
+        p.Run($"click {Nth(p, "Plate \"Sell all", 1)}");
+        Assert.Contains("\"Want\":54,\"Got\":10", Be(p));
+        // the seller removes the rope row and, before it is saved, takes the firewood's 10
+        p.Run("as seller", "use 5 1 5", "click \"Buying (2)\"", "click \"✕\"", "click \"Take 10\"");
+        Assert.Contains("\"Want\":54,\"Got\":0", Be(p));
+    }
+
+    [Fact]
+    public void EachStallKindTakesItsOwnGoods()
+    {
+        var p = new Play();
+        p.Run("join seller", "give evrorex:stall-food-north", "place evrorex:stall-food-north 5 1 5",
+            "give evrorex:stall-barrel-north", "place evrorex:stall-barrel-north 7 1 5", "give game:rope 5", "select 0",
+            "use 5 1 5 up at 0.5 0.6 0.5 shift", "use 7 1 5 up at 0.5 0.6 0.5 shift");
+        var chat = p.Run("chat");
+        Assert.Contains("This place does not take that. Cooked meals", chat);
+        Assert.Contains("This place does not take that. Liquids", chat);
+        p.Run("give game:claypot-blue-cooked 1 quantityServings=4", "select 1", "use 7 1 5 up at 0.5 0.6 0.5 shift");
+        Assert.Contains("This place does not take that. Liquids", p.Run("chat"));
+        p.Run("use 5 1 5 up at 0.5 0.6 0.5 shift");
+        Assert.Contains("g0 = 1 game:claypot-blue-cooked", Be(p));
+    }
+
+    [Fact]
     public void DisplayedGoodsPerishSlower()
     {
         var p = new Play();

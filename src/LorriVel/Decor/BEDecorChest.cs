@@ -397,7 +397,7 @@ namespace LorriVel.Decor
                 if (open != wantOpen && (open || invDialog == null))
                     capi.Event.EnqueueMainThreadTask(() => SetAnim(open), "lorravia-lid");
             }
-            else if (Api?.Side == EnumAppSide.Server) srvOpen = false;  // сервер на старте обратно читает своё же дерево (Api ещё null — сторона по worldForResolving)
+            else if ((Api?.Side ?? worldForResolving?.Side) == EnumAppSide.Server) srvOpen = false;  // сервер на старте обратно читает своё же дерево (Api ещё null — сторона по worldForResolving)
             else srvOpen = open;                                        // клиент на старте — восстановить форму
         }
         /// <summary>
