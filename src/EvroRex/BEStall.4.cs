@@ -513,7 +513,7 @@ namespace EvroRex
 				if (meshesChanged) MarkDirty(true);
 				// лавка больше не твоя - окно хозяина закрываем (кроме администратора коронной лавки)
 				if (ownerDlg != null && !IsOwnerHere(capi.World.Player)
-					&& !(Crown && BlockStall.IsAdmin(capi.World.Player)))
+					&& !(Crown && BlockStall.IsCrownAdmin(capi.World.Player)))
 					try { ownerDlg.TryClose(); } catch (Exception) { }
 				// Exceptions from Synced subscribers are swallowed so loading always completes.
 				try { Synced?.Invoke(); } catch (Exception) { }

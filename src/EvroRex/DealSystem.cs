@@ -381,7 +381,7 @@ namespace EvroRex
                     { Send(d, "evrorex:deal-note-empty"); return; }                 // пустую сделку не подписать
                     me.Agreed = true;
                     if (me.Agreed && other.Agreed) Commit(d);
-                    else Send(d); break;
+                    else Send(d); return;
                 case ActUnagree: me.Agreed = false; Send(d); break;
                 case ActDeed: me.Deed = a.Value != 0; Send(d); break;
                 case ActAdd:

@@ -207,7 +207,8 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 Caps(Vintagestory.API.Config.Lang.Get("evrorex:order-now")),
                 Txt(SyriLor.Format(view.Price), Strong(15f, Brass)),
                 Info(
-                    Vintagestory.API.Config.Lang.Get("evrorex:order-price-help"))));
+                    Vintagestory.API.Config.Lang.Get("evrorex:order-price-help")),
+                admin ? BaseQuote(k, w2, true) : null));
             // Admins get five rows of band fields. Others get read-only summaries, where the step
             // sentence appears only when StepEvery is above 0 and the decay clause only when
             // DecayEvery is above 0; otherwise crown-band-h is shown.

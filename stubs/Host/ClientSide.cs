@@ -20,7 +20,7 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
     public readonly Atlas BlockAtlas, ItemAtlas;
     public int Frames;
 
-    public class MeshCount { public int Vertices, Indices, Meshes; public bool SkipDefault; public override string ToString() => $"meshes {Meshes} vertices {Vertices} indices {Indices}{(SkipDefault ? " (own mesh only)" : "")}"; }
+    public class MeshCount { public int Vertices, Indices, Meshes; public bool SkipDefault; public List<MeshData> Added; public override string ToString() => $"meshes {Meshes} vertices {Vertices} indices {Indices}{(SkipDefault ? " (own mesh only)" : "")}"; }
 
     public ClientSide(Game game, HostPlayerData data) : base(game, EnumAppSide.Client)
     {
@@ -133,9 +133,14 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
     static double[] Mat4Identity() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
     public MeshRef UploadMesh(MeshData data) => new HostMeshRef(data);
     public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef(new MeshRef[] { new HostMeshRef(data) }, new[] { 0 });
-    public void RenderMesh(MeshRef meshRef) { }
+    /// <summary>The textures each renderer drew (the shader's Tex2D at each mesh) in the last frame; uploads per texture id.</summary>
+    public readonly Dictionary<IRenderer, List<int>> Drawn = new();
+    public readonly Dictionary<int, int> Uploads = new();
+    IRenderer rendering;
+    Shader lastShader;
+    public void RenderMesh(MeshRef meshRef) { if (rendering != null && lastShader != null) Drawn[rendering].Add(lastShader.Tex2D); }
     public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0) { }
-    public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new Shader();
+    public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => lastShader = new Shader();
     public void GlDisableCullFace() { }
     public void GlEnableCullFace() { }
     public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
@@ -143,6 +148,7 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
     {
         intoTexture ??= new LoadedTexture(this);
         if (intoTexture.TextureId == 0) intoTexture.TextureId = ++BlockAtlas.NextTextureId;
+        Uploads[intoTexture.TextureId] = Uploads.GetValueOrDefault(intoTexture.TextureId) + 1;
     }
     readonly Dictionary<string, int> textures = new();
     public int GetOrLoadTexture(AssetLocation name) => textures.TryGetValue(name.ToString(), out var id) ? id : textures[name.ToString()] = ++BlockAtlas.NextTextureId;
@@ -242,7 +248,7 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
         bool skip = false;
         try { skip = be?.OnTesselation(pool, this) ?? false; }
         catch (Exception e) { Game.Print($"log client error: tesselation at {pos}: {e.GetType().Name}: {e.Message}"); }
-        var mc = new MeshCount { Meshes = pool.Count, Vertices = pool.Vertices, Indices = pool.Indices, SkipDefault = skip };
+        var mc = new MeshCount { Meshes = pool.Count, Vertices = pool.Vertices, Indices = pool.Indices, SkipDefault = skip, Added = pool.Added };
         Meshes[pos.Copy()] = mc;
         return mc;
     }
@@ -250,7 +256,8 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
     class MeshPool : ITerrainMeshPool
     {
         public int Count, Vertices, Indices;
-        public void AddMeshData(MeshData data, int lodLevel = 1) { if (data == null) return; Count++; Vertices += data.VerticesCount; Indices += data.IndicesCount; }
+        public List<MeshData> Added = new();
+        public void AddMeshData(MeshData data, int lodLevel = 1) { if (data == null) return; Added.Add(data); Count++; Vertices += data.VerticesCount; Indices += data.IndicesCount; }
         public void AddMeshData(MeshData data, float[] tfMatrix, int lodLevel = 1) => AddMeshData(data, lodLevel);
         public void AddMeshData(MeshData data, ColorMapData colorMapData, int lodLevel = 1) => AddMeshData(data, lodLevel);
     }
@@ -266,6 +273,7 @@ public class ClientSide : SideApi, ICoreClientAPI, IGuiAPI, IInputAPI, IRenderAP
         }
         foreach (var (r, stage) in Events.Renderers.ToList())
         {
+            rendering = r; Drawn[r] = new List<int>(); lastShader = null;
             try { r.OnRenderFrame(dt, stage); }
             catch (Exception e) { Game.Print($"log client error: renderer {r.GetType().Name}: {e.GetType().Name}: {e.Message}"); }
         }

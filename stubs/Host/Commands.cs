@@ -21,7 +21,7 @@ public partial class Game
     {
         line = line.Trim();
         if (line.Length == 0 || line.StartsWith('#')) return;
-        try { Dispatch(line); }
+        try { Dispatch(line); WatchMounts(); }
         catch (Exception e)
         {
             var inner = e is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : e;
@@ -215,6 +215,7 @@ public partial class Game
                 Print($"{cls} {i}: {StackText(s.Itemstack)}");
             }
         if (!SP.Inv.MouseItemSlot.Empty) { }
+        PrintNearHeat();
     }
 
     public static string StackText(ItemStack st)
@@ -343,9 +344,13 @@ public partial class Game
             CS.Me.CurrentBlockSelection = csel; SP.CurrentBlockSelection = ssel;
         }
         Keys(shift, false);
+        var before = Server.HWorld.Entities.Keys.ToHashSet();
         var h = HeldUse(csel, ssel);
         Print($"held: {h}");
         if (heldAnim != null) Print("animation " + heldAnim);
+        // an entity the held item spawned (a creature, a shot arrow) shows with its id
+        foreach (var e in Server.HWorld.Entities.Values.Where(e => !before.Contains(e.EntityId) && e is not EntityItem).ToList())
+            Print($"spawned entity {e.EntityId} {e.Code} at {Num(e.ServerPos.X)} {Num(e.ServerPos.Y)} {Num(e.ServerPos.Z)}");
         Keys(false, false);
     }
 
@@ -365,12 +370,12 @@ public partial class Game
         sslot.Itemstack.Collectible.OnHeldInteractStart(sslot, SP.EntityP, ssel, null, true, ref sh);
         // the third-person animation is chosen while the hand is in use
         heldAnim = sslot.Itemstack?.Collectible.GetHeldTpUseAnimation(sslot, SP.EntityP) ?? "none";
-        if (sh != EnumHandHandling.NotHandled && sslot.Itemstack != null)
+        if (sh != EnumHandHandling.NotHandled && sslot.Itemstack != null && !HoldIgniter(sslot, SP.EntityP, ssel))
         {
             if (sslot.Itemstack.Collectible.OnHeldInteractStep(0.1f, sslot, SP.EntityP, ssel, null))
                 sslot.Itemstack?.Collectible.OnHeldInteractStop(0.1f, sslot, SP.EntityP, ssel, null);
         }
-        if (ch != EnumHandHandling.NotHandled && cslot.Itemstack != null && cslot.Itemstack.Collectible.OnHeldInteractStep(0.1f, cslot, CS.Me.EntityP, csel, null))
+        if (ch != EnumHandHandling.NotHandled && cslot.Itemstack != null && !HoldIgniter(cslot, CS.Me.EntityP, csel) && cslot.Itemstack.Collectible.OnHeldInteractStep(0.1f, cslot, CS.Me.EntityP, csel, null))
             cslot.Itemstack?.Collectible.OnHeldInteractStop(0.1f, cslot, CS.Me.EntityP, csel, null);
         SP.EntityP.Controls.HandUse = EnumHandInteract.None;
         SP.EntityP.ServerControls.HandUse = EnumHandInteract.None;
@@ -467,11 +472,18 @@ public partial class Game
     {
         var mc = CS.Tesselate(pos);
         Print($"mesh {pos.X} {pos.Y} {pos.Z}: {mc}");
+        PrintMeshExtras(pos, mc.Added);
         var be = CS.HWorld.GetBlockEntity(pos);
         var anim = be?.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
             .Select(f => f.GetValue(be)).OfType<Vintagestory.GameContent.BlockEntityAnimationUtil>().FirstOrDefault()
             ?? be?.GetBehavior<Vintagestory.GameContent.BEBehaviorAnimatable>()?.animUtil;
         if (anim?.animator != null) foreach (var a in anim.activeAnimationsByAnimCode.Keys) Print("animation " + a);
+        // the textures the block entity's own renderers drew in the last frame
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        if (be != null)
+            foreach (var (r, _) in CS.Events.Renderers.ToList())
+                if (r.GetType().GetFields(flags).Any(f => f.GetValue(r) == be) && CS.Drawn.TryGetValue(r, out var drawn))
+                    foreach (var t in drawn) Print($"drew texture {t} (uploads {CS.Uploads.GetValueOrDefault(t)})");
     }
 
     void Ground()
@@ -539,6 +551,7 @@ public partial class Game
 
     void Key(string code)
     {
+        if (code == "sneak" && CS.Input.GetHotKeyByCode(code)?.Handler == null) { Sneak(); return; }
         var hk = CS.Input.GetHotKeyByCode(code) ?? throw new Exception("no hotkey " + code);
         var handled = hk.Handler?.Invoke(hk.CurrentMapping) ?? false;
         Print($"key {code}: {(handled ? "handled" : "not handled")}");
@@ -585,7 +598,10 @@ public partial class Game
         var l = Listing();
         int n = int.TryParse(rest[0], out var k) ? k : l.FindTap(string.Join(" ", rest));
         if (n <= 0) throw new Exception("nothing tappable shows " + string.Join(" ", rest));
-        if (!l.Tap(n, shift)) Print($"click {n}: nothing happened");
+        // a shift-click holds ShiftLeft down while the tap fires
+        CS.KeyboardKeyState[(int)GlKeys.ShiftLeft] = shift;
+        try { if (!l.Tap(n, shift)) Print($"click {n}: nothing happened"); }
+        finally { CS.KeyboardKeyState[(int)GlKeys.ShiftLeft] = false; }
     }
 
     void CloseTop()

@@ -45,6 +45,7 @@ public partial class Game
 
     public void Start()
     {
+        HideLeftOutMods();
         LoadAssemblies();
         LoadAssets();
         Server = new ServerSide(this);
@@ -88,7 +89,9 @@ public partial class Game
             foreach (var d in Directory.GetDirectories(root).OrderBy(x => x, StringComparer.Ordinal))
             {
                 var domain = Path.GetFileName(d);
-                if (domain == "vinconomy" ? Without.Contains("vinconomy") : domain == "nullcartography" && Without.Contains("nullcartography")) continue;
+                // a left-out NullCartography keeps its chart item (charts of a world stay items):
+                // only its code is gone, the records and the /ncchart commands
+                if (domain == "vinconomy" && Without.Contains("vinconomy")) continue;
                 DomainDirs[domain] = d;
             }
         }
@@ -145,6 +148,7 @@ public partial class Game
         client.Boot();
         Acting = name;
         Server.NowPlaying(sp);
+        Remount(sp, client);
         Server.SyncPlayer(sp);
         foreach (var c in Clients.Values) c.RefreshPlayers();
     }
@@ -152,10 +156,11 @@ public partial class Game
     public void Leave(string name)
     {
         if (!Clients.TryGetValue(name, out var c)) return;
-        foreach (var dlg in c.Gui.OpenedGuis.ToList()) dlg.TryClose();
-        c.Dispose();
+        // the connection goes first: what the closing client still sends reaches no server
         Clients.Remove(name);
         Server.Disconnect(name);
+        foreach (var dlg in c.Gui.OpenedGuis.ToList()) dlg.TryClose();
+        c.Dispose();
         foreach (var o in Clients.Values) o.RefreshPlayers();
         Acting = Clients.Keys.LastOrDefault();
     }
@@ -174,11 +179,17 @@ public partial class Game
             ElapsedMs += dt;
             Calendar.Add((float)(dt / 1000.0 * Calendar.SpeedOfTime * Calendar.CalendarSpeedMul / 3600.0));
             Server.Events.Run(ElapsedMs);
+            TickEntities(dt / 1000f);
             foreach (var c in Clients.Values.ToList()) c.Events.Run(ElapsedMs);
             Flush();
         }
         PerishPass();
+        int busy = BusyWorkers();
         foreach (var c in Clients.Values.ToList()) c.RenderFrame(seconds > 0 ? (float)Math.Min(seconds, 1) : 0.016f);
+        // what the frame started on worker threads ends, and its main-thread tasks run
+        SettleWorkers(busy);
+        Server.Events.DrainMainThread();
+        foreach (var c in Clients.Values.ToList()) c.Events.DrainMainThread();
         Flush();
     }
 

@@ -217,6 +217,7 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
         foreach (var (n, kt) in KeptInventories) if (!Players.ContainsKey(n)) inv[n] = kt;
         world["inventories"] = inv;
         world.SetDouble("hours", Game.Calendar.TotalHours);
+        world["mounts"] = Game.MountTrees();
         File.WriteAllBytes(Path.Combine(Game.SaveDir, "world.dat"), world.ToBytes());
     }
 
@@ -230,6 +231,9 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
         if (world.GetTreeAttribute("inventories") is TreeAttribute inv)
             foreach (var k in inv.Keys) KeptInventories[k] = (TreeAttribute)inv.GetTreeAttribute(k);
         Game.Calendar.TotalHours = world.GetDouble("hours", Game.Calendar.TotalHours);
+        Game.KeptMounts.Clear();
+        if (world.GetTreeAttribute("mounts") is TreeAttribute mounts)
+            foreach (var k in mounts.Keys) Game.KeptMounts[k] = (TreeAttribute)mounts.GetTreeAttribute(k);
         foreach (var ms in SystemList) ms.StartServerSide(this);
         // as in the game: the save loads after the systems subscribed, before any block entity initializes
         Events.EnterPhase(EnumServerRunPhase.LoadGame);

@@ -41,11 +41,27 @@ public class EventApi : IServerEventAPI, IClientEventAPI
         return l.Id;
     }
 
-    public void EnqueueMainThreadTask(Action action, string code) => RegisterCallback(_ => action(), 0);
+    /// <summary>Tasks for the main thread, queued from any thread (a worker task's result); run by the next Run or DrainMainThread.</summary>
+    readonly System.Collections.Concurrent.ConcurrentQueue<Action> mainThread = new();
+    public void EnqueueMainThreadTask(Action action, string code) => mainThread.Enqueue(action);
+
+    /// <summary>Runs the queued main-thread tasks; true if any.</summary>
+    public bool DrainMainThread()
+    {
+        bool any = false;
+        while (mainThread.TryDequeue(out var a))
+        {
+            any = true;
+            try { a(); }
+            catch (Exception e) { game.Print($"log {(side.Side == EnumAppSide.Server ? "server" : "client")} error: main thread task: {e.GetType().Name}: {e.Message}"); }
+        }
+        return any;
+    }
 
     /// <summary>Fires every listener and callback whose time has come.</summary>
     public void Run(long now)
     {
+        DrainMainThread();
         foreach (var l in listeners.ToList())
         {
             if (!listeners.Contains(l)) continue;
@@ -149,6 +165,7 @@ public class Channel : IServerNetworkChannel, IClientNetworkChannel
         foreach (var p in players)
         {
             if (p == null || !game.Clients.TryGetValue(p.PlayerName, out var c)) continue;
+            game.Packets.Add($"{Name} {typeof(T).Name} server->{p.PlayerName}");
             if (c.Net.Channels.TryGetValue(Name, out var ch) && ch.handlers.TryGetValue(typeof(T), out var h))
                 ((NetworkServerMessageHandler<T>)h)(Copy(message));
         }
@@ -159,6 +176,7 @@ public class Channel : IServerNetworkChannel, IClientNetworkChannel
     public void SendPacket<T>(T message)
     {
         var c = (ClientSide)side;
+        game.Packets.Add($"{Name} {typeof(T).Name} {c.Me.PlayerName}->server");
         if (game.Server.Net.Channels.TryGetValue(Name, out var ch) && ch.handlers.TryGetValue(typeof(T), out var h)
             && game.Server.Players.TryGetValue(c.Me.PlayerName, out var sp))
             ((NetworkClientMessageHandler<T>)h)(sp, Copy(message));
@@ -267,10 +285,14 @@ public class ChatCommandApi : IChatCommandApi
         if (words.Count == 0 || !Roots.TryGetValue(words[0], out var cmd)) return null;
         words.RemoveAt(0);
         while (words.Count > 0 && cmd.Subs.TryGetValue(words[0], out var sub)) { cmd = sub; words.RemoveAt(0); }
-        var args = new TextCommandCallingArgs { Caller = new Caller { Player = player }, Command = cmd, RawArgs = new CmdArgs(string.Join(" ", words)) };
+        // a caller without a player is the server console, which holds every privilege
+        var args = new TextCommandCallingArgs { Caller = new Caller { Player = player, CallerPrivileges = player == null ? new[] { "*" } : null }, Command = cmd, RawArgs = new CmdArgs(string.Join(" ", words)) };
         for (var c = cmd; c != null; c = c.Parent)
+        {
             if (c.Privilege != null && !args.Caller.HasPrivilege(c.Privilege))
                 return TextCommandResult.Error(Lang.Get("game:command-noprivilege", c.Privilege) is var m && m != "game:command-noprivilege" ? m : "Sorry, you don't have the privilege to use this command", "noprivilege");
+            if (c.NeedsPlayer && player == null) return TextCommandResult.Error("This command can only be run by a player", "requireplayer");
+        }
         if (cmd.Handler == null)
             return TextCommandResult.Error(cmd.Subs.Count > 0 ? "Choose a subcommand: " + string.Join(", ", cmd.Subs.Keys) : "No handler", "nohandler");
         foreach (var p in cmd.Parsers)

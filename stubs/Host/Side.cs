@@ -57,9 +57,13 @@ public abstract class SideApi : ICoreAPI, IModLoader, IAssetManager, IClassRegis
             else if (typeof(BlockBehavior).IsAssignableFrom(t)) BlockBehaviorClasses.TryAdd(t.Name, t);
             else if (typeof(BlockEntityBehavior).IsAssignableFrom(t)) BlockEntityBehaviorClasses.TryAdd(t.Name, t);
             else if (typeof(EntityBehavior).IsAssignableFrom(t)) EntityBehaviorClasses.TryAdd(t.Name, t);
+            else if (typeof(Entity).IsAssignableFrom(t)) EntityClasses.TryAdd(t.Name, t);
         }
         // the names the game's type files use for these behaviours
         BlockBehaviorClasses.TryAdd("Multiblock", typeof(Vintagestory.GameContent.BlockBehaviorMultiblock));
+        BlockBehaviorClasses.TryAdd("Decor", typeof(Vintagestory.GameContent.BlockBehaviorDecor));
+        EntityBehaviorClasses.TryAdd("tiredness", typeof(Vintagestory.GameContent.EntityBehaviorTiredness));
+        EntityBehaviorClasses.TryAdd("bodytemperature", typeof(Vintagestory.GameContent.EntityBehaviorBodyTemperature));
         BlockEntityBehaviorClasses.TryAdd("Animatable", typeof(Vintagestory.GameContent.BEBehaviorAnimatable));
         EntityBehaviorClasses.TryAdd("seraphinventory", typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory));
         EntityBehaviorClasses.TryAdd("nametag", typeof(Vintagestory.GameContent.EntityBehaviorNameTag));

@@ -319,4 +319,61 @@ public class StallOwnerTests
         be.Journal(sp["seller"], "put", "Rope", 1, 0, "note");
         Assert.Equal(new[] { 1, 1, 5 }, be.JournalRead().Select(e => e.Qty));
     }
+
+    static int TapAfter(Play p, string marker)
+    {
+        var gui = p.Run("gui");
+        var m = Regex.Match(gui, Regex.Escape(marker) + @"[^\n]*\n(?:[^\[\n]*\n)*?\s*\[(\d+)\]");
+        Assert.True(m.Success, "nothing tappable after " + marker + "\n" + gui);
+        return int.Parse(m.Groups[1].Value);
+    }
+
+    /// <summary>signer (owner of a market cross around the stall) issues a charter for seller and hands it over in a deal.</summary>
+    static void HandCharter(Play p)
+    {
+        p.Run("as signer", "give evrorex:charterbook", "give game:paper-parchment", "held", "type 1 seller", $"click \"{L("charterbook-issue")}\"", "close",
+            "look seller", "key lhdealoffer", "as seller", "look signer", "key lhdealoffer", "as signer");
+        p.Run("click " + TapAfter(p, "ItemStackDisplay evrorex:marketcharter"), "tick 2.5", $"click \"{L("deal-agree")}\"", "as seller", $"click \"{L("deal-agree")}\"");
+    }
+
+    [Fact]
+    public void CharterOpensTradeInAMarketAndItsSignerTakesTheTax()
+    {
+        var p = Stall();
+        p.Run("give game:rope 20", "use 5 1 5 up at 0.25 0.6 0.3 shift", "give evrorex:marketcharter");
+        Set(p, b => b.Price[0] = 100);
+        p.Run("join signer", "tp 6.5 1 4", "give evrorex:marketcross", "place evrorex:marketcross 10 1 10", "join buyer", "give evrorex:coin-copper 300", "tp 5.5 1 4", "use 5 1 5");
+        Assert.Contains(L("charter-closed"), p.Run("gui"));
+        ClientBe(p, "buyer").Send(BEStall.PktBuy, new StallBuyPacket { At = 0, Lots = 1 });
+        Assert.Contains(L("charter-closed"), p.Run("chat"));
+        Assert.Equal(20, Be(p).Goods[0].StackSize);
+
+        p.Run("close", "as seller", "select 0", "use 5 1 5");
+        Assert.Contains(L("charter-unsigned"), p.Run("chat"));
+        HandCharter(p);
+        p.Run("select 1", "use 5 1 5");
+        Assert.Contains(L("charter-put", "signer", 5, 5), p.Run("chat"));
+        Assert.Contains(L("charter-line", "signer", 5, 5), p.Run("info 5 1 5"));
+
+        // a sale credits the signer's share; the signer takes it from the buy window
+        p.Run("as buyer", "use 5 1 5", $"click \"{L("buy-for", SyriLor.Format(100))}\"", "close");
+        Assert.Equal(95, Be(p).Cash);
+        Assert.Equal(5, Be(p).TaxFor("signer"));
+        p.Run("as signer", "close", "tp 5.5 1 4", "use 5 1 5", $"click \"{L("tax-take")}\"");
+        Assert.Equal(5, Purse(p, "signer"));
+        Assert.Empty(Be(p).Taxes);
+        Assert.Contains(L("tax-taken", SyriLor.Format(5), "seller"), p.Run("chat"));
+        ClientBe(p, "signer").Send(BEStall.PktTaxTake, null);
+        Assert.Contains(L("tax-none"), p.Run("chat"));
+
+        // out through the people view, back in from the mouse onto the charter box
+        p.Run("close", "as seller");
+        People(p, 0);
+        p.Run($"click \"{L("charter-out")}\"");
+        Assert.Null(Be(p).Charter);
+        p.Run("close", "select 2", "use 5 1 5", "slot " + Regex.Match(p.Run("gui"), @"<(\d+)> hotbar \d: 1 evrorex:marketcharter {lhcharter").Groups[1].Value);
+        p.Run("click " + TapAfter(p, $"Tooltip \"{L("charter-slot-empty")}\""));
+        Assert.NotNull(Be(p).Charter);
+        Assert.Equal(new[] { "charterin", "charterout" }, Acts(p).Take(2));
+    }
 }

@@ -349,6 +349,22 @@ public class StallTradeTests
     }
 
     [Fact]
+    public void OrdersPacketDropsDuplicatesUnknownCodesAndCoins()
+    {
+        var p = Tray();
+        var be = (BEStall)p.Game.Clients["seller"].HWorld.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(5, 1, 5));
+        var pk = new StallOrdersPacket();
+        foreach (var (code, price) in new[] { ("game:firewood", 2), ("game:nosuchthing", 1), ("evrorex:coin-copper", 1), ("firewood", 3), ("game:rope", 0) })
+            pk.Orders.Add(new BuyOrder { Code = code, Price = price, Want = 5, Lot = 0 });
+        be.Send(7307, pk);
+        var orders = Regex.Match(p.Run("tick 0.1", "be 5 1 5"), "orders = (.*)").Groups[1].Value;
+        Assert.Equal(2, Regex.Matches(orders, "\"Code\"").Count);
+        Assert.Contains("\"Code\":\"game:firewood\",\"Block\":false,\"Worn\":false,\"Halted\":false,\"Price\":2", orders);
+        Assert.Contains("\"Code\":\"game:rope\"", orders);
+        Assert.DoesNotContain("\"Lot\":0", orders);
+    }
+
+    [Fact]
     public void TakeNAfterAnUnsavedRemovalNamesItsOwnOrder()
     {
         var p = Tray("use 5 1 5", "click \"Buying (0)\"");
@@ -358,8 +374,7 @@ public class StallTradeTests
             p.Run($"click {Nth(p, "GestureDetector", 0, "ADD AN ORDER")}", "tick 1");
         }
         p.Run("give evrorex:coin-copper 100", "type 1 100", "click 1", "close");
-        p.Run("join buyer", "give game:firewood 10", "use 5 1 5", "click 2");
-        p.Run($"click {Nth(p, "Plate \"Sell all", 1)}");
+        p.Run("join buyer", "give game:firewood 10", "use 5 1 5", "click 2", "click \"Sell all (10)\"");
         Assert.Contains("\"Want\":54,\"Got\":10", Be(p));
         // the seller removes the rope row and, before it is saved, takes the firewood's 10
         p.Run("as seller", "use 5 1 5", "click \"Buying (2)\"", "click \"✕\"", "click \"Take 10\"");

@@ -166,6 +166,21 @@ namespace Vintagestory.API.Common
             base.OnGameTick(dt);
         }
 
+        /// <summary>The behaviours first; an attack then hits on the server with the held item's attack power.</summary>
+        public override void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode)
+        {
+            base.OnInteract(byEntity, itemslot, hitPosition, mode);
+            if (mode != EnumInteractMode.Attack || World?.Side != EnumAppSide.Server) return;
+            float damage = itemslot?.Itemstack?.Collectible.GetAttackPower(itemslot.Itemstack) ?? 0.5f;
+            ReceiveDamage(new DamageSource
+            {
+                Source = byEntity is EntityPlayer ? EnumDamageSource.Player : EnumDamageSource.Entity,
+                SourceEntity = byEntity,
+                Type = EnumDamageType.BluntAttack,
+                HitPosition = hitPosition
+            }, damage);
+        }
+
         public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
             if (MountedOn != null) TryUnmount();

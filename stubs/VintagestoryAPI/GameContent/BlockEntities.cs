@@ -299,8 +299,17 @@ namespace Vintagestory.GameContent
         /// <summary>Opens the map as that dialog type, or closes it when it is open as that type.</summary>
         public void ToggleMap(EnumDialogType asType)
         {
+            // a map closed with Esc counts as closed
+            if (worldMapDlg != null && !worldMapDlg.IsOpened()) OpenedAs = null;
             OpenedAs = OpenedAs == asType ? null : asType;
             capi?.Logger.Notification("World map {0}", OpenedAs == null ? "closed" : "opened as " + asType);
+            if (capi == null) return;
+            // the map dialog: closed, then opened again as the asked type
+            worldMapDlg?.TryClose();
+            worldMapDlg = null;
+            if (OpenedAs != null) { worldMapDlg = new GuiDialogWorldMap(capi, asType); worldMapDlg.TryOpen(); }
         }
+
+        GuiDialogWorldMap worldMapDlg;
     }
 }

@@ -273,11 +273,21 @@ namespace Vintagestory.GameContent
     /// <summary>Tiredness (hours without sleep), kept in the watched attribute "tiredness".</summary>
     public class EntityBehaviorTiredness : EntityBehavior
     {
-        public EntityBehaviorTiredness(Entity entity) : base(entity) { }
+        // the calendar hour up to which tiredness has grown
+        double grownTo;
 
+        public EntityBehaviorTiredness(Entity entity) : base(entity) { grownTo = entity.World?.Calendar?.TotalHours ?? 0; }
+
+        /// <summary>Grows by one per game hour passed since it last grew.</summary>
         public float Tiredness
         {
-            get => entity.WatchedAttributes.GetTreeAttribute("tiredness")?.GetFloat("tiredness") ?? 0;
+            get
+            {
+                double now = entity.World?.Calendar?.TotalHours ?? grownTo;
+                float t = entity.WatchedAttributes.GetTreeAttribute("tiredness")?.GetFloat("tiredness") ?? 0;
+                if (now > grownTo) { t += (float)(now - grownTo); grownTo = now; entity.WatchedAttributes.GetOrAddTreeAttribute("tiredness").SetFloat("tiredness", t); }
+                return t;
+            }
             set
             {
                 entity.WatchedAttributes.GetOrAddTreeAttribute("tiredness").SetFloat("tiredness", value);

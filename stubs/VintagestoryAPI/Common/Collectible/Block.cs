@@ -33,6 +33,8 @@ namespace Vintagestory.API.Common
         public AdvancedParticleProperties[] ParticleProperties;
         // When true, right-clicking the placed block goes to the block even with a block in hand.
         public bool PlacedPriorityInteract;
+        /// <summary>What breaking drops ("drops" in JSON); null drops the block itself.</summary>
+        public BlockDropItemStack[] Drops;
 
         public override int Id => BlockId;
         public override EnumItemClass ItemClass => EnumItemClass.Block;
@@ -195,7 +197,14 @@ namespace Vintagestory.API.Common
 
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
         {
-            return new[] { new ItemStack(this) };
+            if (Drops == null) return new[] { new ItemStack(this) };
+            var list = new List<ItemStack>();
+            foreach (BlockDropItemStack d in Drops)
+            {
+                CollectibleObject c = d.Type == EnumItemClass.Item ? world.GetItem(d.Code) : world.GetBlock(d.Code);
+                if (c != null) list.Add(new ItemStack(c, Math.Max(1, (int)(d.Quantity?.avg ?? 1))));
+            }
+            return list.ToArray();
         }
 
         // Called when the block is replaced or removed; behaviors first.
@@ -330,6 +339,14 @@ namespace Vintagestory.API.Common
                 manager.Spawn(p);
             }
         }
+    }
+
+    // One entry of a block's drops: block or item, its code and how many.
+    public class BlockDropItemStack
+    {
+        public EnumItemClass Type = EnumItemClass.Block;
+        public AssetLocation Code;
+        public NatFloat Quantity;
     }
 
     // A block entity behavior named in a block's JSON, with its properties.

@@ -19,6 +19,8 @@ namespace Vintagestory.API.Common
         public int MaxStackSize = 64;
         public int Durability;
         public EnumTool? Tool;
+        /// <summary>Damage of a hit with this in hand ("attackpower" in JSON).</summary>
+        public float AttackPower = 0.5f;
         public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
         public CombustibleProperties CombustibleProps;
         public FoodNutritionProperties NutritionProps;
@@ -33,6 +35,8 @@ namespace Vintagestory.API.Common
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
         public virtual void OnUnloaded(ICoreAPI api) { }
+
+        public virtual float GetAttackPower(ItemStack withItemStack) => AttackPower;
 
         // ---- Names and info ----
 
