@@ -350,7 +350,7 @@ public static class Boxes
     static void Add(MeshData m, ShapeElement e, string[] only)
     {
         bool take = only == null || only.Any(o => o == e.Name || (o.EndsWith("/*") && o[..^2] == e.Name));
-        if (take && e.From != null && e.To != null) Box(m, e.From, e.To);
+        if (take && e.From != null && e.To != null) Box(m, e.From, e.To, e.Faces);
         if (e.Children != null) foreach (var c in e.Children) Add(m, c, take && only != null ? null : only);
     }
 
@@ -359,13 +359,14 @@ public static class Boxes
         new[] { 1, 0, 2, 3 }, new[] { 5, 1, 3, 7 }, new[] { 4, 5, 7, 6 }, new[] { 0, 4, 6, 2 }, new[] { 2, 3, 7, 6 }, new[] { 0, 1, 5, 4 },
     };
 
-    static void Box(MeshData m, double[] from, double[] to)
+    static void Box(MeshData m, double[] from, double[] to, Dictionary<string, ShapeElementFace> only = null)
     {
         var c = new float[8][];
         for (int i = 0; i < 8; i++)
             c[i] = new[] { (float)((i & 1) != 0 ? to[0] : from[0]) / 16f, (float)((i & 2) != 0 ? to[1] : from[1]) / 16f, (float)((i & 4) != 0 ? to[2] : from[2]) / 16f };
         for (int f = 0; f < 6; f++)
         {
+            if (only != null && !only.ContainsKey(BlockFacing.ALLFACES[f].Code)) continue;
             int b = m.VerticesCount;
             var face = Faces[f];
             for (int k = 0; k < 4; k++) m.AddVertexWithFlags(c[face[k]][0], c[face[k]][1], c[face[k]][2], k == 1 || k == 2 ? 1 : 0, k >= 2 ? 1 : 0, -1, VertexFlags.PackNormal(BlockFacing.ALLFACES[f].Normalf));

@@ -79,6 +79,7 @@ public partial class Game
             case "look": Look(rest[0]); break;
             case "tp": Tp(F(rest[0]), F(rest[1]), F(rest[2])); break;
             case "key": Key(rest[0]); break;
+            case "walk": Walk(rest, shift); break;
             case "gui": Gui(); break;
             case "click": Click(rest, shift); break;
             case "hold": Listing().Hold(int.Parse(rest[0])); break;
@@ -460,6 +461,7 @@ public partial class Game
         SP.CurrentBlockSelection = Sel(pos.Copy(), face, hit?.Clone(), Server.HWorld);
         var b = sel.Block;
         Print(b.GetPlacedBlockName(CS.HWorld, pos));
+        PrintDecors(pos);
         foreach (var l in (b.GetPlacedBlockInfo(CS.HWorld, pos, CS.Me) ?? "").Split('\n')) if (l.Trim().Length > 0) Print(l.TrimEnd());
         foreach (var wi in b.GetPlacedBlockInteractionHelp(CS.HWorld, sel, CS.Me) ?? Array.Empty<WorldInteraction>())
         {
@@ -473,6 +475,7 @@ public partial class Game
         var mc = CS.Tesselate(pos);
         Print($"mesh {pos.X} {pos.Y} {pos.Z}: {mc}");
         PrintMeshExtras(pos, mc.Added);
+        PrintBlockMesh(pos);
         var be = CS.HWorld.GetBlockEntity(pos);
         var anim = be?.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
             .Select(f => f.GetValue(be)).OfType<Vintagestory.GameContent.BlockEntityAnimationUtil>().FirstOrDefault()
@@ -552,6 +555,8 @@ public partial class Game
     void Key(string code)
     {
         if (code == "sneak" && CS.Input.GetHotKeyByCode(code)?.Handler == null) { Sneak(); return; }
+        if (code == "toolmodeselect" && CS.Input.GetHotKeyByCode(code)?.Handler == null) { OpenToolModes(); return; }
+        if (code == "fly" && CS.Input.GetHotKeyByCode(code)?.Handler == null) { Fly(); return; }
         var hk = CS.Input.GetHotKeyByCode(code) ?? throw new Exception("no hotkey " + code);
         var handled = hk.Handler?.Invoke(hk.CurrentMapping) ?? false;
         Print($"key {code}: {(handled ? "handled" : "not handled")}");
@@ -582,9 +587,10 @@ public partial class Game
 
     void Gui()
     {
+        if (PrintToolModes()) return;
         var l = Listing();
         var others = CS.Gui.OpenedGuis.Where(d => d is not LHCore.Ui.LhDialog).ToList();
-        foreach (var d in others) Print($"dialog {d.DialogCode} ({d.GetType().Name})");
+        foreach (var d in others) Print($"dialog {d.DialogCode} ({d.GetType().Name}){(d is GuiDialogBlockEntity be ? $" \"{be.DialogTitle}\"" : "")}");
         var text = l.Text.ToString().TrimEnd();
         if (text.Length == 0 && others.Count == 0) Print("(no dialogs)");
         else if (text.Length > 0) foreach (var line in text.Split('\n')) Print(line.TrimEnd('\r'));
@@ -595,6 +601,7 @@ public partial class Game
 
     void Click(List<string> rest, bool shift)
     {
+        if (int.TryParse(rest[0], out var tm) && PickToolMode(tm)) return;
         var l = Listing();
         int n = int.TryParse(rest[0], out var k) ? k : l.FindTap(string.Join(" ", rest));
         if (n <= 0) throw new Exception("nothing tappable shows " + string.Join(" ", rest));

@@ -1,6 +1,7 @@
 // Stand-in game (the host): what fires and their heat need — holding a firestarter until it lights,
-// the server's entity ticks (body temperature asks for near heat), and the near-heat, light and
-// cached-mesh lines that `inv` and `mesh` print.
+// the server's entity ticks (body temperature asks for near heat), one game per process (a new start
+// shuts the previous server down), and the near-heat, light, cached-mesh and renderer lines that
+// `inv` and `mesh` print.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -21,6 +22,18 @@ public partial class Game
         while (t < 10f && fs.OnHeldInteractStep(t, slot, byEntity, sel, null)) t += 0.1f;
         fs.OnHeldInteractStop(t, slot, byEntity, sel, null);
         return true;
+    }
+
+    static Game live;
+
+    /// <summary>
+    /// One game runs per process, as in the game: a new start first shuts the previous server's mod
+    /// systems down (their Dispose undoes process-wide Harmony patches, e.g. the far heat's).
+    /// </summary>
+    void EndPrevious()
+    {
+        if (live != null && live != this) live.Server?.Dispose();
+        live = this;
     }
 
     /// <summary>The server ticks its entities (and their behaviours) every step of time.</summary>
@@ -48,5 +61,17 @@ public partial class Game
         foreach (var m in added)
             foreach (var (k, v) in CS.ObjectCache)
                 if (ReferenceEquals(v, m)) Print($"  cached {k}");
+        // the fire pit contents renderers of the block (registered ones, and what a wrapper wraps)
+        var be = CS.HWorld.GetBlockEntity(pos);
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        if (be != null)
+            foreach (var (r, stage) in CS.Events.Renderers.ToList())
+            {
+                var fields = r.GetType().GetFields(flags).Select(f => f.GetValue(r)).ToList();
+                if (!fields.Any(v => v == be || (v is BlockPos bp && bp.Equals(be.Pos)))) continue;
+                if (r is not FirepitContentsRenderer && !fields.Any(v => v is FirepitContentsRenderer)) continue;
+                Print($"renderer {r.GetType().Name} {stage}");
+                foreach (var inner in fields.OfType<FirepitContentsRenderer>()) Print($"  wraps FirepitContentsRenderer, frames drawn {inner.FramesRendered}");
+            }
     }
 }

@@ -1,7 +1,7 @@
-// Stand-in game (the host): seats and beds. Mounting and dismounting are printed; `key sneak` presses
+// Stand-in game (the host): seats and beds, and decors shown by info. Mounting and dismounting are printed; `key sneak` presses
 // and releases the sneak key on the player's controls (which pass it on to a ridden seat's controls);
 // a player who was mounted when the world was saved is mounted again by the registered mountable
-// when he joins the reloaded world.
+// when he joins the reloaded world. `info` also lists the decors on the block's faces.
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 
@@ -39,6 +39,13 @@ public partial class Game
             SP.EntityP.Controls.Sneak = on;
         }
         Print("key sneak: pressed");
+    }
+
+    /// <summary>The decors on the faces of the block (client world), one line each.</summary>
+    void PrintDecors(Vintagestory.API.MathTools.BlockPos pos)
+    {
+        foreach (var f in Vintagestory.API.MathTools.BlockFacing.ALLFACES)
+            if (CS.HWorld.GetDecor(pos, f.Index) is Block d) Print($"decor {f.Code} {d.Code}");
     }
 
     /// <summary>For the save: what each online player rides, by name.</summary>

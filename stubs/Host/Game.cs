@@ -48,6 +48,7 @@ public partial class Game
         HideLeftOutMods();
         LoadAssemblies();
         LoadAssets();
+        EndPrevious();
         Server = new ServerSide(this);
         Server.Boot();
     }
@@ -184,10 +185,10 @@ public partial class Game
             Flush();
         }
         PerishPass();
-        int busy = BusyWorkers();
+        WatchWorkers();
         foreach (var c in Clients.Values.ToList()) c.RenderFrame(seconds > 0 ? (float)Math.Min(seconds, 1) : 0.016f);
         // what the frame started on worker threads ends, and its main-thread tasks run
-        SettleWorkers(busy);
+        SettleWorkers();
         Server.Events.DrainMainThread();
         foreach (var c in Clients.Values.ToList()) c.Events.DrainMainThread();
         Flush();

@@ -67,6 +67,7 @@ public abstract class SideApi : ICoreAPI, IModLoader, IAssetManager, IClassRegis
         BlockEntityBehaviorClasses.TryAdd("Animatable", typeof(Vintagestory.GameContent.BEBehaviorAnimatable));
         EntityBehaviorClasses.TryAdd("seraphinventory", typeof(Vintagestory.GameContent.EntityBehaviorSeraphInventory));
         EntityBehaviorClasses.TryAdd("nametag", typeof(Vintagestory.GameContent.EntityBehaviorNameTag));
+        EntityBehaviorClasses.TryAdd("health", typeof(Vintagestory.GameContent.EntityBehaviorHealth));
     }
 
     // ---- ICoreAPI ----
@@ -128,7 +129,9 @@ public abstract class SideApi : ICoreAPI, IModLoader, IAssetManager, IClassRegis
     {
         var cls = entityType?.Class ?? "EntityAgent";
         if (!EntityClasses.TryGetValue(cls, out var t)) throw new Exception("Entity class not registered: " + cls);
-        return (Entity)Activator.CreateInstance(t);
+        var e = (Entity)Activator.CreateInstance(t);
+        e.Properties = entityType;   // the entity knows its type (code, behaviours) before it is spawned
+        return e;
     }
 
     // ---- start ----

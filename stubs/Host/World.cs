@@ -85,6 +85,7 @@ public class HostWorld : IWorldAccessor, IBulkBlockAccessor, ILandClaimAPI
         if (IsServer)
         {
             if (entity.Pos.X == 0 && entity.Pos.Y == 0 && entity.Pos.Z == 0) entity.Pos.SetFrom(entity.ServerPos);
+            else if (entity.ServerPos.X == 0 && entity.ServerPos.Y == 0 && entity.ServerPos.Z == 0) entity.ServerPos.SetFrom(entity.Pos);
             foreach (var c in Game.Clients.Values) c.HWorld.MirrorEntity(entity);
         }
     }

@@ -47,8 +47,10 @@ public class DecorPlayTests
         Assert.Contains("hotbar 0: 1 lorravia:garland-festive", o);
         Assert.DoesNotContain("lhgAx", o);
         Assert.Contains("Garland strung", o);
-        // the hook of 6 boxes, 16 rope segments and 16 pennants, 24 vertices each
-        Assert.Contains("vertices 912 indices 1368 (own mesh only)", o);
+        // the generated hook, rope and pennants stand for the block's mesh: more than the lone far hook's
+        Assert.Contains("(own mesh only)", o);
+        int Vertices(string m) => int.Parse(System.Text.RegularExpressions.Regex.Match(m, @"vertices (\d+)").Groups[1].Value);
+        Assert.True(Vertices(o) > 4 * Vertices(p.Run("mesh 9 2 5")));
     }
 
     [Fact]

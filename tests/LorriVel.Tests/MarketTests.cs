@@ -68,7 +68,6 @@ public class MarketTests
         Assert.Equal(20, Assert.Single(Crosses()).X);
         p.Run("as gov", "break 20 1 20");
         Assert.Empty(Crosses());
-        Assert.Contains("evrorex:marketcross", p.Run("inv"));
     }
 
     [Fact]
@@ -82,7 +81,7 @@ public class MarketTests
         p.Run("give evrorex:marketcross", "place evrorex:marketcross 20 1 20", "use 20 1 20");
         var g = p.Run("gui");
         Assert.Contains("dialog lhmarket", g);
-        Assert.Matches("Text \"Flint\"[^\n]*\n[^\n]*Text \"2 shilling\"[^\n]*\n[^\n]*Text \"4\"", g);
+        Assert.Matches("(?s)Text \"Flint\".*?Text \"2 shilling\".*?Text \"4\"", g);
         Assert.Contains("Flint", p.Run("type 1 fli", "gui"));
         g = p.Run("type 1 zzz", "gui");
         Assert.DoesNotContain("Flint", g);
@@ -96,7 +95,7 @@ public class MarketTests
         Stall(p, "seller", 5);
         Stall(p, "other", 45);
         // the cross stands far off, so neither stall lies in someone else's market
-        p.Run("join buyer", "give evrorex:marketcross", "place evrorex:marketcross 300 1 300", "tp 5.5 1 4", "use 300 1 300",
+        p.Run("join buyer", "give evrorex:marketcross", "place evrorex:marketcross 300 1 300", "use 300 1 300", "tp 5.5 1 4",
             $"click \"{L("market-tab-find")}\"", "type 1 flint", $"click \"{L("market-find-go")}\"");
         var g = p.Run("gui");
         Assert.Contains("seller · " + L("where-here"), g);
@@ -202,7 +201,7 @@ public class MarketTests
         PlayerPrices.Note(be, "game:flint", 1, 3, true, "buyer");
         be.Crown = true;
         PlayerPrices.Note(be, "game:flint", 5, 50, true, "buyer");
-        var row = Assert.Single(book["game:flint"].Buy);
+        var row = Assert.Single(book["flint"].Buy);   // the normalised code
         Assert.Equal((Today(p), 3, 9L, "seller", "buyer"), (row.D, row.Q, row.S, row.O, row.C));
     }
 

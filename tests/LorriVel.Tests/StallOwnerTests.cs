@@ -371,7 +371,8 @@ public class StallOwnerTests
         People(p, 0);
         p.Run($"click \"{L("charter-out")}\"");
         Assert.Null(Be(p).Charter);
-        p.Run("close", "select 2", "use 5 1 5", "slot " + Regex.Match(p.Run("gui"), @"<(\d+)> hotbar \d: 1 evrorex:marketcharter {lhcharter").Groups[1].Value);
+        p.Run("close", "select 2", "use 5 1 5");
+        p.Run("slot " + Regex.Match(p.Run("gui"), @"<(\d+)> hotbar \d: 1 evrorex:marketcharter {lhcharter").Groups[1].Value);
         p.Run("click " + TapAfter(p, $"Tooltip \"{L("charter-slot-empty")}\""));
         Assert.NotNull(Be(p).Charter);
         Assert.Equal(new[] { "charterin", "charterout" }, Acts(p).Take(2));

@@ -309,6 +309,19 @@ public class StallTradeTests
     }
 
     [Fact]
+    public void PartnerWithoutTheOrdersRightPostsNoOrders()
+    {
+        var p = Tray("join helper", "as seller", "/torg partner add helper");
+        var be = (BEStall)p.Game.Server.HWorld.GetBlockEntity(new Vintagestory.API.MathTools.BlockPos(5, 1, 5));
+        be.Partners[0].Rights = (int)StallRight.All & ~(int)StallRight.Orders;
+        p.Run("as helper", "use 5 1 5", "click \"Buying (0)\"");
+        p.Run($"type {Nth(p, "TextField", 1)} firew", "tick 0.5");
+        p.Run($"click {Nth(p, "GestureDetector", 0, "ADD AN ORDER")}", "tick 1");
+        Assert.Contains("You lack the right: orders", p.Run("chat"));
+        Assert.Contains("orders = []", Be(p));
+    }
+
+    [Fact]
     public void SellingIntoAnOrderPaysFromTheTill()
     {
         var p = Orders();

@@ -4,7 +4,6 @@ using System.Text;
 using EvroRex;
 using Host;
 using HarmonyLib;
-using Microsoft.Data.Sqlite;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 
@@ -114,12 +113,12 @@ public class TorgTests
     {
         var p = new Play();
         p.Run("join gov admin", "/torg mint 50", "give evrorex:marketcross", "place evrorex:marketcross 20 1 20",
-            "give evrorex:charterbook", "select 1", "held", "close", "tick 3600", "reload");
+            "give evrorex:charterbook", "select 1", "held", "close", "tick 360", "reload");
         var torg = TorgSystem.Instance;
         Assert.Equal(50, torg.Get<Treasury>(MarketBoard.TreasuryKey).Mint.Sum(m => m.S));
         Assert.Equal(20, Assert.Single(torg.Get<MarketCrosses>(MarketZone.Key).List).X);
         Assert.Equal("gov", Assert.Single(torg.Get<CharterBooks>(CharterBookServer.Key).Books).Value.OwnerName);
-        Assert.Contains(L("hours-own", "1"), p.Run("/torg hours", "chat"));
+        Assert.Contains(L("hours-own", "0.1"), p.Run("/torg hours", "chat"));
 
         // a section not marked dirty is not written again; one that cannot be read starts empty
         var store = p.Game.Server.SaveData;
@@ -178,6 +177,5 @@ public class TorgTests
         Assert.DoesNotContain("evrorex.vinconomyfix", Harmony.GetPatchInfo(target)?.Owners ?? new List<string>().AsReadOnly());
         Assert.Null(p.Game.Server.GetModSystem<Commercially.Vinconomy.VinconomyModSystem>());
         Assert.DoesNotContain(p.Game.Server.Log.Lines, l => l.StartsWith("warning: ") || l.Contains("Vinconomy"));
-        foreach (var l in p.Game.Server.Log.Lines) Console.WriteLine(l);
     }
 }

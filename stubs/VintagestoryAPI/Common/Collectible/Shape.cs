@@ -52,7 +52,16 @@ namespace Vintagestory.API.Common
         public double RotationZ;
         public double[] RotationOrigin;
         public ShapeElement[] Children;
+        // The faces drawn, by face code (north, east, south, west, up, down); all six when null.
+        public Dictionary<string, ShapeElementFace> Faces;
         [JsonIgnore] public ShapeElement ParentElement;
+    }
+
+    // One drawn face of an element: its texture code ("#name") and UV in texture pixels.
+    public class ShapeElementFace
+    {
+        public string Texture;
+        public float[] Uv;
     }
 
     // A shape animation: keyframes that move or turn named elements.
