@@ -43,11 +43,11 @@ public partial class Game
             if (e.Alive) e.OnGameTick(dt);
     }
 
-    /// <summary>The acting player's last near-heat value (body temperature), for `inv`.</summary>
+    /// <summary>The acting player's last near-heat value (body temperature) when there is any, for `inv`.</summary>
     void PrintNearHeat()
     {
         var bt = SP.EntityP?.GetBehavior<EntityBehaviorBodyTemperature>();
-        if (bt != null) Print($"nearheat {Num(bt.nearHeatSourceStrength)}");
+        if (bt != null && bt.nearHeatSourceStrength != 0) Print($"nearheat {Num(bt.nearHeatSourceStrength)}");
     }
 
     /// <summary>

@@ -95,18 +95,18 @@ public class BigStallModuleTests : IDisposable
         // hotbar 1 tunic, 2 helmet, 3 planks, 4 helmet: slots <12>..<15> of the bags strip
         p.Run($"use {Anchor}", $"click \"{L("stall-tab-sell")}\"");
         var mann = Places(p, "front 1: Mannequin");
-        var stand = Places(p, "front 2: Armor stand");
         Assert.Equal(8, mann.Count);
-        Assert.Equal(4, stand.Count);
         // the tunic tapped onto the feet goes to the upper body; the helmet to the mannequin's head armour
         p.Run("slot 12", "click " + mann[3], "slot 13", "click " + mann[0]);
-        // the second helmet tapped onto the stand's body goes to the stand's head
-        p.Run("slot 15", "click " + stand[1]);
-        p.Run("slot 14", "click " + mann[2]);
-        Assert.Contains(L("stall-wrongmodule", ""), p.Run("chat"));
-        p.Run("click " + stand[3]);
-        Assert.Contains(L("stall-wrongmodule", ""), p.Run("chat"));
-        var g = Be(p).Goods;
+        var d0 = p.Run("inv", "slot 14", "inv", "click " + mann[2], "inv");
+        Assert.True(p.Run("chat").Contains(L("stall-wrongmodule", "")), d0);
+        // the second helmet tapped onto the stand's body goes to the stand's head; planks are refused there
+        d0 += p.Run("slot 14", "inv", "click \"2 armor stand\"", "inv");
+        var stand = Places(p, "front 2: Armor stand");
+        Assert.Equal(4, stand.Count);
+        var dbg = p.Run("inv", "gui", "slot 15", "inv", "click " + stand[1], "chat", "inv", "slot 14", "click " + stand[3]);
+        Assert.True(p.Run("chat").Contains(L("stall-wrongmodule", "")), d0 + dbg + string.Join(",", stand));
+        var g = Be(p).Goods; Assert.True(g.Count(s => s != null) == 3, d0 + dbg);
         Assert.Equal("game:clothes-upperbody-tunic", g[0]?.Collectible.Code.ToString());
         Assert.Equal("game:armor-head-leather", g[5]?.Collectible.Code.ToString());
         Assert.Equal("game:armor-head-leather", g[8]?.Collectible.Code.ToString());

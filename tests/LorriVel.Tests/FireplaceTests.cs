@@ -22,8 +22,9 @@ public class FireplaceTests
         new[] { $"give game:firewood {logs}" }.Concat(Enumerable.Repeat("use 5 1 5 shift", logs))
             .Concat(new[] { "give game:firestarter", "select 0", "held 5 1 5" }).ToArray());
 
+    // `inv` prints the near heat when there is any
     static double NearHeat(string o) =>
-        double.Parse(o.Split('\n').Last(l => l.StartsWith("nearheat ")).Substring(9), System.Globalization.CultureInfo.InvariantCulture);
+        double.Parse(o.Split('\n').LastOrDefault(l => l.StartsWith("nearheat "))?.Substring(9) ?? "0", System.Globalization.CultureInfo.InvariantCulture);
 
     [Fact]
     public void FireplaceIsFuelledLitAndBurns()
