@@ -6,10 +6,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
-// Each Play starts a whole game, and the game keeps process-wide state (Lang, the core's notice
-// channel), so tests must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace LorriVel.Tests;
 
 public class GenChestTests

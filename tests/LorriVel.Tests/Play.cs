@@ -1,6 +1,10 @@
 // Drives the mod through the stand-in game exactly as the console does: command lines in, text out.
 using Host;
 
+// Each Play starts a whole game, and the game keeps process-wide state (Lang, the core's notice
+// channel), so tests must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LorriVel.Tests;
 
 public class Play
