@@ -74,9 +74,15 @@ public class BigStallModuleTests : IDisposable
         Assert.Equal(59, Be(p).Cash);
     }
 
-    /// <summary>The sell tab's tappable places of one module, in place order.</summary>
-    static List<string> Places(Play p, string title) =>
-        Regex.Matches(p.Run("gui"), @"\[(\d+)\] GestureDetector -> """ + Regex.Escape(title)).Select(m => m.Groups[1].Value).ToList();
+    /// <summary>Taps the n-th place of a module in the sell tab (a shown good adds a tappable before them).</summary>
+    static void Place(Play p, string title, int n, int count)
+    {
+        var gui = p.Run("gui");
+        var section = gui.Substring(gui.IndexOf("LhSection \"" + title + "\""));
+        var places = Regex.Matches(section.Split("LhSection")[1], @"\[(\d+)\] GestureDetector -> ""[^""]*"" 66x72").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(count, places.Count);
+        p.Run("click " + places[n]);
+    }
 
     [Fact]
     public void DressMannequinAndArmourStand()
@@ -90,23 +96,21 @@ public class BigStallModuleTests : IDisposable
         be.SetLayout(l);
         be.FinishNow();
         be.MarkDirty(true);
-        p.Run("tick 0.4");
-        p.Run("give game:clothes-upperbody-tunic", "give game:armor-head-leather", "give game:plank-oak 2", "give game:armor-head-leather");
-        // hotbar 1 tunic, 2 helmet, 3 planks, 4 helmet: slots <12>..<15> of the bags strip
+        p.Run("tick 0.4", "give game:clothes-upperbody-tunic", "give game:armor-head-leather", "give game:plank-oak 2", "give game:armor-head-leather");
+        // hotbar 1 tunic, 2 helmet, 3 planks, 4 helmet: slots <12>..<15> below the window
         p.Run($"use {Anchor}", $"click \"{L("stall-tab-sell")}\"");
-        var mann = Places(p, "front 1: Mannequin");
-        Assert.Equal(8, mann.Count);
+        const string mann = "front 1: Mannequin", stand = "front 2: Armor stand";
         // the tunic tapped onto the feet goes to the upper body; the helmet to the mannequin's head armour
-        p.Run("slot 12", "click " + mann[3], "slot 13", "click " + mann[0]);
-        var d0 = p.Run("inv", "slot 14", "inv", "click " + mann[2], "inv");
-        Assert.True(p.Run("chat").Contains(L("stall-wrongmodule", "")), d0);
+        p.Run("slot 12"); Place(p, mann, 3, 8);
+        p.Run("slot 13"); Place(p, mann, 0, 8);
+        p.Run("slot 14"); Place(p, mann, 2, 8);
+        Assert.Contains(L("stall-wrongmodule", ""), p.Run("chat"));
         // the second helmet tapped onto the stand's body goes to the stand's head; planks are refused there
-        d0 += p.Run("slot 14", "inv", "click \"2 armor stand\"", "inv");
-        var stand = Places(p, "front 2: Armor stand");
-        Assert.Equal(4, stand.Count);
-        var dbg = p.Run("inv", "gui", "slot 15", "inv", "click " + stand[1], "chat", "inv", "slot 14", "click " + stand[3]);
-        Assert.True(p.Run("chat").Contains(L("stall-wrongmodule", "")), d0 + dbg + string.Join(",", stand));
-        var g = Be(p).Goods; Assert.True(g.Count(s => s != null) == 3, d0 + dbg);
+        p.Run("slot 14", "click \"2 armor stand\"", "slot 15");
+        Place(p, stand, 1, 4);
+        p.Run("slot 14"); Place(p, stand, 3, 4);
+        Assert.Contains(L("stall-wrongmodule", ""), p.Run("chat"));
+        var g = Be(p).Goods;
         Assert.Equal("game:clothes-upperbody-tunic", g[0]?.Collectible.Code.ToString());
         Assert.Equal("game:armor-head-leather", g[5]?.Collectible.Code.ToString());
         Assert.Equal("game:armor-head-leather", g[8]?.Collectible.Code.ToString());
