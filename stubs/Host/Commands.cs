@@ -245,6 +245,8 @@ public partial class Game
         slot.Itemstack.Collectible.GetHeldItemInfo(slot, sb, CS.HWorld, false);
         Print(slot.Itemstack.GetName());
         foreach (var l in sb.ToString().Split('\n')) if (l.Trim().Length > 0) Print(l.TrimEnd());
+        foreach (var wi in slot.Itemstack.Collectible.GetHeldInteractionHelp(slot) ?? Array.Empty<WorldInteraction>())
+            Print($"help: {Lang.Get(wi.ActionLangCode)} [{wi.MouseButton}{(wi.HotKeyCode != null ? "+" + wi.HotKeyCode : "")}]");
     }
 
     // ---- blocks ----

@@ -33,6 +33,7 @@ public class CoinTests
         Assert.Contains("held: PreventDefaultAction\nanimation lhcoin-inspect", o);
         o = p.Run("held shift");
         Assert.Contains("held: NotHandled\nanimation interactstatic", o);
+        Assert.Contains("Thaler\nhelp: Inspect the coin [Right]", p.Run("iteminfo"));
     }
 
     [Fact]
