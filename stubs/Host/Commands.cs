@@ -149,10 +149,7 @@ public partial class Game
         if (w[0] == "worldconfig" && w.Count >= 3)
         {
             foreach (var world in new[] { Server.HWorld }.Concat(Clients.Values.Select(c => c.HWorld)))
-            {
-                var v = ParseValue(w[2]);
-                if (v is int i) world.Config.SetInt(w[1], i); else if (v is double d) world.Config.SetDouble(w[1], d); else if (v is bool b) world.Config.SetBool(w[1], b); else world.Config.SetString(w[1], (string)v);
-            }
+                SetValue(world.Config, w[1], ParseValue(w[2]));
             Chat(Acting, $"worldconfig {w[1]} = {w[2]}");
             return true;
         }
@@ -178,8 +175,7 @@ public partial class Game
                 var parts = sv[1..].Split('*');
                 tree.SetItemstack(k, new ItemStack(Server.Collectible(parts[0]) ?? throw new Exception("unknown item or block: " + parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 1));
             }
-            else if (tree != stack.Attributes) { if (v is int ti) tree.SetInt(k, ti); else tree.SetString(k, v.ToString()); }
-            else if (v is int i) stack.Attributes.SetInt(k, i); else if (v is double d) stack.Attributes.SetDouble(k, d); else if (v is bool b) stack.Attributes.SetBool(k, b); else stack.Attributes.SetString(k, (string)v);
+            else SetValue(tree, k, v);
         }
         int before = stack.StackSize;
         SP.Inv.TryGiveItemstack(stack);
@@ -215,7 +211,6 @@ public partial class Game
                 if (s.Itemstack == null) { if (inv == SP.Inv.Backpack && s is ItemSlotBagContent) Print($"{cls} {i}: (empty {s.StorageType})"); continue; }
                 Print($"{cls} {i}: {StackText(s.Itemstack)}");
             }
-        if (!SP.Inv.MouseItemSlot.Empty) { }
         PrintNearHeat();
     }
 

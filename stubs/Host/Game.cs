@@ -5,6 +5,7 @@ using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
 
 namespace Host;
 
@@ -56,15 +57,10 @@ public partial class Game
     void LoadAssemblies()
     {
         ModAssemblies.Add(typeof(EvroRex.EvroRexSystem).Assembly);
-        foreach (var name in new[] { "nullcartography", "vinconomy" })
-        {
-            var file = Path.Combine(BaseDir, "OtherMods.dll");
-            if (!Without.Contains(name) && File.Exists(file))
-            {
-                var asm = Assembly.LoadFrom(file);
-                if (!ModAssemblies.Contains(asm)) ModAssemblies.Add(asm);
-            }
-        }
+        // one assembly holds both outside mods; it stays out only when both are left out
+        var file = Path.Combine(BaseDir, "OtherMods.dll");
+        if (File.Exists(file) && !(Without.Contains("nullcartography") && Without.Contains("vinconomy")))
+            ModAssemblies.Add(Assembly.LoadFrom(file));
     }
 
     /// <summary>Mod systems of the loaded assemblies; an outside mod's systems only when it is not left out.</summary>
@@ -212,6 +208,15 @@ public partial class Game
         if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
         if (v == "true" || v == "false") return v == "true";
         return v;
+    }
+
+    /// <summary>Stores a value from ParseValue under its own type.</summary>
+    public static void SetValue(ITreeAttribute tree, string key, object v)
+    {
+        if (v is int i) tree.SetInt(key, i);
+        else if (v is double d) tree.SetDouble(key, d);
+        else if (v is bool b) tree.SetBool(key, b);
+        else tree.SetString(key, (string)v);
     }
 }
 

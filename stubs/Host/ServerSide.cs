@@ -132,7 +132,7 @@ public class ServerSide : SideApi, ICoreServerAPI, IServerAPI, IWorldManagerAPI,
         c.Me.Inv.ActiveSlot = sp.Inv.ActiveSlot;
         foreach (var (id, inv) in sp.Inv.Inventories)
         {
-            var cinv = c.Me.Inv.FindInventory(id) ?? (id.Contains('-') ? null : null);
+            var cinv = c.Me.Inv.FindInventory(id) ?? c.FindInventory(id);
             if (cinv == null || inv is not InventoryBase sinv) continue;
             CopyInventory(sinv, cinv, null);
         }
