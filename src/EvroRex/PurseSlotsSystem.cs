@@ -86,7 +86,7 @@ namespace EvroRex
 
         public override void Dispose()
         {
-            harmony?.UnpatchAll(harmony.Id);
+            harmony?.Unpatch(AccessTools.Method(typeof(BagInventory), "ReloadBagInventory"), HarmonyPatchType.Prefix, harmony.Id);
             worn.Clear();
         }
 

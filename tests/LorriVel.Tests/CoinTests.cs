@@ -64,6 +64,11 @@ public class CoinTests
         // currency slots pay first: the hotbar's shillings stay
         o = p.Run("/torg pay 7", "inv");
         Assert.Contains("hotbar 0: 5 evrorex:coin-copper\nbackpack 4: 243 evrorex:coin-copper\n", o);
+        // leaving and joining again keeps the purse slots (each side unpatches only its own prefix)
+        o = p.Run("leave", "join alice", "inv");
+        Assert.Contains("backpack 4: 243 evrorex:coin-copper\nbackpack 5: (empty Currency)", o);
+        sp = p.Game.Server.Players["alice"];
+        cp = p.Game.Clients["alice"].Me;
         var gear = sp.Inv.Own["character"];
         gear[0].TakeOutWhole();
         gear[0].MarkDirty();
