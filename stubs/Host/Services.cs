@@ -229,11 +229,10 @@ public class Network : IServerNetworkAPI, IClientNetworkAPI
         if (packetClient is not InventoryPacket ip) return;
         var c = (ClientSide)side;
         if (!game.Server.Players.TryGetValue(c.Me.PlayerName, out var sp)) return;
-        // a slot of an openable block container: its dialog sends the click as a block-entity packet (id below 1000)
-        var sbe = game.Server.HWorld.BlockEntities.Values.OfType<Vintagestory.GameContent.BlockEntityOpenableContainer>()
-            .FirstOrDefault(b => ip.InventoryId != null && b.Inventory?.InventoryID == ip.InventoryId);
-        if (sbe != null && ip.PacketId < 1000) { sbe.OnReceivedClientPacket(sp, ip.PacketId, ip.Data); game.Flush(); return; }
         var inv = sp.Inv.FindInventory(ip.InventoryId);
+        // a slot of a block's inventory: the block's window sends the click as a block-entity packet (id below 1000)
+        var sbe = inv?.Pos == null ? null : game.Server.HWorld.GetBlockEntity(inv.Pos);
+        if (sbe != null && ip.PacketId < 1000) { sbe.OnReceivedClientPacket(sp, ip.PacketId, ip.Data); game.Flush(); return; }
         inv?.InvNetworkUtil?.HandleClientPacket(sp, ip.PacketId, ip.Data);
         game.Flush();
     }

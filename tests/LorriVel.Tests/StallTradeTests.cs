@@ -95,6 +95,11 @@ public class StallTradeTests
         Assert.Contains("0 = 40 game:rope", be);
         Assert.DoesNotContain("firewood", be);
         Assert.Contains("30 game:firewood", p.Run("inv"));   // still on the mouse
+        // clicks on the stock's own slots reach the stall, which journals them
+        p.Run($"slot {fw}", $"slot {stock0}", $"slot {stock0}");
+        var at = new Vintagestory.API.MathTools.BlockPos(5, 1, 5);
+        Assert.Equal(new[] { "stockput 40", "stocktake 40" },
+            ((BEStall)p.Game.Server.HWorld.GetBlockEntity(at)).JournalRead().Select(e => e.Act + " " + e.Qty));
         // the place sells display plus stock
         Assert.Contains("Rope × 60", p.Run("join buyer", "info 5 1 5 at 0.25 0.6 0.3"));
     }
