@@ -410,7 +410,10 @@ public partial class Game
         if (remaining > 0) { Print($"{(finish ? "break" : "hit")} {block.Code}: no progress"); return; }
         if (!finish) { Print($"hit {block.Code}: would break"); return; }
         var sb = Server.HWorld.GetBlock(pos);
-        sb.OnBlockBroken(Server.HWorld, pos, SP);
+        // a reinforced block with strength left only loses one point a break, and stays
+        var bre = Server.GetModSystem<Vintagestory.GameContent.ModSystemBlockReinforcement>();
+        if (bre?.IsReinforced(pos) == true) { bre.ConsumeStrength(pos, 1); Server.HWorld.PlaySoundAt(new AssetLocation("game", "sounds/tool/breakreinforced"), pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5, SP); }
+        else sb.OnBlockBroken(Server.HWorld, pos, SP);
         var now = Server.HWorld.GetBlock(pos);
         Print(now.BlockId == sb.BlockId ? $"break {sb.Code}: refused" : $"broke {sb.Code}");
         Server.SyncPlayer(SP);

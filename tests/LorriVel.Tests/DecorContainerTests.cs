@@ -102,6 +102,13 @@ public class DecorContainerTests
         // the owner still opens it
         o = p.Run("as alice", "use 5 1 5", "gui");
         Assert.Contains("GuiDialogBlockEntityInventory", o);
+        // the other player's break only wears the reinforcement: the chest and its contents stay
+        var bre = p.Game.Server.GetModSystem<ModSystemBlockReinforcement>();
+        int strength = bre.GetReinforcment(new(5, 1, 5)).Strength;
+        o = p.Run("give game:bowl-fired", "slot 17 shift", "close", "as guest", "break 5 1 5", "be 5 1 5");
+        Assert.Contains("sound game:sounds/tool/breakreinforced 5.5 1.5 5.5\nbreak lorravia:chest-north: refused", o);
+        Assert.Contains("0 = 1 game:bowl-fired", o);
+        Assert.Equal(strength - 1, bre.GetReinforcment(new(5, 1, 5)).Strength);
     }
 
     [Fact]
