@@ -34,11 +34,11 @@ public partial class BEBigStall : BEStall, IStallMulti
 		var n = l.Width;
 		var hang = GetShape(capi, l.HasAwning ? "evrorex:shapes/block/stall/edgesign.json" : "evrorex:shapes/block/stall/postsign.json");
 		if (hang == null) return;
-		// Distances are model units divided by 16 to give block units; the awning and post
-		// variants differ in depth, hang height and board top.
+		// Depth and hang height are model units divided by 16 to give block units, while the board
+		// top stays in model units; the awning and post variants differ in all three.
 		var Z = (l.HasAwning ? 52.55f : 48.6f) / 16f; // поверхность доски: свес от стены
 		var y = l.HasAwning ? 25.8f / 16f : 0f;
-		var top = (l.HasAwning ? 4.8f : 19f) / 16f;
+		var top = l.HasAwning ? 4.8f : 19f;
 		var goods = new List<ItemStack>();
 		foreach (var o in Orders)
 		{
