@@ -208,26 +208,32 @@ namespace EvroRex
         Dictionary<string, float[][]> PlacesOf()
         {
             string key = Block?.Code?.ToString() ?? "";
-            if (!placesCache.TryGetValue(key, out var dict))
+            lock (placesCache)
             {
-                // A parse failure or a missing attribute is cached as an empty dictionary, so a
-                // block code is parsed only once until ResetStatic.
-                try { dict = Block?.Attributes?["counterPlaces"]?.AsObject<Dictionary<string, float[][]>>(); }
-                catch (Exception) { dict = null; }
-                placesCache[key] = dict ??= new Dictionary<string, float[][]>();
+                if (!placesCache.TryGetValue(key, out var dict))
+                {
+                    // A parse failure or a missing attribute is cached as an empty dictionary, so a
+                    // block code is parsed only once until ResetStatic.
+                    try { dict = Block?.Attributes?["counterPlaces"]?.AsObject<Dictionary<string, float[][]>>(); }
+                    catch (Exception) { dict = null; }
+                    placesCache[key] = dict ??= new Dictionary<string, float[][]>();
+                }
+                return dict;
             }
-            return dict;
         }
         Dictionary<string, float[]> DecorOf()
         {
             string key = Block?.Code?.ToString() ?? "";
-            if (!decorCache.TryGetValue(key, out var dict))
+            lock (decorCache)
             {
-                try { dict = Block?.Attributes?["counterDecor"]?.AsObject<Dictionary<string, float[]>>(); }
-                catch (Exception) { dict = null; }
-                decorCache[key] = dict ??= new Dictionary<string, float[]>();
+                if (!decorCache.TryGetValue(key, out var dict))
+                {
+                    try { dict = Block?.Attributes?["counterDecor"]?.AsObject<Dictionary<string, float[]>>(); }
+                    catch (Exception) { dict = null; }
+                    decorCache[key] = dict ??= new Dictionary<string, float[]>();
+                }
+                return dict;
             }
-            return dict;
         }
 
         /// <summary>
