@@ -244,14 +244,15 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                     Vintagestory.API.Config.Lang.Get("evrorex:order-only-main"),
                     Italic(15f, Muted))));
             // Shown only to admins, and only for items where BEStall.HasDurability is true.
-            // Clicking flips `Worn` directly on the draft entry, sets `orderWear` to -1 and
-            // schedules a save. The label reflects the flag as it was when the card was built.
+            // Clicking flips `Worn` directly on the draft entry, sets `orderWear` to -1,
+            // schedules a save and fires `poke`, so the rebuilt card shows the new flag.
             Widget wornBtn = admin && BEStall.HasDurability(item)
                 ? new Plate(Vintagestory.API.Config.Lang.Get(o.Worn ? "evrorex:order-worn-on" : "evrorex:order-worn-off"), () => {
                     o.Worn = !o.Worn;
                     orderWear = -1f;
                     Sfx.Press();
                     SoonSaveOrders();
+                    poke.Fire();
                 }, true, null, null, 160f, 30f, 14f, false, null, !o.Worn)
                 : null;
             // RemoveAt and RemoveOrderRow use the same index, keeping `draft` and `orderRows`
