@@ -69,7 +69,7 @@ namespace EvroRex
 
             // Only the server-side entry is forgotten on disconnect; the next join refills it
             // through a forced Check.
-            api.Event.PlayerDisconnect += p => worn.Remove("s:" + p.PlayerUID);
+            api.Event.PlayerDisconnect += p => { lock (worn) { worn.Remove("s:" + p.PlayerUID); } };
         }
 
         public override void StartClientSide(ICoreClientAPI api)
@@ -87,7 +87,7 @@ namespace EvroRex
         public override void Dispose()
         {
             harmony?.Unpatch(AccessTools.Method(typeof(BagInventory), "ReloadBagInventory"), HarmonyPatchType.Prefix, harmony.Id);
-            worn.Clear();
+            lock (worn) { worn.Clear(); }
         }
 
         // Слот с кошельком: предмет с атрибутом lhpurse в ячейках character
@@ -151,12 +151,15 @@ namespace EvroRex
             // The side prefix keeps server and client entries apart, because the dictionary is
             // static and both sides can run in one process.
             string key = (player is IServerPlayer ? "s:" : "c:") + player.PlayerUID;
-            if (!force && worn.TryGetValue(key, out var was) && was == code)
+            lock (worn)
             {
-                return;
-            }
+                if (!force && worn.TryGetValue(key, out var was) && was == code)
+                {
+                    return;
+                }
 
-            worn[key] = code;
+                worn[key] = code;
+            }
 
             var bag = player.InventoryManager?.GetOwnInventory("backpack");
             // When the backpack inventory is not the expected type, or the fields were not found,
