@@ -224,7 +224,7 @@ public static class StallGoods
         }
         // Path cues add their flags even when nutrition is missing, so an item without nutrition
         // can still be Meat or Produce.
-        if (Has(path, MeatWords)) g |= Goods.Food | Goods.Meat;    // cooked cuts, sausages, fish
+        if (Has(path.Replace("hammer", ""), MeatWords)) g |= Goods.Food | Goods.Meat;    // cooked cuts, sausages, fish
         if (StallCompat.IsCarcass(st)) g |= Goods.Meat | Goods.Carcass;
         if (Has(path, ProduceWords)) g |= Goods.Produce;
         if (Has(path, BulkWords) || HasToken(path, BulkTokens)) g |= Goods.Bulk;

@@ -69,6 +69,9 @@ public class StallTradeTests
         Assert.Contains("This place does not take that. Food, bulk and small goods", chat);
         Assert.Contains("Another good already lies here", chat);
         Assert.DoesNotContain("g1 =", Be(p));
+        // a hammer is a tool, not ham for the food tray
+        p.Run("give game:hammer-copper", "select 3", "use 5 1 5 up at 0.75 0.6 0.3 shift");
+        Assert.DoesNotContain("g1 =", Be(p));
     }
 
     [Fact]
