@@ -124,6 +124,10 @@ public class BuildingDecorTests
         Assert.Contains("sound game:sounds/block/planks", p.Run("tick 0.3"));
         p.Run("be 5 1 5");
         Assert.DoesNotContain("sound", p.Run("tick 0.3", "use 5 1 5"));           // the third was the last; then the cooldown
+        // a later world in the same process starts its clock anew, and its knocker still knocks
+        Assert.Contains("sound game:sounds/block/planks", p.Run("tick 30", "use 5 1 5"));
+        var again = Start(Put("lorravia:knocker-north", "5 1 5"));
+        Assert.Contains("sound game:sounds/block/planks", again.Run("select 5", "use 5 1 5"));
     }
 
     [Fact]

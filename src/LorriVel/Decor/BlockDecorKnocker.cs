@@ -60,8 +60,8 @@ namespace LorriVel.Decor
 
             long last;
             // The cooldown is in seconds and defaults to 2. A knock 1500 ms after the last one is
-            // ignored; at 2000 ms it plays.
-            if (lastKnock.TryGetValue(dkey, out last) && now - last < (long)(ring["cooldown"].AsFloat(2f) * 1000f)) return true;
+            // ignored; at 2000 ms it plays, as does any knock in a world whose clock began anew.
+            if (lastKnock.TryGetValue(dkey, out last) && now >= last && now - last < (long)(ring["cooldown"].AsFloat(2f) * 1000f)) return true;
             lastKnock[dkey] = now;
             Prune(now);
 
@@ -113,13 +113,13 @@ namespace LorriVel.Decor
         {
             // Pruning runs only when the table has at least 512 entries, and at most once a
             // minute.
-            if (lastKnock.Count < MaxDoors || now - lastPrune < 60000L) return;
+            if (lastKnock.Count < MaxDoors || (now >= lastPrune && now - lastPrune < 60000L)) return;
             lastPrune = now;
             List<string> stale = new List<string>();
             foreach (KeyValuePair<string, long> kv in lastKnock)
             {
-                // Entries older than two minutes are removed.
-                if (now - kv.Value > 120000L) stale.Add(kv.Key);
+                // Entries older than two minutes, or newer than now, are removed.
+                if (now - kv.Value > 120000L || kv.Value > now) stale.Add(kv.Key);
             }
             foreach (string s in stale) lastKnock.Remove(s);
             // If the table is still at the limit, it is emptied completely, which also resets
