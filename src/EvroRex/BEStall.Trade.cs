@@ -221,7 +221,7 @@ public partial class BEStall
         {
             switch (packetid)
             {
-                case 7301: // цены
+                case PktConfig: // цены
                 {
                     if (!Allow(player, StallRight.Prices)) return;
                     StallConfigPacket pkt = JsonConvert.DeserializeObject<StallConfigPacket>(System.Text.Encoding.UTF8.GetString(data));
@@ -263,7 +263,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7302: // снять выручку — право Выручка: пакет {1} — всю, иначе только свободную
+                case PktWithdraw: // снять выручку — право Выручка: пакет {1} — всю, иначе только свободную
                 {
                     if (!Allow(player, StallRight.Cash) || Cash <= 0 || sp == null) return;
                     long amount = CashFree;
@@ -285,7 +285,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7304: // взять лот из полки — право Запас (прямым пакетом — без открытого запаса)
+                case PktTake: // взять лот из полки — право Запас (прямым пакетом — без открытого запаса)
                 {
                     if (!Allow(player, StallRight.Goods)) return;
                     // The slot index arrives as a raw 4-byte integer.
@@ -299,7 +299,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7305: // убрать из мыши в полку (пакет даёт только право Запас)
+                case PktPutMouse: // убрать из мыши в полку (пакет даёт только право Запас)
                 {
                     if (!Allow(player, StallRight.Goods)) return;
                     int idx = BitConverter.ToInt32(data, 0);
@@ -316,7 +316,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7307: // заказы — право Заказы
+                case PktOrders: // заказы — право Заказы
                 {
                     if (sp == null) return;
                     // On a crown stall only crown admins may set orders, and only that case
@@ -328,18 +328,18 @@ public partial class BEStall
                     break;
                 }
 
-                case 7328: // казённая: срезать долю с лота полки (цикл — на клиенте)
+                case PktCrownStock: // казённая: срезать долю с лота полки (цикл — на клиенте)
                 {
                     if (sp == null || !Crown || !BlockStall.IsCrownAdmin(player)) { if (sp != null) Err(sp, "evrorex:crown-orders-view"); return; }
                     CrownCut(sp, JsonConvert.DeserializeObject<CrownStockPacket>(System.Text.Encoding.UTF8.GetString(data ?? Array.Empty<byte>())));
                     break;
                 }
 
-                case 7329: // цены по игрокам: запрос/сохранение/сброс/список — PlayerPrices.Handle
+                case PktQuote: // цены по игрокам: запрос/сохранение/сброс/список — PlayerPrices.Handle
                     PlayerPrices.Handle(this, sp, data);
                     break;
 
-                case 7308: // забрать продажу из полки заказа — право Заказы (прямым пакетом)
+                case PktTakeOrder: // забрать продажу из полки заказа — право Заказы (прямым пакетом)
                 {
                     if (!Allow(player, StallRight.Orders) || sp == null) return;
                     int oi = BitConverter.ToInt32(data, 0);
@@ -354,7 +354,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7309: // положить в кассу — право Выручка
+                case PktDeposit: // положить в кассу — право Выручка
                 {
                     if (!Allow(player, StallRight.Cash) || sp == null) return;
                     // A deposit is clamped to 0..100,000,000, and zero or negative amounts are
@@ -373,7 +373,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7310: // продать по заявке
+                case PktSell: // продать по заявке
                 {
                     var pkt = JsonConvert.DeserializeObject<StallSellPacket>(System.Text.Encoding.UTF8.GetString(data));
                     // The quantity is clamped to 1..MaxLimit before selling into the order.
@@ -381,7 +381,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7306: // уложить товар из сундука автомата — право Запас, в его запас (14.15)
+                case PktAutoFill: // уложить товар из сундука автомата — право Запас, в его запас (14.15)
                 {
                     if (!Allow(player, StallRight.Goods) || sp == null) return;
                     var gb = GoodsSnapshot();
@@ -390,7 +390,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7312: // грамота — право Грамота
+                case PktCharterOut: // грамота — право Грамота
                 {
                     if (!Allow(player, StallRight.Charter) || Charter == null || sp == null) return;
                     Journal(player, "charterout");
@@ -408,7 +408,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7315: // нанять работника — право Работник
+                case PktKeeperHire: // нанять работника — право Работник
                 {
                     if (!Allow(player, StallRight.Keeper) || sp == null) return;
                     HireKeeper(sp);
@@ -416,7 +416,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7316: // уволить — работника: с расчётом за отработанное
+                case PktKeeperFire: // уволить — работника: с расчётом за отработанное
                 {
                     if (!Allow(player, StallRight.Keeper) || sp == null || Keeper == null) return;
                     // Wages are settled first. Keeper is checked again afterwards, and the refund
@@ -431,14 +431,14 @@ public partial class BEStall
                     break;
                 }
 
-                case 7317: // привести работника в порядок — право Работник
+                case PktKeeperDress: // привести работника в порядок — право Работник
                 {
                     if (!Allow(player, StallRight.Keeper) || Keeper == null) return;
                     RedressKeeper();
                     break;
                 }
 
-                case 7318: // внести аванс — право Работник
+                case PktKeeperPrepay: // внести аванс — право Работник
                 {
                     if (!Allow(player, StallRight.Keeper) || sp == null) return;
                     PrepayKeeper(sp);
@@ -446,7 +446,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7319: // заявка на слот / снять слот / отмена — право Постройки
+                case PktSlot: // заявка на слот / снять слот / отмена — право Постройки
                 {
                     if (!Allow(player, StallRight.Build) || sp == null || data == null) return;
                     StallSlotPacket pkt = JsonConvert.DeserializeObject<StallSlotPacket>(System.Text.Encoding.UTF8.GetString(data));
@@ -459,14 +459,14 @@ public partial class BEStall
                     break;
                 }
 
-                case 7320: // передать лавку — только хозяину или админу (на сервере)
+                case PktTransfer: // передать лавку — только хозяину или админу (на сервере)
                 {
                     if (sp == null || data == null) return;
                     TransferTo(sp, System.Text.Encoding.UTF8.GetString(data));
                     break;
                 }
 
-                case 7321: // партнёр — права (Uid+Rights), снять (Remove) или добавить (Add = имя)
+                case PktPartner: // партнёр — права (Uid+Rights), снять (Remove) или добавить (Add = имя)
                 {
                     if (sp == null || data == null) return;
                     StallPartnerPacket pp = JsonConvert.DeserializeObject<StallPartnerPacket>(System.Text.Encoding.UTF8.GetString(data));
@@ -480,13 +480,13 @@ public partial class BEStall
                     break;
                 }
 
-                case 7322: // скидка своим — выдать игроку/гильдии или снять по id
+                case PktDiscount: // скидка своим — выдать игроку/гильдии или снять по id
                 {
                     if (data != null) OnDiscountPacket(sp, JsonConvert.DeserializeObject<StallDiscountPacket>(System.Text.Encoding.UTF8.GetString(data)));
                     break;
                 }
 
-                case 7314: // вложить грамоту — право Грамота
+                case PktCharterPut: // вложить грамоту — право Грамота
                 {
                     if (!Allow(player, StallRight.Charter) || sp == null) return;
                     ItemSlot mouse = player.InventoryManager?.MouseItemSlot;
@@ -496,7 +496,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7326: // забрать всё из полки куплено — право Заказы
+                case PktBoughtTake: // забрать всё из полки куплено — право Заказы
                 {
                     if (!Allow(player, StallRight.Orders) || sp == null) return;
                     int taken = 0;
@@ -515,7 +515,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7313: // забрать пай налога — любому из плательщиков
+                case PktTaxTake: // забрать пай налога — любому из плательщиков
                 {
                     if (sp == null) return;
                     // The player's tax share is paid out, and all of their tax records are removed
@@ -532,7 +532,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7311: // размен у лавки отключён — пакет только отмечается в логе
+                case PktExchange: // размен у лавки отключён — пакет только отмечается в логе
                 {
                     // This packet changes nothing and only leaves a log line.
                     if (sp != null)
@@ -540,21 +540,21 @@ public partial class BEStall
                     break;
                 }
 
-                case 7324: // упаковка
+                case PktPack: // упаковка
                 {
                     if (sp == null) return;
                     OnPackPacket(sp);
                     break;
                 }
 
-                case 7325: // переложить стопку
+                case PktResize: // переложить стопку
                 {
                     if (sp == null || data == null) return;
                     OnResizePacket(sp, System.Text.Encoding.UTF8.GetString(data));
                     break;
                 }
 
-                case 7323: // казённая лавка — только из субсидии (админ)
+                case PktCrown: // казённая лавка — только из субсидии (админ)
                 {
                     if (!BlockStall.IsCrownAdmin(player) || data == null || data.Length < 1) return;
                     // The flag is written and journaled only when it actually flips.
@@ -568,7 +568,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7327: // продать жидкость или порцию в посуду покупателя
+                case PktPour: // продать жидкость или порцию в посуду покупателя
                 {
                     StallPourPacket pkt = JsonConvert.DeserializeObject<StallPourPacket>(System.Text.Encoding.UTF8.GetString(data));
                     if (pkt == null || sp?.Entity == null || pkt.At < 0 || pkt.At >= Goods.Length) return;
@@ -589,7 +589,7 @@ public partial class BEStall
                     break;
                 }
 
-                case 7303: // покупка
+                case PktBuy: // покупка
                 {
                     StallBuyPacket pkt = JsonConvert.DeserializeObject<StallBuyPacket>(System.Text.Encoding.UTF8.GetString(data));
                     // The requested number of lots is clamped to 1..1000; Buy reduces it further

@@ -422,7 +422,7 @@ namespace EvroRex
                             // lots[k] is read when the click happens, not when the panel is built,
                             // so the latest stepper or field value is sent. Setting focus first
                             // keeps the panel on this offer after the sync.
-                            be.Send(7303, new StallBuyPacket { At = k, Lots = lots[k] });
+                            be.Send(BEStall.PktBuy, new StallBuyPacket { At = k, Lots = lots[k] });
                         }, enabled: why == null, reason: why, width: 280, selected: why == null),
                     (liquid || isFood) || why == null ? null : new SizedBox(width: 280, child: W.Txt(why, T.Caption(14, Pal.Danger)))));
             }
@@ -449,7 +449,7 @@ namespace EvroRex
                 W.Row(8, W.Tip(W.Txt(Lang.Get("evrorex:buy-tax-line"), T.Body(15, Pal.ParchmentDim)),
                         Lang.Get("evrorex:tax-bar-hint", be.OwnerName)),
                     W.Txt(SyriLor.Format(haveY), T.Num(17, Pal.Money)),
-                    new Plate(Lang.Get("evrorex:tax-take"), () => { Sfx.Commit(); be.Send(7313, null); },
+                    new Plate(Lang.Get("evrorex:tax-take"), () => { Sfx.Commit(); be.Send(BEStall.PktTaxTake, null); },
                         width: 90, height: 28, fontSize: 14))));
             var top = taxLine ?? (Widget)credits;
             // The goods tab and the orders tab share the credits line, the charter bar and the
@@ -531,7 +531,7 @@ namespace EvroRex
                     focus = k;
                     // The code is decoded back into inventory and slot, so 1007 sends Bag true and
                     // Slot 7. The button is enabled only when the offer has a price.
-                    be.Send(7327, new StallPourPacket
+                    be.Send(BEStall.PktPour, new StallPourPacket
                     {
                         At = k,
                         Bag = pourPick >= 1000,
@@ -692,13 +692,13 @@ namespace EvroRex
                     new Plate(Lang.Get("evrorex:order-sellall", Math.Max(0, can)), () =>
                     {
                         Sfx.Commit();
-                        be.Send(7310, new StallSellPacket { Order = idx, Qty = can });
+                        be.Send(BEStall.PktSell, new StallSellPacket { Order = idx, Qty = can });
                     }, enabled: why == null && can > 0, reason: why, width: 190, height: 30, selected: why == null && can > 0),
                     new Plate(lotN > 1 ? Lang.Get("evrorex:order-sell-lot", lotN)
                         : Lang.Get("evrorex:order-sell1"), () =>
                     {
                         Sfx.Commit();
-                        be.Send(7310, new StallSellPacket { Order = idx, Qty = lotN });
+                        be.Send(BEStall.PktSell, new StallSellPacket { Order = idx, Qty = lotN });
                     }, enabled: why == null, reason: why, width: 190, height: 30, fontSize: 14, quiet: true));
                 var row = W.Row(12,
                     new Surface(Looks.Slot, W.Mid(new ItemStackDisplay(want, 58, 58, 48, true)), 66, 66),

@@ -59,7 +59,7 @@ namespace EvroRex
                                     if (OrdersDirty || !int.TryParse(orderRows[k].Cut, out int qty) || qty <= 0) { Sfx.Deny(); return; }
                                     // The order's Code is sent with its index, as an empty string
                                     // when null.
-                                    be.Send(7328, new CrownStockPacket { Index = k, Qty = qty, Code = o.Code ?? "" });
+                                    be.Send(BEStall.PktCrownStock, new CrownStockPacket { Index = k, Qty = qty, Code = o.Code ?? "" });
                                     orderRows[k].Cut = "";
                                     // Clearing Cut alone would leave the old input showing, so the
                                     // text control keyed "cx" plus k is emptied too.

@@ -68,7 +68,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 (!food ? W.Row(6, Field("m"+sel, limText[sel], 60, v=>{limText[i]=v;Rebuild();}, 6), W.Txt(Lang.Get("evrorex:stall-limit-for"), T.Body(15, Pal.ParchmentDim)), Field("d"+sel, limDaysText[sel], 40, v=>{limDaysText[i]=v;Rebuild();}, 3), W.Txt(Lang.Get("evrorex:stall-days-short"), T.Body(15, Pal.ParchmentDim))) : null),
                 over.Length > 0 ? W.Txt(over, T.Body(14, Pal.Danger)).SizedBox(300, null) : null,
                 DiscountsPanel(sel),
-                new Plate(Lang.Get("evrorex:stall-takeback"), ()=>be.Send(7304, BitConverter.GetBytes(i)), true, null, null, 120, 30, 14));
+                new Plate(Lang.Get("evrorex:stall-takeback"), ()=>be.Send(BEStall.PktTake, BitConverter.GetBytes(i)), true, null, null, 120, 30, 14));
     }
     /// <summary>
     /// Draws the label upper-cased above its value, and the value turns brass when accent is set.
@@ -153,7 +153,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
         // A failed TryParse sets lot to 0, which overwrites the initial 1. Math.Max then restores
         // 1 for unparsable or non-positive lots.
         int lot= 1; int.TryParse(orderRows[at].Lot, out lot);
-        be.Send(7329, new QuotePacket { Buy=true, At=at, Pct=0, Lot=Math.Max(1,lot), Code=draft[at].Code ?? "" });
+        be.Send(BEStall.PktQuote, new QuotePacket { Buy=true, At=at, Pct=0, Lot=Math.Max(1,lot), Code=draft[at].Code ?? "" });
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
         if (!BlockStall.IsCrownAdmin(capi.World.Player)) return be.Crown ? CrownBadge(FullW) : null;
         // Sends one byte holding the opposite of the current crown state: 0 to turn it off, 1 to
         // turn it on.
-        var toggle= new Plate(Lang.Get(be.Crown?"evrorex:crown-off":"evrorex:crown-on"), ()=>{ be.Send(7323, new[]{(byte)(be.Crown?0:1)}); Sfx.Toggle(); }, true,
+        var toggle= new Plate(Lang.Get(be.Crown?"evrorex:crown-off":"evrorex:crown-on"), ()=>{ be.Send(BEStall.PktCrown, new[]{(byte)(be.Crown?0:1)}); Sfx.Toggle(); }, true,
             null, Lang.Get("evrorex:crown-hint"), 190, 32, 15, !be.Crown, null, be.Crown);
         return W.Row(10,
             be.Crown ? CrownBadge(586f) : W.Txt(Lang.Get("evrorex:crown-admin"), T.Caption(14, Pal.Muted)),

@@ -267,7 +267,7 @@ namespace EvroRex
                     Sfx.Commit();
                     // This sends a message code with no payload. The window changes nothing
                     // locally.
-                    be.Send(7313, null);
+                    be.Send(BEStall.PktTaxTake, null);
                 }, true, null, null, 130, 32, 15, true));
             return W.Well(W.Row(12, row.ToArray()), 6, FullW);
         }
@@ -304,7 +304,7 @@ namespace EvroRex
                     col.Add(W.Txt(be.KeeperNote, T.Italic(15, Pal.Danger)));
                 col.Add(new Plate(Lang.Get("evrorex:keeper-hire", SyriLor.Format(prepay)), () =>
                 {
-                    Sfx.Commit(); be.Send(7315, null);
+                    Sfx.Commit(); be.Send(BEStall.PktKeeperHire, null);
                 }, true, null, Lang.Get("evrorex:keeper-hire-hint"), 220, 34, 15, true));
                 return W.Col(10, col.ToArray());
             }
@@ -337,11 +337,11 @@ namespace EvroRex
             col.Add(W.Row(10,
                 new Plate(Lang.Get("evrorex:keeper-prepay", 7, SyriLor.Format(pay)), () =>
                 {
-                    Sfx.Commit(); be.Send(7318, null);
+                    Sfx.Commit(); be.Send(BEStall.PktKeeperPrepay, null);
                 }, true, null, Lang.Get("evrorex:keeper-prepay-hint"), 220, 32, 15),
-                new Plate(Lang.Get("evrorex:keeper-dress"), () => { Sfx.Press(); be.Send(7317, null); },
+                new Plate(Lang.Get("evrorex:keeper-dress"), () => { Sfx.Press(); be.Send(BEStall.PktKeeperDress, null); },
                     true, null, Lang.Get("evrorex:keeper-dress-hint"), 140, 32, 15, false, null, true),
-                new Plate(Lang.Get("evrorex:keeper-fire"), () => { Sfx.Press(); be.Send(7316, null); },
+                new Plate(Lang.Get("evrorex:keeper-fire"), () => { Sfx.Press(); be.Send(BEStall.PktKeeperFire, null); },
                     true, null, Lang.Get("evrorex:keeper-fire-hint"), 140, 32, 15) { Danger = true }));
             return W.Col(10, col.ToArray());
         }
@@ -365,11 +365,11 @@ namespace EvroRex
                     LHNotice.Show(capi, "unsigned", Lang.Get("evrorex:charter-unsigned"), null);
                     return;
                 }
-                be.Send(7314, null); Sfx.Write();
+                be.Send(BEStall.PktCharterPut, null); Sfx.Write();
             }
             else if ((hand == null || hand.Empty) && be.Charter != null)
             {
-                be.Send(7312, new byte[] { 1 });
+                be.Send(BEStall.PktCharterOut, new byte[] { 1 });
                 Sfx.Press();
             }
             else if (hand != null && !hand.Empty)

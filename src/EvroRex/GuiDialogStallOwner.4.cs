@@ -152,7 +152,7 @@ namespace EvroRex
                 return W.Col(8, head, W.Rule(300),
                     W.Row(10, W.Box(266, null, W.Txt(Lang.Get("evrorex:struct-built", pegs), T.Body(15, Pal.ParchmentDim))), Info(Lang.Get("evrorex:struct-built-hint"))),
                     be.IsMainOwner(capi.World.Player)
-                        ? (Widget)new HoldPlate(Lang.Get("evrorex:struct-remove"), () => { AutoSave(); be.Send(7319, new StallSlotPacket { Slot = slot, Remove = true }); sel = -1; Sfx.Press(); }, true, null, Lang.Get("evrorex:struct-remove-hint"), 200, 900) { Danger = true }
+                        ? (Widget)new HoldPlate(Lang.Get("evrorex:struct-remove"), () => { AutoSave(); be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Remove = true }); sel = -1; Sfx.Press(); }, true, null, Lang.Get("evrorex:struct-remove-hint"), 200, 900) { Danger = true }
                         : new Plate(Lang.Get("evrorex:struct-remove"), () => Sfx.Deny(), false, Lang.Get("evrorex:partner-denied"), null, 200));
             }
             // Ordered but not yet built: shows progress in place of the choices.
@@ -167,8 +167,8 @@ namespace EvroRex
                     new SizedBox(300, null, W.Txt(Lang.Get(working ? "evrorex:struct-pegs-work" : "evrorex:struct-pegs-bring"), T.Body(15, Pal.ParchmentDim))),
                     new SizedBox(300, null, W.Txt(Lang.Get("evrorex:struct-pegs-mats", left), Caption(14))),
                     new SizedBox(300, null, W.Txt(Lang.Get("evrorex:struct-pegs-strikes", strikes, max), Caption(14))),
-                    new HoldPlate(Lang.Get("evrorex:struct-cancel-order"), () => { be.Send(7319, new StallSlotPacket { Slot = slot, Cancel = true }); Sfx.Press(); }, true, null, Lang.Get("evrorex:struct-cancel-order-hint"), 200, 900),
-                    Creative ? (Widget)new Plate(Lang.Get("evrorex:struct-finish-instant"), () => { be.Send(7319, new StallSlotPacket { Slot = slot, Instant = true }); Sfx.Commit(); }, true, null, Lang.Get("evrorex:struct-build-instant-hint"), 200) : null);
+                    new HoldPlate(Lang.Get("evrorex:struct-cancel-order"), () => { be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Cancel = true }); Sfx.Press(); }, true, null, Lang.Get("evrorex:struct-cancel-order-hint"), 200, 900),
+                    Creative ? (Widget)new Plate(Lang.Get("evrorex:struct-finish-instant"), () => { be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Instant = true }); Sfx.Commit(); }, true, null, Lang.Get("evrorex:struct-build-instant-hint"), 200) : null);
             }
             // Empty slot: each choice this slot allows becomes a clickable row.
             string[] choices = l.SlotChoices(slot);
@@ -227,7 +227,7 @@ namespace EvroRex
                     // The local copy is updated before sending, so the rebuild fired below already
                     // shows the new state.
                     who.Rights = v;
-                    be.Send(7321, new StallPartnerPacket { Uid = who.Uid, Rights = v });
+                    be.Send(BEStall.PktPartner, new StallPartnerPacket { Uid = who.Uid, Rights = v });
                     Sfx.Toggle(); poke.Fire();
                 }, true, null, Lang.Get("evrorex:right-" + rr.ToString().ToLowerInvariant() + "-hint"), 0, 26, 13, on, null, !on));
             }

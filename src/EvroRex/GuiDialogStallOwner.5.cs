@@ -42,10 +42,10 @@ namespace EvroRex
                 var mine = !main && p.Uid == me;
                 HoldPlate btn = mine
                     ? new HoldPlate(Lang.Get("evrorex:partner-leave"),
-                        () => { be.Send(7321, new StallPartnerPacket { Remove = p.Uid }); Sfx.Press(); },
+                        () => { be.Send(BEStall.PktPartner, new StallPartnerPacket { Remove = p.Uid }); Sfx.Press(); },
                         true, null, Lang.Get("evrorex:partner-leave-hint"), 120f, 900)
                     : main ? new HoldPlate(Lang.Get("evrorex:partner-remove"),
-                        () => { be.Send(7321, new StallPartnerPacket { Remove = p.Uid }); Sfx.Press(); },
+                        () => { be.Send(BEStall.PktPartner, new StallPartnerPacket { Remove = p.Uid }); Sfx.Press(); },
                         true, null, Lang.Get("evrorex:partner-remove-hint", p.Name), 120f, 900)
                     { Danger = true }
                     : null;
@@ -75,7 +75,7 @@ namespace EvroRex
                             // Clears the stored name, drops the field's cached control under its
                             // "partner" key and bumps gen after sending, so the next build shows
                             // an empty field.
-                            be.Send(7321, new StallPartnerPacket { Add = pn }); partName = ""; ctls.Remove("partner"); gen++;
+                            be.Send(BEStall.PktPartner, new StallPartnerPacket { Add = pn }); partName = ""; ctls.Remove("partner"); gen++;
                             Sfx.Commit(); poke.Fire();
                         }, pn.Length > 0 && room, room ? Lang.Get("evrorex:transfer-needname") : Lang.Get("evrorex:partner-max", 8),
                         null, 140, 32f, 15f, pn.Length > 0 && room, null, false)));
@@ -99,7 +99,7 @@ namespace EvroRex
                 rows.Add(W.Row(8,
                     W.Box(150, null, W.Txt(d.Name, T.OneLine(T.Body(14)))),
                     W.Box(56, null, W.Txt("−" + d.Pct + " %", T.OneLine(T.Num(14, Pal.Brass)))),
-                    has ? new Plate(Lang.Get("evrorex:disc-remove"), () => { be.Send(7322, new StallDiscountPacket { At = i, Remove = d.Gid }); Sfx.Press(); }, true, null, null, 70, 26f, 13f, false, null, true) : null));
+                    has ? new Plate(Lang.Get("evrorex:disc-remove"), () => { be.Send(BEStall.PktDiscount, new StallDiscountPacket { At = i, Remove = d.Gid }); Sfx.Press(); }, true, null, null, 70, 26f, 13f, false, null, true) : null));
             }
             if (rows.Count == 0) rows.Add(W.Txt(Lang.Get("evrorex:disc-empty"), T.Italic(14)));
             var col = new List<Widget>
@@ -129,7 +129,7 @@ namespace EvroRex
                 col.Add(W.Row(8,
                     Field("discname", discName, 150, v => discName = v, 32), Field("discpct", discPct, 44, v => discPct = v.Trim(), 2),
                     new Plate(Lang.Get("evrorex:disc-add"),
-                        () => { be.Send(7322, new StallDiscountPacket { At = i, Add = name, Pct = pct }); discName = ""; ctls.Remove("discname"); gen++; Sfx.Commit(); poke.Fire(); }, go, why, null, 80, 30f, 14f, go, null, false)));
+                        () => { be.Send(BEStall.PktDiscount, new StallDiscountPacket { At = i, Add = name, Pct = pct }); discName = ""; ctls.Remove("discname"); gen++; Sfx.Commit(); poke.Fire(); }, go, why, null, 80, 30f, 14f, go, null, false)));
                 // The groups one can name, in one click — the common way.
                 var quick = new List<Widget>();
                 // Any exception while reading the player's groups leaves mine null, and then no
@@ -310,7 +310,7 @@ namespace EvroRex
         {
             // Nothing is sent without both a slot and a picked type.
             if (string.IsNullOrEmpty(slot) || string.IsNullOrEmpty(structPick)) return;
-            be.Send(7319, new StallSlotPacket { Slot = slot, Module = structPick, Instant = instant });
+            be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Module = structPick, Instant = instant });
             Sfx.Commit();
             // Clearing the pick after sending puts the free-cell form back to its no-choice state,
             // with confirm disabled and no cost line.
@@ -329,13 +329,13 @@ namespace EvroRex
             if (string.IsNullOrEmpty(slot)) return;
             bool built = be is BECounter ctr && ctr.CellBuilt(CtrCell(slot));
             // The server finishes a standing order only when no module comes with the request.
-            if (instant) { be.Send(7319, new StallSlotPacket { Slot = slot, Instant = true }); Sfx.Commit(); }
+            if (instant) { be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Instant = true }); Sfx.Commit(); }
             else
             {
                 // Removal hands the cell's goods back, so pending edits go first and the selection
                 // is dropped, as SlotRemove does.
                 AutoSave();
-                be.Send(7319, new StallSlotPacket { Slot = slot, Remove = built, Cancel = !built });
+                be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Remove = built, Cancel = !built });
                 if (built) sel = -1;
                 Sfx.Press();
             }

@@ -69,7 +69,7 @@ public partial class GuiDialogStallOwner : LHCore.Ui.LhBlockDialog
         return W.Col(8,
             W.Box(156, 30, W.Row(8, W.Caps(Lang.Get("evrorex:stall-bought-shelf", used, 50)), Info(Lang.Get("evrorex:stall-bought-hint")))),
             new LHCore.Ui.ScrollWell(W.Grid(shelf, 3, slots, null, 48f), 172f, 224f),
-            new LHCore.Ui.Plate(Lang.Get("evrorex:stall-bought-take"), () => be.Send(7326, null), used > 0,
+            new LHCore.Ui.Plate(Lang.Get("evrorex:stall-bought-take"), () => be.Send(BEStall.PktBoughtTake, null), used > 0,
                 Lang.Get("evrorex:stall-bought-empty"), null, 156f, 28f, 14f));
     }
 
@@ -161,7 +161,7 @@ public partial class GuiDialogStallOwner : LHCore.Ui.LhBlockDialog
         // Withdrawing the till needs the cash right and a positive balance. It is a hold button
         // with a 900 hold time and is marked as danger.
         if (cashRight && be.Cash > 0)
-            bar.Add(new LHCore.Ui.HoldPlate(Lang.Get("evrorex:stall-take-all", SyriLor.Format(be.Cash)), () => be.Send(7302, new byte[] { 1 }), true, null,
+            bar.Add(new LHCore.Ui.HoldPlate(Lang.Get("evrorex:stall-take-all", SyriLor.Format(be.Cash)), () => be.Send(BEStall.PktWithdraw, new byte[] { 1 }), true, null,
                 Lang.Get("evrorex:stall-take-all-hint"), 230f, 900) { Danger = true });
         Widget strip = W.Row(10f, bar.ToArray());
         return W.Col(10, W.Page(W.Col(4, page.ToArray()), bw, 12), strip);
@@ -205,7 +205,7 @@ public partial class GuiDialogStallOwner : LHCore.Ui.LhBlockDialog
             new LHCore.Ui.Plate(Lang.Get("evrorex:journal-open"), () => { LHCore.Ui.Sfx.Press(); GuiDialogStallJournal.Ask(capi, be.Pos); }, true, null,
                 Lang.Get("evrorex:journal-help"), 150f, 30f, 14f),
             W.Box(20, 1, null),
-            new LHCore.Ui.Plate(Lang.Get("evrorex:charter-out"), () => { LHCore.Ui.Sfx.Press(); be.Send(7312, null); }, be.Charter is not null,
+            new LHCore.Ui.Plate(Lang.Get("evrorex:charter-out"), () => { LHCore.Ui.Sfx.Press(); be.Send(BEStall.PktCharterOut, null); }, be.Charter is not null,
                 Lang.Get("evrorex:charter-out-none"), Lang.Get("evrorex:charter-out-hint"), 140f, 30f, 14f) { Danger = true },
         };
         // Only the main owner can name a new owner and transfer the shop.
@@ -213,7 +213,7 @@ public partial class GuiDialogStallOwner : LHCore.Ui.LhBlockDialog
         {
             row.Add(Field("xfer", xferName, 180f, v => xferName = v, 32));
             if (xn.Length != 0)
-                row.Add(new LHCore.Ui.HoldPlate(Lang.Get("evrorex:transfer-do"), () => { AutoSave(); be.Send(7320, System.Text.Encoding.UTF8.GetBytes(xn)); }, true, null,
+                row.Add(new LHCore.Ui.HoldPlate(Lang.Get("evrorex:transfer-do"), () => { AutoSave(); be.Send(BEStall.PktTransfer, System.Text.Encoding.UTF8.GetBytes(xn)); }, true, null,
                     Lang.Get("evrorex:transfer-hint", xn), 170f, 900) { Danger = true });
             else
                 row.Add(new LHCore.Ui.Plate(Lang.Get("evrorex:transfer-do"), () => LHCore.Ui.Sfx.Deny(), false,
@@ -233,7 +233,7 @@ public partial class GuiDialogStallOwner : LHCore.Ui.LhBlockDialog
         return W.Col(8,
             W.Row(8,
                 W.Box(350, 30, W.Caps(Lang.Get("evrorex:stall-stock-title2", shown.FindAll(s => !s.Empty).Count, n))),
-                new LHCore.Ui.Plate(Lang.Get("evrorex:stall-autofill-all"), () => { be.Send(7306, BitConverter.GetBytes(-999)); LHCore.Ui.Sfx.Write(); }, true, null,
+                new LHCore.Ui.Plate(Lang.Get("evrorex:stall-autofill-all"), () => { be.Send(BEStall.PktAutoFill, BitConverter.GetBytes(-999)); LHCore.Ui.Sfx.Write(); }, true, null,
                     Lang.Get("evrorex:stall-autofill-all-hint"), 150f, 28f, 14f)),
             new LHCore.Ui.ScrollWell(W.Grid(shown, 9, slots, null, 48f), 508f, height),
             W.Txt(Lang.Get("evrorex:stall-stock-hint2"), T.Caption()));

@@ -97,7 +97,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
                 Field("ow" + p, orderRows[p].Want, 80, v => { orderRows[k].Want = v.Trim(); SoonSaveOrders(); }, 6),
                 Field("od" + p, orderRows[p].Day, 70, v => { orderRows[k].Day = v.Trim(); SoonSaveOrders(); }, 6),
                 W.Box(130, null, o.Got > 0
-                    ? new Plate(Lang.Get("evrorex:order-take", o.Got), () => { be.Send(7308, BitConverter.GetBytes(be.Orders.FindIndex(x => x.Code == o.Code))); Sfx.Press(); }, true, null, null, 130, 30, 14, false, null, false, null)
+                    ? new Plate(Lang.Get("evrorex:order-take", o.Got), () => { be.Send(BEStall.PktTakeOrder, BitConverter.GetBytes(be.Orders.FindIndex(x => x.Code == o.Code))); Sfx.Press(); }, true, null, null, 130, 30, 14, false, null, false, null)
                     : W.Txt("—", T.Caption(13))),
                 new Plate("✕", () =>
                 {
@@ -245,7 +245,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
             // Lot is raised to at least 1 and DayMax to at least 0 before sending.
             packet.Orders.Add(new BuyOrder { Code = draft[i].Code, Block = draft[i].Block, Price = priced, Want = w, Worn = draft[i].Worn, Lot = Math.Max(1, lot), DayMax = Math.Max(0, day), Base = b, Min = mn, Step = stp, StepEvery = ev, Calm = claim, Target = target, Max = ceiling, Resume = pause, Decay = dp, DecayEvery = dev });
         }
-        be.Send(7307, packet);
+        be.Send(BEStall.PktOrders, packet);
         Sfx.Write();
         // The state just sent becomes the baseline that later edits are compared against.
         ordersSaved = OrdersState();
@@ -328,7 +328,7 @@ public partial class GuiDialogStallOwner : LhBlockDialog
             packet.Limit[i] = LimOf(limText[i]);
             int.TryParse(limDaysText[i], out packet.LimitDays[i]);
         }
-        be.Send(7301, packet);
+        be.Send(BEStall.PktConfig, packet);
         Sfx.Write();
         saved = State();
         poke.Fire();

@@ -56,7 +56,7 @@ namespace EvroRex
             // Only the row index goes out, as the four bytes of an int; the row's figures are not
             // part of this message.
             Sfx.Press();
-            be.Send(7304, BitConverter.GetBytes(i));
+            be.Send(BEStall.PktTake, BitConverter.GetBytes(i));
         }
         #endregion
         #region Stock
@@ -68,7 +68,7 @@ namespace EvroRex
                     // Growing saves pending edits first but leaves sel as it is, unlike shrinking
                     // and reset.
                     AutoSave();
-                    be.Send(7325, Encoding.UTF8.GetBytes(how));
+                    be.Send(BEStall.PktResize, Encoding.UTF8.GetBytes(how));
                     Sfx.Commit();
                 }, main && canGrow, deny ?? Lang.Get("evrorex:resize-max"), cost, bw, 30f, 14f, false, null, false, null);
 
@@ -84,7 +84,7 @@ namespace EvroRex
             // and the hint names the side from how being "-l" or not.
             return new HoldPlate(Lang.Get(key), () => {
                     AutoSave();
-                    be.Send(7325, Encoding.UTF8.GetBytes(how));
+                    be.Send(BEStall.PktResize, Encoding.UTF8.GetBytes(how));
                     // Shrinking drops any selection, because the slot it pointed at may be gone
                     // afterwards.
                     sel = -1;
@@ -99,7 +99,7 @@ namespace EvroRex
         void Resize(string edge)
         {
             AutoSave();
-            be.Send(7325, Encoding.UTF8.GetBytes(edge));
+            be.Send(BEStall.PktResize, Encoding.UTF8.GetBytes(edge));
             if (edge.StartsWith("-")) { sel = -1; Sfx.Press(); }
             else Sfx.Commit();
         }
@@ -109,7 +109,7 @@ namespace EvroRex
         {
             AutoSave();
             // Reset carries no payload.
-            be.Send(7324, null);
+            be.Send(BEStall.PktPack, null);
             sel = -1;
             Sfx.Press();
         }
@@ -120,20 +120,20 @@ namespace EvroRex
             AutoSave();
             // Removal saves edits and clears sel; cancel and instant below do neither and send
             // only their flag on the same 7319 message.
-            be.Send(7319, new StallSlotPacket { Slot = slot, Remove = true });
+            be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Remove = true });
             sel = -1;
             Sfx.Press();
         }
 
         void SlotCancel(string slot)
         {
-            be.Send(7319, new StallSlotPacket { Slot = slot, Cancel = true });
+            be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Cancel = true });
             Sfx.Press();
         }
 
         void SlotInstant(string slot)
         {
-            be.Send(7319, new StallSlotPacket { Slot = slot, Instant = true });
+            be.Send(BEStall.PktSlot, new StallSlotPacket { Slot = slot, Instant = true });
             Sfx.Commit();
         }
 
@@ -175,7 +175,7 @@ namespace EvroRex
         void SendPut(long amt)
         {
             // The amount goes out as the eight bytes of a long.
-            be.Send(7309, BitConverter.GetBytes(amt));
+            be.Send(BEStall.PktDeposit, BitConverter.GetBytes(amt));
             depositText = "";
             // gen is bumped and every cached control dropped, not just the deposit field, together
             // with emptying the typed text.
@@ -197,7 +197,7 @@ namespace EvroRex
             {
                 // Math.Min caps the typed amount at the free room, and the long result is sent as
                 // eight bytes: typing 500 with 300 free sends 300.
-                be.Send(7302, BitConverter.GetBytes(Math.Min(dep, free)));
+                be.Send(BEStall.PktWithdraw, BitConverter.GetBytes(Math.Min(dep, free)));
                 depositText = "";
                 gen++;
                 ctls.Clear();
@@ -206,22 +206,22 @@ namespace EvroRex
             }
             // Without a valid amount the same message goes out with no payload, so 7302 carries
             // three shapes: eight bytes, none, or the single byte from SendDepositFlag.
-            be.Send(7302, null);
+            be.Send(BEStall.PktWithdraw, null);
         }
 
-        void SendDepositFlag() => be.Send(7302, new byte[] { 1 });
+        void SendDepositFlag() => be.Send(BEStall.PktWithdraw, new byte[] { 1 });
 
         /// <summary>partner roster: remove one by uid, add one by name.</summary>
         void PartnerRemove(StallPartner who)
         {
             // Partners are removed by Uid but added by the typed name.
-            be.Send(7321, new StallPartnerPacket { Remove = who.Uid });
+            be.Send(BEStall.PktPartner, new StallPartnerPacket { Remove = who.Uid });
             Sfx.Press();
         }
 
         void PartnerAdd(string pn)
         {
-            be.Send(7321, new StallPartnerPacket { Add = pn });
+            be.Send(BEStall.PktPartner, new StallPartnerPacket { Add = pn });
             partName = "";
             // Only the "partner" control is dropped here, where SendPut and SendDeposit clear the
             // whole cache.
@@ -260,7 +260,7 @@ namespace EvroRex
         {
             Sfx.Press();
             // Settle carries no payload.
-            be.Send(7312, null);
+            be.Send(BEStall.PktCharterOut, null);
         }
 
         /// <summary>hands the stall to the named player.</summary>
@@ -271,7 +271,7 @@ namespace EvroRex
             // The name is sent as UTF-8 bytes exactly as typed, since SetXferName keeps it
             // untrimmed.
             AutoSave();
-            be.Send(7320, Encoding.UTF8.GetBytes(xn));
+            be.Send(BEStall.PktTransfer, Encoding.UTF8.GetBytes(xn));
         }
         #endregion
         #region Money and orders

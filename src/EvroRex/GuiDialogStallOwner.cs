@@ -352,7 +352,7 @@ namespace EvroRex
             // With an item on the cursor, the place index is sent to the stall as a packet; with
             // an empty cursor, pending edits are saved before the selection moves.
             if (Mouse != null && !Mouse.Empty)
-            { be.Send(7305, BitConverter.GetBytes(i)); LHCore.Ui.Sfx.Write(); }
+            { be.Send(BEStall.PktPutMouse, BitConverter.GetBytes(i)); LHCore.Ui.Sfx.Write(); }
             else { AutoSave(); sel = i; LHCore.Ui.Sfx.Press(); }
             poke.Fire();
         }
@@ -397,7 +397,7 @@ namespace EvroRex
         }
 
         /// <summary>Fills every empty place of the stall from stock and pockets (7306 with -999).</summary>
-        void AutoFillAll() { AutoSave(); be.Send(7306, BitConverter.GetBytes(-999)); LHCore.Ui.Sfx.Write(); }
+        void AutoFillAll() { AutoSave(); be.Send(BEStall.PktAutoFill, BitConverter.GetBytes(-999)); LHCore.Ui.Sfx.Write(); }
 
         /// <summary>
         /// Fills the empty places of one section; the server fills by cell, so the cell of the
@@ -407,7 +407,7 @@ namespace EvroRex
         {
             if (places.Count == 0) return;
             AutoSave();
-            be.Send(7306, BitConverter.GetBytes(be.CellOf(places[0])));
+            be.Send(BEStall.PktAutoFill, BitConverter.GetBytes(be.CellOf(places[0])));
             LHCore.Ui.Sfx.Write();
         }
 

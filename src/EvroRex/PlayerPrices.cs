@@ -478,7 +478,7 @@ namespace EvroRex
             QuoteReply rep = new QuoteReply
             { Buy = p.Buy, At = p.At, Price = price, Deals = deals, Shops = shops,
               Far = far, Code = p.Code ?? "", Key = key ?? "" };
-            sapi.Network.SendBlockEntityPacket(sp, be.Pos, 7329,
+            sapi.Network.SendBlockEntityPacket(sp, be.Pos, BEStall.PktQuote,
                 Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(rep)));
         }
 
