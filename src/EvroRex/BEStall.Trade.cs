@@ -381,7 +381,7 @@ public partial class BEStall
                     break;
                 }
 
-                case PktAutoFill: // уложить товар из сундука автомата — право Запас, в его запас (14.15)
+                case PktAutoFill: // уложить товар из сундука автомата — право Запас, в его запас
                 {
                     if (!Allow(player, StallRight.Goods) || sp == null) return;
                     var gb = GoodsSnapshot();

@@ -1,4 +1,4 @@
-// The market counter (issue 10): plan and place, the frame, cells, the scales, breaking, loading, rules.
+// The market counter: plan and place, the frame, cells, the scales, breaking, loading, rules.
 using System.Text.RegularExpressions;
 using EvroRex;
 using Vintagestory.API.Common;

@@ -171,7 +171,7 @@ public class StallOwnerTests
         Assert.Equal(20, Be(p).Goods[0].StackSize);
         Assert.Equal(45, Purse(p, "buyer"));
 
-        // the mend: a player with only evrorex.crown reaches the desk and keeps it across a sync
+        // a player with only evrorex.crown reaches the desk and keeps it across a sync
         p.Run("close", "join crownie", "/player crownie privilege grant evrorex.crown", "tp 5.5 1 4", "use 5 1 5", $"click \"{L("crown-manage")}\"");
         Assert.Contains("dialog lhstall-owner", p.Run("gui"));
         Set(p, b => b.Price[0] = 6);

@@ -81,7 +81,7 @@ public class StallTradeTests
         var p = Tray("select 5", "use 5 1 5 up at 0.25 0.6 0.3 shift");
         Assert.DoesNotContain("g0 =", Be(p));
         Assert.Contains("20 game:rope", p.Run("inv"));
-        // the selected tile's "take back" (sends 7304 after the mend)
+        // the selected tile's "take back" (sends 7304)
         p.Run("select 0", "use 5 1 5 up at 0.25 0.6 0.3 shift", "use 5 1 5");
         p.Run($"click {Nth(p, "GestureDetector", 0)}", "click \"Take back\"");
         Assert.DoesNotContain("g0 =", Be(p));
