@@ -455,7 +455,7 @@ namespace EvroRex
             }
             return true;
         }
-        protected (float foot, float across) PlaceFoot(int i, ItemStack st)
+        protected (float across, float foot) PlaceFoot(int i, ItemStack st)
         {
             EnumShelvableLayout? lay = LayoutAt(i, st);                      // подиум зовёт относительно своей четверти
             float step = QuarterOf(i);
