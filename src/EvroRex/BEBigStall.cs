@@ -167,13 +167,13 @@ public partial class BEBigStall : BEStall, IStallMulti
 	/// </summary>
 	private Dictionary<string, float[][]> PlacesOf()
 	{
-		var code = (Block as CollectibleObject)?.Code?.ToString() ?? "";
+		var code = Block?.Code?.ToString() ?? "";
 		lock (placesCache)
 		{
 			if (placesCache.TryGetValue(code, out var got)) return got;
 
 			Dictionary<string, float[][]> files;
-			try { files = (Block as CollectibleObject)?.Attributes?["bigstallPlaces"]?.AsObject<Dictionary<string, float[][]>>(); }
+			try { files = Block?.Attributes?["bigstallPlaces"]?.AsObject<Dictionary<string, float[][]>>(); }
 			catch (Exception) { files = null; }
 			files = files == null ? new Dictionary<string, float[][]>() : new Dictionary<string, float[][]>(files);
 			try
@@ -194,10 +194,10 @@ public partial class BEBigStall : BEStall, IStallMulti
 	/// </summary>
 	private Dictionary<string, float[]> DecorOf()
 	{
-		var code = (Block as CollectibleObject)?.Code?.ToString() ?? "";
+		var code = Block?.Code?.ToString() ?? "";
 		if (!decorCache.TryGetValue(code, out var files))
 		{
-			try { files = (Block as CollectibleObject)?.Attributes?["bigstallDecor"]?.AsObject<Dictionary<string, float[]>>(); }
+			try { files = Block?.Attributes?["bigstallDecor"]?.AsObject<Dictionary<string, float[]>>(); }
 			catch (Exception) { files = null; }
 			decorCache[code] = files ??= new Dictionary<string, float[]>();
 		}

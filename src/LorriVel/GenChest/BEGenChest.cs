@@ -660,6 +660,6 @@ namespace LorriVel.GenChest
         /// <summary>
         /// Rotation from the "side" variant: east 270, south 180, west 90, anything else 0.
         /// </summary>
-        float RotY => ((Block)Block)?.Variant?["side"] switch { "east" => 270f, "south" => 180f, "west" => 90f, _ => 0f };
+        float RotY => Block?.Variant?["side"] switch { "east" => 270f, "south" => 180f, "west" => 90f, _ => 0f };
     }
 }
